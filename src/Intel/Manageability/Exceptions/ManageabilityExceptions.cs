@@ -144,6 +144,14 @@ namespace Intel.Manageability.Exceptions
             : base(s, source, machineOrigin, failure, tip)
         {
         }
+
+        /// <summary>
+        /// Without a tip; PT_STATUS is left null.
+        /// </summary>
+        internal AlarmClockManageabilityException(String s, String source, String machineOrigin, AlarmClockFailure failure)
+            : base(s, source, machineOrigin, failure, String.Empty)
+        {
+        }
         /// <summary>
         /// Wraps an inner exception but leaves PT_STATUS null.
         /// </summary>
@@ -681,6 +689,14 @@ namespace Intel.Manageability.Exceptions
         }
 
         /// <summary>
+        /// Without a tip; PT_STATUS is left null.
+        /// </summary>
+        internal KVMManageabilityException(String s, String source, String machineOrigin, KVMFailures failure)
+            : base(s, source, machineOrigin, failure, String.Empty)
+        {
+        }
+
+        /// <summary>
         /// Wraps an inner exception but leaves PT_STATUS null.
         /// </summary>
         internal KVMManageabilityException(String s, String source, String machineOrigin, KVMFailures failure, String tip, Exception inner)
@@ -869,6 +885,14 @@ namespace Intel.Manageability.Exceptions
             : base(s, source, machineOrigin, failure, tip)
         {
             PolicyName = policyName;
+        }
+
+        /// <summary>
+        /// Without a tip or policy name; PT_STATUS is left null.
+        /// </summary>
+        internal ManageabilitySystemDefenseException(String s, String source, String machineOrigin, SDFailures failure)
+            : base(s, source, machineOrigin, failure, String.Empty)
+        {
         }
 
         /// <summary>
