@@ -5,10 +5,8 @@ using Intel.Management.Wsman;
 using Intel.Manageability.CimFrameworkSPIImpl;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.Impl;
-using Intel.Manageability.Logging;
 using Intel.Manageability.Utils;
 using Intel.Manageability.WSManagement;
-using Intel.Wsman;
 using System;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -62,10 +60,10 @@ namespace HLAPI.Config
                 if (instance == null)
                     throw new WsmanException("Failed to get HBP Service instance");
             }
-            catch (WSManException ex)
+            catch (WsmanException ex)
             {
-                // Only WS-Management errors become the not-supported exception; a null instance
-                // throws WsmanException from inside the try, which is not caught here.
+                // Only WS-Management errors become the not-supported exception, a null instance
+                // included.
                 throw new ManageabilityHostBasedSetupException(HBPFailures.HostBasedSetupNotSupported.ToString() + ": Machine does not supports Host Based Setup Service", "Setup", machineAddress, HBPFailures.HostBasedSetupNotSupported, "", ex);
             }
 
@@ -149,7 +147,7 @@ namespace HLAPI.Config
                     }
                 }
             }
-            catch (WSManException ex)
+            catch (WsmanException ex)
             {
                 // The WS-Management exception itself is not kept; only its message and inner
                 // exception are carried over.
@@ -206,7 +204,8 @@ namespace HLAPI.Config
             {
                 byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(toBeEncrypted);
                 byte[] outputBytes = md5.ComputeHash(inputBytes);
-                SecureString outputBytesSecureString = outputBytes.ConvertByteArrayToSecureString();
+                // Sent as the lowercase hex text of the hash (the RFC 2617 HA1 form).
+                SecureString outputBytesSecureString = BitConverter.ToString(outputBytes).Replace("-", "").ToLowerInvariant().ConvertToSecureString();
 
                 //clear sensitive data in memory
                 Array.Clear(inputBytes, 0, inputBytes.Length);

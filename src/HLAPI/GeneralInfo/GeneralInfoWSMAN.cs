@@ -1,14 +1,11 @@
 using Common;
-using HLAPI.Port;
 using Intel.Management.Wsman;
 using Intel.Manageability;
 using Intel.Manageability.CimFrameworkSPIImpl;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.Impl;
-using Intel.Manageability.Logging;
 using Intel.Manageability.Utils;
 using Intel.Manageability.WSManagement;
-using Intel.Wsman;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -161,7 +161,7 @@ namespace HLAPI.Wireless
         {
             // This hashes list references, so two equal values with different list instances can
             // hash differently, and a null list throws here.
-            return SupportedAuthenticationMethods.GetHashCode() * PRIME_NUMBER ^ SupportedAuthenticationMethods.GetHashCode();
+            return SupportedAuthenticationMethods.GetHashCode() * PRIME_NUMBER ^ SupportedEncryptionMethods.GetHashCode();
         }
         /// <inheritdoc/>
         public override bool Equals(object obj)

@@ -42,11 +42,10 @@ namespace Intel.Manageability {
         [Obsolete("Create method with ConnectionInfo class has been deprecated. Use CreateEx instead.", false)]
         public static IAMTInstance Create(ConnectionInfo info, string transport, string certPassword) {
             try {
-                // The ManagedSystem is disposed once the instance is built, so the manager must
-                // not rely on it afterwards.
-                using (ManagedSystem managedSystem = new ManagedSystem(info, transport)) {
-                    return new AMTInstanceManager(managedSystem, certPassword, false);
-                }
+                // The instance owns the ManagedSystem and disposes it, also when its constructor
+                // fails.
+                ManagedSystem managedSystem = new ManagedSystem(info, transport);
+                return new AMTInstanceManager(managedSystem, certPassword, false);
             }
             catch (Exception e) {
                 if (e.Message.Contains("404")) {

@@ -754,7 +754,7 @@ namespace Intel.Manageability.ACL
                 // These connection objects belong to the shared AMTInstanceManager, so disposing
                 // this ACL object also ends that manager's connection.
                 amt.ConnectionInfoEX?.Dispose();
-                amt.Session.ConnectionInfo?.Dispose();
+                amt.Session?.ConnectionInfo?.Dispose();
                 amt.WsManClient.Connection?.Dispose();
             }
         }

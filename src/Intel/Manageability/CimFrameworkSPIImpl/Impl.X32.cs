@@ -1,5 +1,5 @@
 using Intel.Manageability.Redirection;
-using RedirectionImpl;
+using IMRClientType = Intel.Manageability.CimFrameworkSPIImpl.RedirectionImpl.IMRClientType;
 using System;
 using System.Runtime.InteropServices;
 

@@ -540,7 +540,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 wiredSettings.SetProperty("DHCPEnabled", "false");
                 if (Utils.Utils.CompareVersions(version, SHARED_STATIC_IP_SUPPORT_VERSION) >= 0)
                 {
-                     wiredSettings.SetProperty("SharedStaticIP", shared.ToString().ToLower());
+                     wiredSettings.SetProperty("SharedStaticIp", shared.ToString().ToLower());
                      wiredSettings.SetProperty("IpSyncEnabled", "false");
                 }
                 // SharedMAC is forced to false only below 4.0.
@@ -716,9 +716,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         isDHCP = bool.Parse(iPv4PortSettings.GetProperty("DHCPEnabled").ToString());
                     }
                     bool isSharedStatic = false;
-                    // The property name is spelled "SharedStaticIp" here but "SharedStaticIP" in
-                    // SetIPv4StaticMode, so whether a read matches depends on how GetProperty
-                    // treats case.
+                    // The property is spelled "SharedStaticIp", as SetIPv4StaticMode writes it.
                     if (!iPv4PortSettings.GetProperty("SharedStaticIp").IsNull)
                     {
                         isSharedStatic = bool.Parse(iPv4PortSettings.GetProperty("SharedStaticIp").ToString());

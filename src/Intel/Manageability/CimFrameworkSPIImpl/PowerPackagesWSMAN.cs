@@ -80,7 +80,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                             // Any nonzero ReturnValue is treated as failure and reported with its
                             // numeric value.
                             if (inputParams.GetProperty("ReturnValue").ToString() != "0")
-                                throw new PowerPackagesManageabilityException("Failed to invoke SetPowerScheme function", "SetPowerPackage", machineAddress, PowerPackagesFailures.GeneralError, "You may have exceeded your Flash write limit.", Convert.ToUInt32(inputParams.GetProperty("ReturnValue")));
+                                throw new PowerPackagesManageabilityException("Failed to invoke SetPowerScheme function", "SetPowerPackage", machineAddress, PowerPackagesFailures.GeneralError, "You may have exceeded your Flash write limit.", Convert.ToUInt32(inputParams.GetProperty("ReturnValue").ToString()));
                             // Stops after the first matching scheme; if no scheme matches, the
                             // loop ends and the method returns without error or change.
                             return;
@@ -90,7 +90,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                             // This catch also receives the exception thrown just above for a
                             // nonzero ReturnValue, so that failure reaches the caller wrapped a
                             // second time.
-                            throw new PowerPackagesManageabilityException("Failed to invoke SetPowerScheme function", "SetPowerPackage", machineAddress, PowerPackagesFailures.GeneralError, "You may have exceeded your Flash write limit.", Convert.ToUInt32(inputParams.GetProperty("ReturnValue")), e);
+                            throw new PowerPackagesManageabilityException("Failed to invoke SetPowerScheme function", "SetPowerPackage", machineAddress, PowerPackagesFailures.GeneralError, "You may have exceeded your Flash write limit.", inputParams.GetProperty("ReturnValue").IsNull ? (uint?)null : Convert.ToUInt32(inputParams.GetProperty("ReturnValue").ToString()), e);
                         }
                     }
                 }

@@ -1012,8 +1012,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     statistics = null;
                     return hr;
                 }
-                statistics.ErrorState = Marshal.ReadInt32(buffer, 0) == 0;
-                statistics.DataTransfer = Marshal.ReadInt32(buffer, 4) == 0;
+                statistics.ErrorState = Marshal.ReadInt32(buffer, 0) != 0;
+                statistics.DataTransfer = Marshal.ReadInt32(buffer, 4) != 0;
                 statistics.NumReopen = (ushort)Marshal.ReadInt32(buffer, 8);
                 statistics.NumError = (ushort)Marshal.ReadInt32(buffer, 12);
                 statistics.NumReset = (ushort)Marshal.ReadInt32(buffer, 16);
@@ -1520,11 +1520,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         return 0;
                     }
                     byte[] data = (byte[])state.readbuffers[0];
-                    state.readbuffers.RemoveAt(0);
                     if (length < data.Length)
                     {
                         return 1;
                     }
+                    state.readbuffers.RemoveAt(0);
                     Marshal.Copy(data, 0, buffer, data.Length);
                     length = (uint)data.Length;
                     return 0;

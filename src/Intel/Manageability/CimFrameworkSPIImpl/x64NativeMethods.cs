@@ -2,7 +2,7 @@ using Intel.Manageability.CimFrameworkSPIImpl;
 using System;
 using Intel.Manageability.Redirection;
 using System.Runtime.InteropServices;
-using RedirectionImpl;
+using IMRClientType = Intel.Manageability.CimFrameworkSPIImpl.RedirectionImpl.IMRClientType;
 
 namespace Intel.Manageability.CimFrameworkSPIImpl
 {

@@ -352,17 +352,4 @@ namespace Intel.Manageability.Impl
             return f == Feature.None;
         }
     }
-    /// <summary>
-    /// Internal list of capabilities detected at connect time, independent of the public Feature
-    /// flags.
-    /// </summary>
-    enum AMTFeatures
-    {
-        HardwareAsset,
-        Storage,
-        Redirection,
-        Power,
-        KVM,
-        BootControl
-    }
 }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
-using Intel.Manageability.Configuration;
 using Intel.Manageability.Events;
 using Intel.Manageability.SystemDefense;
 using Intel.Manageability.Power;
@@ -13,8 +12,6 @@ using Intel.Manageability.Utils;
 using Intel.Manageability.Redirection;
 using HLAPI.Implementation;
 using Intel.Manageability.WSManagement;
-using Intel.Manageability.WSManagement.XmlModel;
-using Intel.Manageability.WSManagement.XmlModel.Filter;
 using HLAPI.Config;
 using Intel.Management.Wsman;
 using Intel.Manageability.BootControl;
@@ -120,9 +117,11 @@ namespace Intel.Manageability.Impl
                     redirectionProxy.Password = info.RedirectionProxy.Password ?? new SecureString();
 
                 }
-                finally
+                catch
                 {
+                    // The proxy is disposed only on failure: the ConnectionInfo below takes it.
                     redirectionProxy.Dispose();
+                    throw;
                 }
             }
 
@@ -525,7 +524,7 @@ namespace Intel.Manageability.Impl
         /// <summary>
         /// The general info functionality of Intel AMT
         /// </summary>
-        public IGeneralInfo GeneralInfo
+        public HLAPI.Interface.IGeneralInfo GeneralInfo
         {
             get
             {
@@ -954,6 +953,14 @@ namespace Intel.Manageability.Impl
                 }
             }
             return digestRealm;
+        }
+
+        /// <summary>
+        /// The DigestRealm of the device's general settings.
+        /// </summary>
+        internal string GetDigestRealmFromWsman()
+        {
+            return _connection.NewReference("SELECT * FROM AMT_GeneralSettings WHERE InstanceID='Intel(r) AMT: General Settings'").Get().GetProperty("DigestRealm").ToString();
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Intel.Manageability.Exceptions;
-using Intel.Manageability.Interfaces.Common;
 
 namespace Intel.Manageability.Impl
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Intel.Management.Automation;
 using Intel.Manageability;
 using Intel.Manageability.Utils;
 using Intel.Manageability.CimFrameworkSPIImpl;

@@ -3,7 +3,6 @@ using System.Linq;
 using Intel.Manageability;
 using Intel.Manageability.Utils;
 using Intel.Manageability.CimFrameworkSPIImpl;
-using Intel.Management.Automation;
 using Intel.Manageability.PowerPackages;
 using Intel.Manageability.Exceptions;
 

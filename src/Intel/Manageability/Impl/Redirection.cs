@@ -1,6 +1,5 @@
 using System;
 using Intel.Manageability.CimFrameworkSPIImpl;
-using Intel.Management.Automation;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.Redirection;
 using Intel.Manageability.Utils;
