@@ -118,6 +118,9 @@ namespace Intel.Management.Wsman
                 try
                 {
                     HttpWebRequest request = CreateRequest();
+                    request.ContentLength = data.Length;
+                    // Without this, each request on a kept-alive connection waits about 40 ms under Mono.
+                    request.ServicePoint.Expect100Continue = false;
                     using (Stream stream = request.GetRequestStream())
                     {
                         stream.Write(data, 0, data.Length);

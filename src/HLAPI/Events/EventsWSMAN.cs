@@ -2,7 +2,6 @@ using Intel.Management.Wsman;
 using Intel.Manageability;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.Impl;
-using Intel.Manageability.Logging;
 using Intel.Manageability.Events;
 using Intel.Manageability.WSManagement;
 using System;

@@ -67,7 +67,7 @@ namespace Intel.Manageability
         /// <summary>
         /// The default timeout of a WS-Management call, in milliseconds.
         /// </summary>
-        public const int DEFAULT_TIMEOUT = 60000;
+        private const int DEFAULT_TIMEOUT = 60000;
 
         private bool _disposed;
 

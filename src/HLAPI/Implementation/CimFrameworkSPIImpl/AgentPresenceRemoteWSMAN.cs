@@ -7,6 +7,7 @@ using Intel.Manageability.Utils;
 using System;
 using System.Collections.Generic;
 using Intel.Manageability.Impl;
+using ErrorCodes = Intel.Manageability.ErrorCodes;
 
 namespace HLAPI.Implementation.CimFrameworkSPIImpl
 {

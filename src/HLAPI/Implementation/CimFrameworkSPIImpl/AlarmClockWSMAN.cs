@@ -480,9 +480,9 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                     IWsmanItem ts = alarmClockSrv.GetProperty("NextAMTAlarmTime");
                     if (!ts.IsNull)
                     {
-                        // DateTime.Parse converts the trailing 'Z' to local time, unlike
-                        // ParseDateString, which keeps the digits as written.
-                        nextTime = DateTime.Parse(ts.Object.Text);
+                        // AdjustToUniversal keeps the 'Z' time in UTC instead of converting it
+                        // to local time, as the caller labels it UTC.
+                        nextTime = DateTime.Parse(ts.Object.Text, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                     }
                     IWsmanItem td = alarmClockSrv.GetProperty("AMTAlarmClockInterval");
                     // TimeSpan.MinValue remains only when the device has no interval. In that case

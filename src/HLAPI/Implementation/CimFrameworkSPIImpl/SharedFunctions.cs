@@ -1,6 +1,5 @@
 using Intel.Manageability.CimFrameworkSPIImpl;
 using Intel.Manageability.Exceptions;
-using Intel.Manageability.Logging;
 using Intel.Manageability.Utils;
 using System;
 using System.Text;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Intel.Manageability.Enumerations;
 using Intel.Manageability.Exceptions;
 
 namespace Intel.Manageability.AgentPresence

@@ -1,4 +1,3 @@
-using Intel.Manageability.Enumerations;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.Interfaces;
 

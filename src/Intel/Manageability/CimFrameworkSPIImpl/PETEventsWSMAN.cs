@@ -131,10 +131,10 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     if (subscription.Filter != null)
                     {
                         // Matching needs both the policy ID and the listener address. The address
-                        // is compared with the caller's value in upper case, because Subscribe
-                        // upper-cases IPv6 listener addresses. Convert.ToByte throws if the stored
-                        // PolicyID is above 255.
-                        if ((Convert.ToByte(subscriberObject.GetProperty("PolicyID").ToString()) == subscription.Filter.PolicyID) && (subscriberObject.GetProperty("AccessInfo").ToString() == subscription.ListenerAddress.ToUpper()))
+                        // is compared ignoring case, because the stored AccessInfo keeps the case
+                        // the caller gave, while Subscribe upper-cases IPv6 listener addresses
+                        // afterwards. Convert.ToByte throws if the stored PolicyID is above 255.
+                        if ((Convert.ToByte(subscriberObject.GetProperty("PolicyID").ToString()) == subscription.Filter.PolicyID) && string.Equals(subscriberObject.GetProperty("AccessInfo").ToString(), subscription.ListenerAddress, StringComparison.OrdinalIgnoreCase))
                         {
                             // the filter of the subscription should be a pointer to filter created by PET Events
                             foundSubscription = true;
@@ -145,7 +145,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         // Used when the subscription has no Filter object, so the match depends on
                         // FilterID having been filled in, as Subscribe and EnumerateSubscriptions
                         // do.
-                        if ((Convert.ToByte(subscriberObject.GetProperty("PolicyID").ToString()) == subscription.FilterID) && (subscriberObject.GetProperty("AccessInfo").ToString() == subscription.ListenerAddress.ToUpper()))
+                        if ((Convert.ToByte(subscriberObject.GetProperty("PolicyID").ToString()) == subscription.FilterID) && string.Equals(subscriberObject.GetProperty("AccessInfo").ToString(), subscription.ListenerAddress, StringComparison.OrdinalIgnoreCase))
                         {
                             // the filter of the subscription is null object and PolicyID is filled with the right value
                             foundSubscription = true;
@@ -237,9 +237,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     }
                     catch (Exception ex)
                     {
-                        // Only the filter lookup ends up here. This Convert.ToByte call runs on
-                        // the property object itself, not on its string form as elsewhere.
-                        throw new PETEventsManageabilityException("Error: Failed to delete subscription with policy ID " + Convert.ToByte(subscriberObject.GetProperty("PolicyID")).ToString(), "UnSubscribeAll", this.machineAddress, PETEventsFailures.GeneralError, string.Empty, ex);
+                        // Only the filter lookup ends up here.
+                        throw new PETEventsManageabilityException("Error: Failed to delete subscription with policy ID " + Convert.ToByte(subscriberObject.GetProperty("PolicyID").ToString()).ToString(), "UnSubscribeAll", this.machineAddress, PETEventsFailures.GeneralError, string.Empty, ex);
                     }
                 }
             }
@@ -714,8 +713,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 {
                     subscriberInstance.SetProperty("InfoFormat", "4"); // Indicates that sent as IPv6 address
                     // The caller's subscription is rewritten to the normalised upper-case IPv6
-                    // form. UnSubscribe compares against the upper-cased ListenerAddress, so the
-                    // two stay consistent.
+                    // form. UnSubscribe compares addresses ignoring case, so either form matches.
                     subscription.ListenerAddress = ipAddr.ToString().ToUpper();
                 }
                 else

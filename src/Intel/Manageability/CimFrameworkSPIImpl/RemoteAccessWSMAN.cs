@@ -346,6 +346,10 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                             outMPS = new MPS();
                             outMPS.Address = remoteAccessManagementServerInstance.GetProperty("AccessInfo").ToString();
                             outMPS.Port = Convert.ToUInt16(remoteAccessManagementServerInstance.GetProperty("Port").ToString());
+                            // AddressFormat and AuthenticationMethod come before CommonName, whose
+                            // setter reads AddressFormat.
+                            outMPS.AddressFormat = Convert.ToUInt32(remoteAccessManagementServerInstance.GetProperty("InfoFormat").ToString());
+                            outMPS.AuthenticationMethod = obje.Object.GetProperty("ElementInContext").IsA("AMT_MPSUsernamePassword") ? AuthenticationMethod.UserName_Password : AuthenticationMethod.TLSMutual;
                             outMPS.CommonName = remoteAccessManagementServerInstance.GetProperty("CN").ToString();
                             // A username/password credential gives the username only; otherwise
                             // the element is read as a certificate and decoded from base64.

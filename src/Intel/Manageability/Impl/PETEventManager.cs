@@ -92,11 +92,11 @@ namespace Intel.Manageability.Impl
                             // check if someone else uses this filter
                             bool userFilter = CheckIfFilterUsedByOther(subscription.Filter.PolicyID);
                             // if nobody uses the filter, and either it is not registered to the log or it is a pre-defined filter, we will change it
-                            if ((!userFilter && !subscription.Filter.LogOnEvent) || (!userFilter  && subscription.Filter.PolicyID < 17))
+                            if ((!userFilter && !subscription.Filter.LogOnEvent) || (!userFilter  && subscription.Filter.PolicyID < 18))
                             {
                                 // Changing a filter in place affects every subscription bound to
                                 // its policy ID, so this runs only when no other subscription uses
-                                // it and it is not logged, or when its ID is below 17.
+                                // it and it is not logged, or when it is a predefined filter (ID 1 to 17).
                                 UpdateFilter(subscription.Filter);                               
                                 // set the boolean to true so will we change back the filter in exception
                                 updatingFilter = true;

@@ -34,8 +34,7 @@ namespace Intel.Manageability.UserConsent
             get { return displayTimeout; }
             set
             {
-                // The check lets 4096 through, although the message states 4095 as the maximum.
-                if (value > 4096 || value < 10)
+                if (value > 4095 || value < 10)
                     throw new ManageabilityIllegalInputException("The valid range for DisplayTimeout property is 10 to 4095 seconds.");
                 displayTimeout = value;
             }

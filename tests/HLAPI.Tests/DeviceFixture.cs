@@ -1,0 +1,53 @@
+using System;
+using System.Security;
+using Intel.Manageability;
+using Xunit;
+
+namespace HLAPI.Tests
+{
+    /// <summary>
+    /// Starts the stand-in device in-process on a free loopback port; the library reaches it
+    /// through ConnectionInfoEX.Forwarder, so no fixed address is used.
+    /// </summary>
+    public sealed class DeviceFixture : IDisposable
+    {
+        public const string User = "admin";
+        public const string Password = "P@ssw0rd";
+
+        public DeviceFixture()
+        {
+            Device = new AmtDevice.Device(new AmtDevice.DeviceOptions { Port = 0, RedirectionPort = 0, User = User, Password = Password });
+            Device.Start();
+        }
+
+        public AmtDevice.Device Device { get; }
+
+        public ConnectionInfoEX Info(string password = Password)
+        {
+            SecureString secure = new SecureString();
+            foreach (char c in password)
+            {
+                secure.AppendChar(c);
+            }
+            ConnectionInfoEX info = new ConnectionInfoEX("127.0.0.1", User, secure, false, string.Empty,
+                ConnectionInfoEX.AuthMethod.Digest, null, null, null, false);
+            info.Forwarder = new ConnectionInfoEX.TcpForwarder { Host = "127.0.0.1", MainPort = Device.Port };
+            return info;
+        }
+
+        public IAMTInstance Connect()
+        {
+            return AMTInstanceFactory.CreateEX(Info());
+        }
+
+        public void Dispose()
+        {
+            Device.Dispose();
+        }
+    }
+
+    [CollectionDefinition("device")]
+    public class DeviceCollection : ICollectionFixture<DeviceFixture>
+    {
+    }
+}
