@@ -1,6 +1,7 @@
 // The stand-in device: a plain stand-in for the firmware so the library's code runs end to end.
 // This file is the console entry: it reads the command line, starts a Device and waits.
 using System;
+using System.Linq;
 using System.Threading;
 
 namespace AmtDevice
@@ -52,6 +53,9 @@ It runs until Enter or Ctrl+C (until killed when standard input is not a termina
             {
                 device.Start();
                 Console.WriteLine("AmtDevice listening on http://127.0.0.1:" + device.Port + "/wsman");
+                Instance version = device.Model.OfClass("CIM_SoftwareIdentity").FirstOrDefault(i => i["InstanceID"] == "AMT FW Core Version");
+                Instance settings = device.Model.OfClass("AMT_GeneralSettings").FirstOrDefault();
+                Console.WriteLine("Firmware " + version?["VersionString"] + ", FQDN " + settings?["HostName"] + "." + settings?["DomainName"]);
                 ManualResetEvent stop = new ManualResetEvent(false);
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
                 if (!Console.IsInputRedirected)
