@@ -4,8 +4,7 @@ using Xunit;
 
 namespace HLAPI.Tests
 {
-    [Collection("device")]
-    public class ConnectTests
+    public class ConnectTests : IClassFixture<DeviceFixture>
     {
         private readonly DeviceFixture fixture;
 

@@ -3,6 +3,10 @@ using System.Security;
 using Intel.Manageability;
 using Xunit;
 
+// The library keeps process-wide state (certificate callback, the native redirection library), so
+// the test classes run one after another, each with a device of its own.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace HLAPI.Tests
 {
     /// <summary>
@@ -44,10 +48,5 @@ namespace HLAPI.Tests
         {
             Device.Dispose();
         }
-    }
-
-    [CollectionDefinition("device")]
-    public class DeviceCollection : ICollectionFixture<DeviceFixture>
-    {
     }
 }
