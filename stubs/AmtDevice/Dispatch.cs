@@ -1,8 +1,9 @@
 // The stand-in device: a plain stand-in for the firmware so the library's code runs end to end.
 // This file carries out the operations on the model (Get, Put, Create, Delete, Enumerate/Pull/
-// Release, Invoke) and holds the registry of method handlers and class hooks. Handlers live in
-// classes marked [Handlers] with a static Register(Registry r) method (e.g. Handlers/Power.cs);
-// they are found by reflection at start, so adding one needs no change here.
+// Release, Invoke, WS-Eventing Subscribe/Unsubscribe) and holds the registry of method handlers
+// and class hooks. Handlers live in classes marked [Handlers] with a static Register(Registry r)
+// method (e.g. Handlers/Power.cs); they are found by reflection at start, so adding one needs no
+// change here.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,8 +32,10 @@ namespace AmtDevice
         public Instance Target;
         /// <summary>The method's inputs, or the instance given to Put/Create (a hook may change it).</summary>
         public Instance Input;
-        /// <summary>The method's outputs (e.g. Output["ReturnValue"] = "0").</summary>
+        /// <summary>The method's outputs (e.g. Output["ReturnValue"] = "0"); for Subscribe, the subscription to store.</summary>
         public Instance Output;
+        /// <summary>The request itself (header and body).</summary>
+        public Request Request;
     }
 
     /// <summary>The method handlers and class hooks, by class name.</summary>
@@ -65,6 +68,16 @@ namespace AmtDevice
             Hooks["Delete/" + cls] = hook;
         }
 
+        /// <summary>
+        /// Handles a WS-Eventing Subscribe to an instance of the class (ctx.Target, the event source;
+        /// the body in ctx.Request): sets ctx.Output to the subscription to store. Unsubscribe,
+        /// addressed to the subscription, removes it as Delete does.
+        /// </summary>
+        public void OnSubscribe(string cls, Action<Context> hook)
+        {
+            Hooks["Subscribe/" + cls] = hook;
+        }
+
         internal bool Knows(string cls)
         {
             return Methods.Keys.Any(k => k.StartsWith(cls + "/")) || Hooks.Keys.Any(k => k.EndsWith("/" + cls));
@@ -86,6 +99,7 @@ namespace AmtDevice
         private const string Transfer = "http://schemas.xmlsoap.org/ws/2004/09/transfer/";
         private const string Enumeration = "http://schemas.xmlsoap.org/ws/2004/09/enumeration/";
         private const string SelectorFilter = "http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter";
+        private const string Eventing = "http://schemas.xmlsoap.org/ws/2004/08/eventing/";
 
         private readonly Model model;
         private readonly Registry registry;
@@ -100,7 +114,7 @@ namespace AmtDevice
         /// <summary>The response envelope; a Fault is thrown for a fault answer.</summary>
         public string Handle(Request request, string user)
         {
-            Context ctx = new Context { Model = model, User = user, Class = request.Class };
+            Context ctx = new Context { Model = model, User = user, Class = request.Class, Request = request };
             switch (request.Action)
             {
                 case Transfer + "Get":
@@ -121,6 +135,11 @@ namespace AmtDevice
                 case Enumeration + "Release":
                     enumerations.Remove(((string)request.Body?.Element(Soap.N + "EnumerationContext"))?.Trim() ?? "");
                     return Reply(request, Enumeration + "ReleaseResponse", null);
+                case Eventing + "Subscribe":
+                    return Subscribe(request, ctx);
+                case Eventing + "Unsubscribe":
+                    model.Remove(Target(request));
+                    return Reply(request, Eventing + "UnsubscribeResponse", null);
             }
             if (request.Action != null && request.Action.StartsWith(request.ResourceUri + "/"))
                 return Invoke(request, ctx, request.Action.Substring(request.ResourceUri.Length + 1));
@@ -211,6 +230,19 @@ namespace AmtDevice
                     items.Count > 0 ? new XElement(Soap.N + "EnumerationContext", id) : null,
                     new XElement(Soap.N + "Items", page),
                     items.Count == 0 ? new XElement(Soap.N + "EndOfSequence") : null));
+        }
+
+        /// <summary>Stores the subscription that the event source's hook makes; answers with its reference.</summary>
+        private string Subscribe(Request request, Context ctx)
+        {
+            Action<Context> hook;
+            if (!registry.Hooks.TryGetValue("Subscribe/" + request.Class, out hook))
+                throw Fault.ActionNotSupported();
+            ctx.Target = Target(request);
+            hook(ctx);
+            model.Add(ctx.Output);
+            return Reply(request, Eventing + "SubscribeResponse",
+                new XElement(Soap.E + "SubscribeResponse", new XElement(Soap.E + "SubscriptionManager", Soap.WriteEpr(ctx.Output.ToRef()))));
         }
 
         private string Invoke(Request request, Context ctx, string method)

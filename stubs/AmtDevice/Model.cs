@@ -132,8 +132,14 @@ namespace AmtDevice
         /// <summary>The known classes and their key property names (a known class may have no instance).</summary>
         public Dictionary<string, List<string>> Classes = new Dictionary<string, List<string>>();
 
-        /// <summary>The accounts the Digest check accepts: user name to password.</summary>
+        /// <summary>
+        /// The accounts the Digest check accepts: user name to password, or to HA1Prefix + the
+        /// lowercase hex HA1 (MD5 of user:realm:password) for an account set from a digest.
+        /// </summary>
         public Dictionary<string, string> Users = new Dictionary<string, string>();
+
+        /// <summary>Marks a Users value that is a hex HA1 rather than a password.</summary>
+        public const string HA1Prefix = "HA1:";
 
         /// <summary>The Digest realm: DigestRealm of the AMT_GeneralSettings instance.</summary>
         public string Realm

@@ -14,12 +14,14 @@ WS-Management (SOAP over HTTP, Digest authentication) on http://127.0.0.1:PORT/w
 CIM instances loaded from XML data files (format: see the comment at the top of Data/core.xml).
 
 Usage: mono AmtDevice.exe [--port 16992] [--redirection-port 16994] [--user admin]
-                          [--password P@ssw0rd] [--data PATH]
+                          [--password P@ssw0rd] [--master-password M] [--data PATH]
 
   --port N              WS-Management port (0 picks a free port)
-  --redirection-port N  redirection port (kept for the redirection service)
+  --redirection-port N  redirection port: SOL and IDE-R sessions (0 picks a free port)
   --user NAME           the account accepted at start
   --password TEXT       its password
+  --master-password M   a digest master password: the user's password is then the one
+                        derived from it (Base64(HMAC-SHA256(M, realm + user)))
   --data PATH           a data file or a folder of *.xml data files
                         (default: every *.xml file in the Data folder next to AmtDevice.exe)
   --help                this text
@@ -38,6 +40,7 @@ It runs until Enter or Ctrl+C (until killed when standard input is not a termina
                     case "--redirection-port": options.RedirectionPort = int.Parse(value); i++; break;
                     case "--user": options.User = value; i++; break;
                     case "--password": options.Password = value; i++; break;
+                    case "--master-password": options.MasterPassword = value; i++; break;
                     case "--data": options.DataPath = value; i++; break;
                     case "--help":
                     case "-h":
@@ -53,6 +56,7 @@ It runs until Enter or Ctrl+C (until killed when standard input is not a termina
             {
                 device.Start();
                 Console.WriteLine("AmtDevice listening on http://127.0.0.1:" + device.Port + "/wsman");
+                Console.WriteLine("Redirection port 127.0.0.1:" + device.RedirectionPort);
                 Instance version = device.Model.OfClass("CIM_SoftwareIdentity").FirstOrDefault(i => i["InstanceID"] == "AMT FW Core Version");
                 Instance settings = device.Model.OfClass("AMT_GeneralSettings").FirstOrDefault();
                 Console.WriteLine("Firmware " + version?["VersionString"] + ", FQDN " + settings?["HostName"] + "." + settings?["DomainName"]);

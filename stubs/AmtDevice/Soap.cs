@@ -64,6 +64,8 @@ namespace AmtDevice
         public string Class;
         public string MessageId;
         public List<Property> Selectors;
+        /// <summary>The s:Header element (e.g. for the credentials of a WS-Eventing Subscribe).</summary>
+        public XElement Header;
         public XElement Body;
 
         public static Request Parse(string xml)
@@ -77,6 +79,7 @@ namespace AmtDevice
             r.Class = Soap.ClassOf(r.ResourceUri);
             r.MessageId = ((string)header?.Element(Soap.A + "MessageID"))?.Trim();
             r.Selectors = Soap.ReadSelectorSet(header?.Element(Soap.W + "SelectorSet"));
+            r.Header = header;
             r.Body = body?.Elements().FirstOrDefault();
             return r;
         }
@@ -90,6 +93,7 @@ namespace AmtDevice
         public static readonly XNamespace W = "http://schemas.dmtf.org/wbem/wsman/1/wsman.xsd";
         public static readonly XNamespace N = "http://schemas.xmlsoap.org/ws/2004/09/enumeration";
         public static readonly XNamespace T = "http://schemas.xmlsoap.org/ws/2004/09/transfer";
+        public static readonly XNamespace E = "http://schemas.xmlsoap.org/ws/2004/08/eventing";
         public static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
         public static readonly XNamespace Cim = "http://schemas.dmtf.org/wbem/wscim/1/common";
 

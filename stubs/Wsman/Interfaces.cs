@@ -2,8 +2,10 @@
 // library calls. The working client is WsmanConnection and the classes beside it.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
+using System.Xml;
 
 namespace Intel.Management.Wsman
 {
@@ -63,6 +65,15 @@ namespace Intel.Management.Wsman
         IManagedInstance InvokeMethod(IManagedInstance input);
         /// <summary>WS-Enumeration; with the SelectorFilter dialect, filtered by this reference's selectors.</summary>
         IWsmanEnumeration Enumerate(string dialect = null, string filter = null);
+        /// <summary>
+        /// WS-Eventing Subscribe to the events of this resource (e.g. an indication filter): they go
+        /// to notifyTo in the delivery mode (a URI) with the reference parameters (or none);
+        /// heartbeats is an xs:duration or null; a user name (or null) gives the listener's Digest
+        /// credentials. Returns the subscription manager's reference (the new subscription).
+        /// </summary>
+        IManagedReference Subscribe(string deliveryMode, string notifyTo, IEnumerable<XmlElement> referenceParameters, string heartbeats, string username, string password);
+        /// <summary>WS-Eventing Unsubscribe; this is a subscription manager's reference.</summary>
+        void Unsubscribe();
     }
 
     /// <summary>An instance (or method input/output): an element with property elements.</summary>

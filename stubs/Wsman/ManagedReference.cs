@@ -1,5 +1,5 @@
 // Stand-in for the WS-Management client library, written for this project: endpoint references
-// and the operations on them (WS-Transfer, WS-Enumeration, methods).
+// and the operations on them (WS-Transfer, WS-Enumeration, methods, WS-Eventing).
 using System.Collections.Generic;
 using System.Xml;
 
@@ -8,6 +8,9 @@ namespace Intel.Management.Wsman
     /// <summary>An endpoint reference: a resource URI and selectors whose values are text or references.</summary>
     internal class ManagedReference : IManagedReference
     {
+        private const string Trust = "http://schemas.xmlsoap.org/ws/2005/02/trust";
+        private const string Wsse = "http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd";
+
         private readonly WsmanConnection connection;
 
         internal ManagedReference(WsmanConnection connection, string resourceUri)
@@ -83,6 +86,51 @@ namespace Intel.Management.Wsman
                 Soap.Add(enumerate, "w", "Filter", Soap.W, filter).SetAttribute("Dialect", dialect);
             }
             return new WsmanEnumeration(connection, ResourceUri, connection.Client.Send(Soap.N + "/Enumerate", ResourceUri, null, enumerate));
+        }
+
+        /// <summary>
+        /// WS-Eventing Subscribe; Digest credentials go in a wst:IssuedTokens header with a
+        /// UsernameToken, as WS-Management specifies.
+        /// </summary>
+        public IManagedReference Subscribe(string deliveryMode, string notifyTo, IEnumerable<XmlElement> referenceParameters, string heartbeats, string username, string password)
+        {
+            XmlDocument doc = new XmlDocument();
+            XmlElement subscribe = Soap.Add(doc, "e", "Subscribe", Soap.E);
+            XmlElement delivery = Soap.Add(subscribe, "e", "Delivery", Soap.E);
+            delivery.SetAttribute("Mode", deliveryMode);
+            XmlElement notify = Soap.Add(delivery, "e", "NotifyTo", Soap.E);
+            Soap.Add(notify, "a", "Address", Soap.A, notifyTo);
+            if (referenceParameters != null)
+            {
+                XmlElement parameters = Soap.Add(notify, "a", "ReferenceParameters", Soap.A);
+                foreach (XmlElement parameter in referenceParameters)
+                {
+                    parameters.AppendChild(doc.ImportNode(parameter, true));
+                }
+            }
+            if (heartbeats != null)
+            {
+                Soap.Add(delivery, "w", "Heartbeats", Soap.W, heartbeats);
+            }
+            XmlElement tokens = null;
+            if (username != null)
+            {
+                Soap.Add(delivery, "w", "Auth", Soap.W).SetAttribute("Profile", "http://schemas.dmtf.org/wbem/wsman/1/wsman/secprofile/http/digest");
+                tokens = Soap.Add(doc.CreateDocumentFragment(), "wst", "IssuedTokens", Trust);
+                XmlElement response = Soap.Add(tokens, "wst", "RequestSecurityTokenResponse", Trust);
+                Soap.Add(response, "wst", "TokenType", Trust, "http://schemas.dmtf.org/wbem/wsman/1/wsman/token/userNamePassword");
+                XmlElement token = Soap.Add(Soap.Add(response, "wst", "RequestedSecurityToken", Trust), "wsse", "UsernameToken", Wsse);
+                Soap.Add(token, "wsse", "Username", Wsse, username);
+                Soap.Add(token, "wsse", "Password", Wsse, password ?? string.Empty);
+            }
+            XmlElement body = connection.Client.Send(Soap.E + "/Subscribe", ResourceUri, this, subscribe, tokens);
+            return FromEpr(connection, body["SubscribeResponse", Soap.E]["SubscriptionManager", Soap.E]);
+        }
+
+        public void Unsubscribe()
+        {
+            XmlDocument doc = new XmlDocument();
+            connection.Client.Send(Soap.E + "/Unsubscribe", ResourceUri, this, Soap.Add(doc, "e", "Unsubscribe", Soap.E));
         }
 
         /// <summary>Appends the EPR content (a:Address, a:ReferenceParameters) to an element.</summary>

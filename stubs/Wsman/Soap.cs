@@ -19,6 +19,7 @@ namespace Intel.Management.Wsman
         internal const string W = "http://schemas.dmtf.org/wbem/wsman/1/wsman.xsd";
         internal const string N = "http://schemas.xmlsoap.org/ws/2004/09/enumeration";
         internal const string T = "http://schemas.xmlsoap.org/ws/2004/09/transfer";
+        internal const string E = "http://schemas.xmlsoap.org/ws/2004/08/eventing";
         internal const string Xsi = "http://www.w3.org/2001/XMLSchema-instance";
         internal const string Cim = "http://schemas.dmtf.org/wbem/wscim/1/common";
         internal const string Anonymous = "http://schemas.xmlsoap.org/ws/2004/08/addressing/role/anonymous";
@@ -87,8 +88,9 @@ namespace Intel.Management.Wsman
         /// <summary>
         /// Sends one request; returns the response's Body element (null when the response is empty).
         /// A fault raises WsmanUnreachableException or WsmanException with the fault's reason.
+        /// An extra header element (e.g. WS-Eventing credentials) is added to the header.
         /// </summary>
-        internal XmlElement Send(string action, string resourceUri, ManagedReference selectors, XmlNode content)
+        internal XmlElement Send(string action, string resourceUri, ManagedReference selectors, XmlNode content, XmlNode extraHeader = null)
         {
             XmlDocument envelope = new XmlDocument();
             XmlElement root = Soap.Add(envelope, "s", "Envelope", Soap.S);
@@ -104,6 +106,10 @@ namespace Intel.Management.Wsman
             if (selectors != null && selectors.Selectors.Count > 0)
             {
                 selectors.AppendSelectorSet(header);
+            }
+            if (extraHeader != null)
+            {
+                header.AppendChild(envelope.ImportNode(extraHeader, true));
             }
             XmlElement body = Soap.Add(root, "s", "Body", Soap.S);
             if (content != null)

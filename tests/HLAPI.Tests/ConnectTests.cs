@@ -25,9 +25,55 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void FeaturesAndSupportsFeaturesTellTheConnectionsFeatures()
+        {
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                Assert.Equal(new[] { Feature.HardwareAsset, Feature.Redirection }, amt.Features);
+                Assert.True(amt.SupportsFeatures(Feature.Power | Feature.HardwareAsset | Feature.Storage));
+                Assert.False(amt.SupportsFeatures(Feature.Power | Feature.Redirection));
+            }
+        }
+
+        [Fact]
         public void AWrongPasswordEndsInAManageabilityException()
         {
             Assert.ThrowsAny<ManageabilityException>(() => AMTInstanceFactory.CreateEX(fixture.Info("wrong")));
+        }
+
+        [Fact]
+        public void ADigestMasterPasswordLogsInWithThePasswordDerivedFromTheDevicesRealm()
+        {
+            using (AmtDevice.Device device = new AmtDevice.Device(new AmtDevice.DeviceOptions { Port = 0, RedirectionPort = 0, User = DeviceFixture.User, MasterPassword = "M@ster" }))
+            {
+                device.Start();
+                ConnectionInfoEX info = fixture.Info("M@ster");
+                info.Forwarder = new ConnectionInfoEX.TcpForwarder { Host = "127.0.0.1", MainPort = device.Port };
+                info.UseDigestMasterPassword = true;
+                using (IAMTInstance amt = AMTInstanceFactory.CreateEX(info))
+                {
+                    Assert.Equal(16, amt.MajorVersion);
+                }
+
+                ConnectionInfoEX plain = fixture.Info("M@ster");
+                plain.Forwarder = info.Forwarder;
+                Assert.ThrowsAny<ManageabilityException>(() => AMTInstanceFactory.CreateEX(plain));
+            }
+        }
+
+        [Fact]
+        public void DisposeEndsWithoutAnExceptionAfterTheAclWasUsed()
+        {
+            IAMTInstance amt = fixture.Connect();
+            Assert.NotNull(amt.Config.ACL);
+            Assert.Null(Record.Exception(() => amt.Dispose()));
+        }
+
+        [Fact]
+        public void CreateWithoutTheLocalWmiProviderEndsInItsManageabilityException()
+        {
+            ManageabilityException e = Assert.ThrowsAny<ManageabilityException>(() => AMTInstanceFactory.Create());
+            Assert.Contains("WMI provider is installed", e.Message);
         }
     }
 }

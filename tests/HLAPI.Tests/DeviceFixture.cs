@@ -35,7 +35,7 @@ namespace HLAPI.Tests
             }
             ConnectionInfoEX info = new ConnectionInfoEX("127.0.0.1", User, secure, false, string.Empty,
                 ConnectionInfoEX.AuthMethod.Digest, null, null, null, false);
-            info.Forwarder = new ConnectionInfoEX.TcpForwarder { Host = "127.0.0.1", MainPort = Device.Port };
+            info.Forwarder = new ConnectionInfoEX.TcpForwarder { Host = "127.0.0.1", MainPort = Device.Port, RedirectPort = Device.RedirectionPort };
             return info;
         }
 

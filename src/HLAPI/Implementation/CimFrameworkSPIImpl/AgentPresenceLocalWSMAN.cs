@@ -271,12 +271,19 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                                 string.Empty,
                                 WSMAN_STATUS_INTERNAL_ERROR);
                         }
-                        // The last failed attempt is thrown as a plain ManageabilityException, not
-                        // as an AgentPresenceManageabilityException.
+                        // The last failed attempt carries PT_STATUS_FAILED, so the manager ends the
+                        // heartbeat loop and drops the registration.
                         if (retry < RetryTimes)
                             Thread.Sleep(1000);
                         else
-                            throw new ManageabilityException("Failed to send a heartbeat.", e);
+                            throw new AgentPresenceManageabilityException(
+                                "Failed to send a heartbeat.",
+                                "SendHeartbeat",
+                                machineOrigin,
+                                AgentPresenceFailure.GeneralError,
+                                string.Empty,
+                                (uint)PT_STATUS.PT_STATUS_FAILED,
+                                e);
                     }
                 }
             }

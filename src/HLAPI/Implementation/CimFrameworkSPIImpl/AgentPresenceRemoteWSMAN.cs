@@ -222,6 +222,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 {
                     throw new AgentPresenceManageabilityException("Delete Agent failed. Check that the application name is correct: Get AMT_AgentPresenceWatchdog instance failed.", "DeleteAgent", this.machineOrigin, AgentPresenceFailure.AgentDoesNotExist, "", e);
                 }
+                throw new AgentPresenceManageabilityException("Delete Agent failed: " + e.Message, "DeleteAgent", this.machineOrigin, AgentPresenceFailure.GeneralError, "", e);
             }
             catch (Exception ex)
             {
@@ -802,7 +803,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                     }
                 }
                 int MaxEacAgents = GetGeneralCapabilities().MaxToatalEacAgents;
-                if (eacAgetns > MaxEacAgents)
+                if (eacAgetns >= MaxEacAgents)
                 {
                     throw new ManageabilityException(string.Format("Cannot add an agent with action \"eac\": Limit of {0} agents with action \"eac\".", MaxEacAgents));
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Xml;
 using HLAPI.Events.WSEvents;
@@ -11,15 +12,20 @@ using Intel.Manageability.Impl;
 namespace HLAPI.Implementation.CimFrameworkSPIImpl
 {
     /// <summary>
-    /// WS-Eventing subscriptions over WS-Management. Each subscription is one
-    /// CIM_ListenerDestinationWSManagement instance on the device, made with Create, listed with
-    /// Enumerate and removed with Delete; the device assigns its Name key. Every error is
-    /// rethrown as WSEventsManageabilityException.
+    /// WS-Eventing subscriptions over WS-Management. A subscription is a WS-Eventing Subscribe to
+    /// the CIM_IndicationFilter named after its FilterName; the device keeps it as a
+    /// CIM_ListenerDestinationWSManagement instance (listed with Enumerate) and removes it on
+    /// Unsubscribe. The sender goes as the SenderID reference parameter, the presence interval as
+    /// heartbeats (seconds). Every error is rethrown as WSEventsManageabilityException.
     /// </summary>
     internal class WSEventsWSMAN : CimFrameworkBase, IWSEventsInternal
     {
         private const string SUBSCRIPTION_CLASS = "CIM_ListenerDestinationWSManagement";
+        private const string FILTER_CLASS = "CIM_IndicationFilter";
         private const string SELECTOR_FILTER_DIALECT = "http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter";
+        private const string WSMAN_NS = "http://schemas.dmtf.org/wbem/wsman/1/wsman";
+        private const string SENDER_ID = "SenderID";
+        private const string SENDER_NS = "http://schemas.dmtf.org/wbem/wscim/1/cim-schema/2/CIM_ListenerDestinationWSManagement";
 
         /// <summary>
         /// Longest listener address accepted, in characters.
@@ -64,7 +70,8 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
 
         /// <summary>
         /// Sets the subscription's Sender (its free text, else the value of its sender ID type)
-        /// and creates the subscription on the device.
+        /// and subscribes the listener; the caller's reference parameters (the document's root
+        /// element) follow the sender's.
         /// </summary>
         public void Subscribe(Subscription subscription, DigestAuthentication digest, XmlDocument referenceParameters)
         {
@@ -72,23 +79,19 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             {
                 subscription.Sender = subscription.SenderString ?? amt.EventManager.PETEventsManager.RetrunSenderFromEnum(subscription.SenderIDType);
 
-                IManagedInstance instance = Connection.NewInstance(SUBSCRIPTION_CLASS);
-                instance.SetProperty("Destination", subscription.ListenerAddress);
-                instance.SetProperty("FilterName", ((int)subscription.Filter).ToString());
-                instance.SetProperty("DeliveryMode", ((int)subscription.DeliveryMode).ToString());
-                instance.SetProperty("Sender", subscription.Sender);
-                instance.SetProperty("SenderIDPlacing", ((int)subscription.SenderIDPlacing).ToString());
-                instance.SetProperty("PresenceInterval", subscription.PresenceInterval.ToString());
-                if (digest != null)
+                IManagedReference filter = Connection.NewReference(FILTER_CLASS);
+                filter.AddSelector("Name", subscription.Filter.ToString());
+                XmlDocument doc = new XmlDocument();
+                XmlElement sender = doc.CreateElement("h", SENDER_ID, SENDER_NS);
+                sender.InnerText = subscription.Sender;
+                List<XmlElement> parameters = new List<XmlElement> { sender };
+                if (referenceParameters != null && referenceParameters.DocumentElement != null)
                 {
-                    instance.SetProperty("Username", digest.UserName);
-                    instance.SetProperty("Password", digest.Password);
+                    parameters.Add(referenceParameters.DocumentElement);
                 }
-                if (referenceParameters != null)
-                {
-                    instance.SetProperty("ReferenceParameters", referenceParameters.OuterXml);
-                }
-                instance.Create();
+                string heartbeats = subscription.PresenceInterval == 0 ? null : XmlConvert.ToString(TimeSpan.FromSeconds(subscription.PresenceInterval));
+                filter.Subscribe(WSMAN_NS + "/" + subscription.DeliveryMode, subscription.ListenerAddress, parameters, heartbeats,
+                    digest == null ? null : digest.UserName, digest == null ? null : digest.Password);
             }
             catch (Exception ex)
             {
@@ -97,7 +100,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         }
 
         /// <summary>
-        /// Deletes the first subscription with the same listener address and filter.
+        /// Unsubscribes the first subscription with the same listener address and filter.
         /// </summary>
         public void UnSubscribe(Subscription subscription)
         {
@@ -109,7 +112,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             {
                 if (IsSame(existing, subscription))
                 {
-                    Delete(existing, "UnSubscribe");
+                    Unsubscribe(existing, "UnSubscribe");
                     return;
                 }
             }
@@ -120,7 +123,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         {
             foreach (IManagedInstance existing in EnumerateSubscriptionInstances("UnSubscribeAll"))
             {
-                Delete(existing, "UnSubscribeAll");
+                Unsubscribe(existing, "UnSubscribeAll");
             }
         }
 
@@ -131,19 +134,26 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             {
                 try
                 {
-                    string sender = existing.GetProperty("Sender").ToString();
-                    Subscription subscription = new Subscription(existing.GetProperty("Destination").ToString(),
-                        (FilterName)int.Parse(existing.GetProperty("FilterName").ToString()),
-                        sender,
-                        (DeliveryMode)int.Parse(existing.GetProperty("DeliveryMode").ToString()));
-                    subscription.Sender = sender;
-                    subscription.SenderIDPlacing = (SenderIDPlacing)int.Parse(existing.GetProperty("SenderIDPlacing").ToString());
-                    int presenceInterval = int.Parse(existing.GetProperty("PresenceInterval").ToString());
-                    // The setter accepts a non-zero interval only for the presence filters, which
-                    // are the only ones that were sent with one.
-                    if (presenceInterval != 0)
+                    string sender = string.Empty;
+                    foreach (IWsmanItem parameter in existing.GetProperty("ReferenceParameters"))
                     {
-                        subscription.PresenceInterval = presenceInterval;
+                        if (parameter.Object.SimpleName == SENDER_ID)
+                        {
+                            sender = parameter.Object.Text;
+                        }
+                    }
+                    string mode = existing.GetProperty("DeliveryMode").ToString();
+                    Subscription subscription = new Subscription(existing.GetProperty("Destination").ToString(),
+                        (FilterName)Enum.Parse(typeof(FilterName), existing.GetProperty("Filter").ToString()),
+                        sender,
+                        (DeliveryMode)Enum.Parse(typeof(DeliveryMode), mode.Substring(mode.LastIndexOf('/') + 1)));
+                    subscription.Sender = sender;
+                    // The setter accepts heartbeats only for the presence filters, which are the
+                    // only ones that were sent with them.
+                    IWsmanItem heartbeats = existing.GetProperty("Heartbeats");
+                    if (!heartbeats.IsNull)
+                    {
+                        subscription.PresenceInterval = (int)XmlConvert.ToTimeSpan(heartbeats.ToString()).TotalSeconds;
                     }
                     subscriptions.Add(subscription);
                 }
@@ -185,15 +195,15 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             return instances;
         }
 
-        private void Delete(IManagedInstance subscriptionInstance, string source)
+        private void Unsubscribe(IManagedInstance subscriptionInstance, string source)
         {
             try
             {
-                subscriptionInstance.ToReference("Name").Delete();
+                subscriptionInstance.ToReference("Name").Unsubscribe();
             }
             catch (Exception ex)
             {
-                throw new WSEventsManageabilityException("Failed to delete the subscription: " + ex.Message, source, machineAddress, WSEventsFailures.GeneralError, string.Empty, ex);
+                throw new WSEventsManageabilityException("Failed to unsubscribe: " + ex.Message, source, machineAddress, WSEventsFailures.GeneralError, string.Empty, ex);
             }
         }
 
@@ -203,7 +213,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         private static bool IsSame(IManagedInstance subscriptionInstance, Subscription subscription)
         {
             return string.Equals(subscriptionInstance.GetProperty("Destination").ToString(), subscription.ListenerAddress, StringComparison.OrdinalIgnoreCase) &&
-                subscriptionInstance.GetProperty("FilterName").ToString() == ((int)subscription.Filter).ToString();
+                subscriptionInstance.GetProperty("Filter").ToString() == subscription.Filter.ToString();
         }
     }
 }

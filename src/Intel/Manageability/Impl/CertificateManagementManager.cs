@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
 using Intel.Manageability.CertificateManagement;
+using Intel.Manageability.ErrorCodes;
 using Intel.Manageability.Exceptions;
 
 namespace Intel.Manageability.Impl
@@ -46,7 +47,15 @@ namespace Intel.Manageability.Impl
                     isTemporaryCertificate = true;
                     if (certificate.HasPrivateKey)
                     {
-                        certificateManagementInternal.AddKey(certificate);
+                        try
+                        {
+                            certificateManagementInternal.AddKey(certificate);
+                        }
+                        catch (CertificateManagementManageabilityException ex) when (ex.PT_STATUS == (uint)PT_STATUS.PT_STATUS_DUPLICATE)
+                        {
+                            // Removing a certificate leaves its key in the store, so the key of a
+                            // certificate added again is there already.
+                        }
                     }
                 }
                 hasPrivateKey[handle] = certificate.HasPrivateKey;

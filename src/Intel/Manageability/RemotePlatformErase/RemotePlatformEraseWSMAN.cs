@@ -330,7 +330,7 @@ namespace Intel.Manageability.RemotePlatformErase
 
         /// <summary>
         /// Call this function to subscribe to RPE events.
-        /// Registers Event log for boot error events (sensor type 15, event type 15, offset 9).
+        /// Registers Event log for boot events (sensor type 15, event type 111, any offset), the ones GetRPEEventsFromEventLog reads.
         /// </summary>
         /// <exception cref="RPEmanageabilityException">Thrown if failed to register to events log.</exception>
         public void SubscribeToRPEEvents()
@@ -339,9 +339,9 @@ namespace Intel.Manageability.RemotePlatformErase
             {
                 using (var manager = new EventLogManager(_amt))
                 {
-                    // The filter registers on sensor type 15, event type 15 and offset 9, with
-                    // wildcard value 255 in the other positions.
-                    manager.RegisterToLog(new Filter(255, 15, 15, 255, 0, 255, 0, 0, 9, 255, true, true, true));
+                    // Sensor type 15, any offset (255: the reader keeps offsets 3 and 5), policy
+                    // ID 9, event type 111; wildcard value 255 in the other positions.
+                    manager.RegisterToLog(new Filter(255, 15, 255, 255, 0, 255, 0, 0, 9, 111, true, true, true));
                 }
             }
             catch (Exception e)
@@ -370,7 +370,7 @@ namespace Intel.Manageability.RemotePlatformErase
                     eventRecords = manager.GetRecords(startIndex, numOfRecords);
                 }
                 // filter RPE events
-                return eventRecords.Where(r => r.SensorType.Id == 15 && r.EventType.Id == 111 && (r.EventOffset.Id == 5 || r.EventOffset.Id == 3));
+                return eventRecords.Where(r => r.SensorType.Id == 15 && r.EventType.Id == 111 && (r.EventOffset.Id == 5 || r.EventOffset.Id == 3)).ToList();
             }
             catch (Exception e)
             {
@@ -593,6 +593,11 @@ namespace Intel.Manageability.RemotePlatformErase
             if (eraseOptions.VerifyStorageErase)
             {
                 biosParameters += (int)Math.Pow(2, 3);
+            }
+
+            if (eraseOptions.GenerateSanitizationReport)
+            {
+                biosParameters += (int)Math.Pow(2, 4);
             }
 
             // add BIOS parameters to paramaterList

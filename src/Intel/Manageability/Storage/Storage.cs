@@ -373,8 +373,8 @@ namespace Intel.Manageability.Storage
                         // No valid handle; must register
                         String tmpSessionHandle;
                         UInt32 applicationHandle, bytesAvailable;
-                        // An application with no valid handle is registered here, and the new
-                        // session handle replaces the one this group uses for all later calls.
+                        // An application with no valid handle is registered here only to get its
+                        // handle; the group keeps its own session for all later calls.
                         storageInternal.RegisterApplication(
                             newMember.Application.UUID,
                             newMember.Application.Vendor,
@@ -384,7 +384,7 @@ namespace Intel.Manageability.Storage
                             out applicationHandle,
                             out bytesAvailable
                             );
-                        _sessionHandle = tmpSessionHandle;
+                        storageInternal.UnregisterApplication(tmpSessionHandle);
                         applicationHandles[0] = applicationHandle;
                     }
                     else
@@ -446,13 +446,9 @@ namespace Intel.Manageability.Storage
                 }
                 if (_sessionHandle != null)
                 {
-                    UInt32[] permissions = new UInt32[1];
-                    permissions[0] = (UInt32)value;
                     try
                     {
-                        // The permission value is sent through the same call used for adding
-                        // members, packed as a one-element handle array.
-                        storageInternal.AddPermissionsGroupMembers(_sessionHandle, _blockHandle, PermissionsHandle, permissions);
+                        storageInternal.SetPermissionsGroupPermissions(_sessionHandle, _blockHandle, PermissionsHandle, (UInt32)value);
                     }
                     catch (StorageManagabilityException e)
                     {
@@ -604,8 +600,8 @@ namespace Intel.Manageability.Storage
                 index2++;
             }
             _members = tempMemberList;
-            // The count is decremented once, whether or not any entry matched.
-            _memberCount--;
+            // index2 counts the kept entries; removing them all (null) leaves none.
+            _memberCount = oldMember == null ? 0 : index2;
 
             try
             {

@@ -407,11 +407,11 @@ namespace Intel.Manageability.StorageFileSystem
 
                     amt.StorageAdmin.AddEnterprise(HLAPIEnterprise, out isAdded);
                     // The index application gets 196608 / 24 = 8192 bytes.
-                    amt.StorageAdmin.AddPartnerApplication(HLAPIEnterprise, indexApplication, (StorageFileSystemManager.MAX_STORAGE / 24) * 1, out isAppAdded);
+                    amt.StorageAdmin.AddPartnerApplication(HLAPIVendor, indexApplication, (StorageFileSystemManager.MAX_STORAGE / 24) * 1, out isAppAdded);
                     // The data application gets the rest of 196608 after the bytes already in use
                     // and the index. For example, with 10000 bytes in use: 196608 - 10000 - 8192 =
                     // 178416.
-                    amt.StorageAdmin.AddPartnerApplication(HLAPIEnterprise, dataApplication,
+                    amt.StorageAdmin.AddPartnerApplication(HLAPIVendor, dataApplication,
                         StorageFileSystemManager.MAX_STORAGE - statistics.BytesInUse - (StorageFileSystemManager.MAX_STORAGE / 24) * 1, out isAppAdded);
 
                     IStorageApplication indexApp = amt.Storage.RegisterApplication(HLAPIEnterprise, HLAPIVendor, indexApplication, StorageFileSystemManager.indexGuid);

@@ -132,17 +132,13 @@ namespace Intel.Manageability.SystemDefense
                 {
                     filter.Name = AMTFilter.GetProperty("Name").ToString();
                 }
-                // A rate-limit value in FilterProfileData takes the place of FilterProfile. The
-                // profile is read only when the data is null, and it must then be present or the
-                // parse throws.
+                // A rate-limit filter also carries its rate in FilterProfileData. The profile must
+                // be present or the parse throws.
                 if (AMTFilter.GetProperty("FilterProfileData").IsNull == false)
                 {
                     filter.EventsPerSecond = UInt32.Parse(AMTFilter.GetProperty("FilterProfileData").ToString());
                 }
-                else //FilterProfileData overrides FilterProfile
-                {
-                    filter.Profile = (FilterType)(UInt32.Parse(AMTFilter.GetProperty("FilterProfile").ToString()));
-                }
+                filter.Profile = (FilterType)(UInt32.Parse(AMTFilter.GetProperty("FilterProfile").ToString()));
 
                 // FilterDirection and ActionEventOnMatch are parsed without a null check, so an
                 // instance lacking either fails with a parse exception.
@@ -256,10 +252,7 @@ namespace Intel.Manageability.SystemDefense
                 {
                     mFilter.EventsPerSecond = UInt32.Parse(AMTFilter.GetProperty("FilterProfileData").ToString());
                 }
-                else //FilterProfileData overrides FilterProfile
-                {
-                    mFilter.Profile = (FilterType)(UInt32.Parse(AMTFilter.GetProperty("FilterProfile").ToString()));
-                }
+                mFilter.Profile = (FilterType)(UInt32.Parse(AMTFilter.GetProperty("FilterProfile").ToString()));
 
                 mFilter.Direction = (FilterDirection)(UInt32.Parse(AMTFilter.GetProperty("FilterDirection").ToString()));
                 mFilter.CreateEvent = Boolean.Parse(AMTFilter.GetProperty("ActionEventOnMatch").ToString());
@@ -390,10 +383,9 @@ namespace Intel.Manageability.SystemDefense
         {
 
             TCPFlag result = TCPFlag.None;
-            // A single non-array value is ignored and yields None. Unknown codes inside the array
-            // are skipped, and repeated codes leave the result unchanged because the flags are
-            // combined with OR.
-            if (AMTTCPFlags.IsArray)
+            // A single value is read as a one-element array. Unknown codes are skipped, and
+            // repeated codes leave the result unchanged because the flags are combined with OR.
+            if (!AMTTCPFlags.IsNull)
             {
                 foreach (IWsmanItem ushortFlag in AMTTCPFlags)
                 {

@@ -205,7 +205,7 @@ namespace Intel.Manageability.SystemDefense
 			// false at once.
 			foreach (NetworkInterface inetworkInterface in SplitNetworkInterface(networkInterface))
 			{
-				this._systemDefenseInternal.CheckNetworkInterface(networkInterface);
+				this._systemDefenseInternal.CheckNetworkInterface(inetworkInterface);
 				NetworkInterfaceSystemDefenseCapabilities networkInterfaceSDCap = this._systemDefenseInternal.GetNetworkInterfaceCapabilities(inetworkInterface);
 				if (filtersIn4 <= networkInterfaceSDCap.IPv4MaxTxFilters && filtersInStatistics4 <= networkInterfaceSDCap.IPv4MaxTxCounters &&
 					filtersOut4 <= networkInterfaceSDCap.IPv4MaxRxFilters && filtersOutStatistics4 <= networkInterfaceSDCap.IPv4MaxRxCounters &&
