@@ -782,7 +782,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
 
         /// <summary>
         /// Counts the other agents that already have at least one EAC action, compared by
-        /// application name, and throws when the count exceeds the capability limit. It is called
+        /// application name, and throws when the count reaches the capability limit. It is called
         /// only after AddAction has failed, to give a specific reason.
         /// </summary>
         private void ValidateActionEacLimit(Intel.Manageability.AgentPresence.Agent agent, List<Intel.Manageability.AgentPresence.Agent> allAgents)

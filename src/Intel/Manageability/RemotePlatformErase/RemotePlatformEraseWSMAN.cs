@@ -339,8 +339,8 @@ namespace Intel.Manageability.RemotePlatformErase
             {
                 using (var manager = new EventLogManager(_amt))
                 {
-                    // Sensor type 15, any offset (255: the reader keeps offsets 3 and 5), policy
-                    // ID 9, event type 111; wildcard value 255 in the other positions.
+                    // Sensor type 15, event type 111 and any offset (255), since the reader keeps
+                    // offsets 3 and 5; policy ID 9.
                     manager.RegisterToLog(new Filter(255, 15, 255, 255, 0, 255, 0, 0, 9, 111, true, true, true));
                 }
             }
