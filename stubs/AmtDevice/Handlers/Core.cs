@@ -73,20 +73,19 @@ namespace AmtDevice.Handlers
         }
 
         /// <summary>
-        /// Sets the clock to Tm1 plus half the console's round trip (Tm2 - Tm1); Ta0 later than the
-        /// device's time now (Ta3), or Tm2 before Tm1, is refused with 0x24. The time is then
-        /// configured (TimeSource 1).
+        /// Sets the clock to Tm2, the console's time when it sent the request; Ta0 later than the
+        /// device's time now (Ta3) is refused with 0x24. The time is then configured (TimeSource 1).
         /// </summary>
         private static void SetHighAccuracyTimeSynch(Context ctx)
         {
             uint ta0, tm1, tm2;
             if (!uint.TryParse(ctx.Input["Ta0"], out ta0) || !uint.TryParse(ctx.Input["Tm1"], out tm1) || !uint.TryParse(ctx.Input["Tm2"], out tm2)
-                || ta0 > Seconds(Now(ctx.Model)) || tm2 < tm1)
+                || ta0 > Seconds(Now(ctx.Model)))
             {
                 ctx.Output["ReturnValue"] = "36"; // 0x24 PT_STATUS_INVALID_PARAMETER
                 return;
             }
-            SetNow(ctx.Model, Epoch.AddSeconds(tm1 + (tm2 - tm1) / 2.0));
+            SetNow(ctx.Model, Epoch.AddSeconds(tm2));
             ctx.Target["TimeSource"] = "1";
             ctx.Output["ReturnValue"] = "0";
         }
