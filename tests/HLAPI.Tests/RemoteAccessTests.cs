@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Intel.Manageability;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.RemoteAccess;

@@ -64,10 +64,14 @@ namespace HLAPI.Tests
             {
                 IWSEvents events = amt.Events.WSEvents;
                 events.Subscribe(new Subscription("http://console.example.test:8080/events", FilterName.All, "console-1"));
-                // Same listener (host names ignore case) and filter: refused before the device.
+                // Same listener (host names ignore case) and filter, or an address over 1024
+                // characters: refused before the device.
                 WSEventsManageabilityException duplicate = Assert.Throws<WSEventsManageabilityException>(
                     () => events.Subscribe(new Subscription("http://CONSOLE.example.test:8080/events", FilterName.All, "console-2")));
                 Assert.Equal(WSEventsFailures.InvalidParameter, duplicate.Failure);
+                WSEventsManageabilityException tooLong = Assert.Throws<WSEventsManageabilityException>(
+                    () => events.Subscribe(new Subscription("http://console.example.test:8080/" + new string('e', 1000), FilterName.All, "console-1")));
+                Assert.Equal(WSEventsFailures.InvalidParameter, tooLong.Failure);
                 Assert.Equal(1u, events.GetNumOfSubscriptions());
 
                 WSEventsManageabilityException unknown = Assert.Throws<WSEventsManageabilityException>(

@@ -345,7 +345,7 @@ namespace Intel.Manageability.HardwareAssets
                 case 29: return Processor.ProcessorFamily.AMD_Athlon_Processor_Family;
                 case 30: return Processor.ProcessorFamily.AMD29000_Family;
                 case 31: return Processor.ProcessorFamily.K6_2_plus;
-                case 32: return Processor.ProcessorFamily.Power_PC_x704;
+                case 32: return Processor.ProcessorFamily.Power_PC_Family;
                 case 33: return Processor.ProcessorFamily.Power_PC_601;
                 case 34: return Processor.ProcessorFamily.Power_PC_603;
                 case 35: return Processor.ProcessorFamily.Power_PC_603_plus;
@@ -423,8 +423,8 @@ namespace Intel.Manageability.HardwareAssets
                 case 131: return Processor.ProcessorFamily.AMD_Athlon_64_Processor_Family;
                 case 132: return Processor.ProcessorFamily.AMD_Opteron_Processor_Family;
                 case 133: return Processor.ProcessorFamily.AMD_Sempron_Processor_Family;
-                case 134: return Processor.ProcessorFamily.AMD_Turion_64_X2_Mobile_Technology;
-                case 135: return Processor.ProcessorFamily.Quad_Core_AMD_Opteron_Processor_Family;
+                case 134: return Processor.ProcessorFamily.AMD_Turion_64_Mobile_Technology;
+                case 135: return Processor.ProcessorFamily.Dual_Core_AMD_Opteron_Processor_Family;
                 case 136: return Processor.ProcessorFamily.AMD_Athlon_64_X2_Dual_Core_Processor_Family;
                 case 137: return Processor.ProcessorFamily.AMD_Turion_64_X2_Mobile_Technology;
                 case 138: return Processor.ProcessorFamily.Quad_Core_AMD_Opteron_Processor_Family;
