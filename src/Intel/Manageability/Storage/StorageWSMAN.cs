@@ -275,17 +275,27 @@ namespace Intel.Manageability.Storage
         /// </summary>
         private IManagedInstance Invoke(string methodName, Action<IManagedInstance> setInput)
         {
+            return Invoke(this.Connection, STORAGE_SERVICE, machineAddress, methodName, setInput, false);
+        }
+
+        /// <summary>
+        /// Invokes one method of the given storage service and returns its output, or null for
+        /// PT_STATUS_DUPLICATE when duplicateAllowed is set. Any other non-zero ReturnValue is
+        /// thrown with the failure that StorageHelper.GetFailure maps it to.
+        /// </summary>
+        internal static IManagedInstance Invoke(IWsmanConnection connection, string service, string machineAddress, string methodName, Action<IManagedInstance> setInput, bool duplicateAllowed)
+        {
             IManagedInstance output;
             uint returnValue;
             try
             {
-                IManagedReference storageService = this.Connection.NewReference(STORAGE_SERVICE);
-                IManagedInstance input = storageService.CreateMethodInput(methodName);
+                IManagedReference serviceReference = connection.NewReference(service);
+                IManagedInstance input = serviceReference.CreateMethodInput(methodName);
                 if (setInput != null)
                 {
                     setInput(input);
                 }
-                output = storageService.InvokeMethod(input);
+                output = serviceReference.InvokeMethod(input);
                 returnValue = uint.Parse(output.GetProperty("ReturnValue").ToString());
             }
             catch (Exception ex)
@@ -293,6 +303,10 @@ namespace Intel.Manageability.Storage
                 throw new StorageManagabilityException("Error: " + methodName + " failed, " + ex.Message, methodName, machineAddress, StorageFailure.GeneralError, string.Empty, ex);
             }
 
+            if (duplicateAllowed && returnValue == (uint)PT_STATUS.PT_STATUS_DUPLICATE)
+            {
+                return null;
+            }
             if (returnValue != 0)
             {
                 PT_STATUS status = (PT_STATUS)returnValue;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Intel.Management.Wsman;
 using Intel.Manageability.CimFrameworkSPIImpl;
-using Intel.Manageability.ErrorCodes;
 using Intel.Manageability.Impl;
 
 namespace Intel.Manageability.Storage.Admin
@@ -92,35 +91,7 @@ namespace Intel.Manageability.Storage.Admin
         /// </summary>
         private IManagedInstance Invoke(string methodName, Action<IManagedInstance> setInput, bool duplicateAllowed)
         {
-            IManagedInstance output;
-            uint returnValue;
-            try
-            {
-                IManagedReference adminService = this.Connection.NewReference(STORAGE_ADMIN_SERVICE);
-                IManagedInstance input = adminService.CreateMethodInput(methodName);
-                if (setInput != null)
-                {
-                    setInput(input);
-                }
-                output = adminService.InvokeMethod(input);
-                returnValue = uint.Parse(output.GetProperty("ReturnValue").ToString());
-            }
-            catch (Exception ex)
-            {
-                throw new StorageManagabilityException("Error: " + methodName + " failed, " + ex.Message, methodName, machineAddress, StorageFailure.GeneralError, string.Empty, ex);
-            }
-
-            if (duplicateAllowed && returnValue == (uint)PT_STATUS.PT_STATUS_DUPLICATE)
-            {
-                return null;
-            }
-            if (returnValue != 0)
-            {
-                PT_STATUS status = (PT_STATUS)returnValue;
-                throw new StorageManagabilityException(methodName + " failed: " + StatusCodes.ToString(status), methodName, machineAddress,
-                    StorageHelper.GetFailure(status), string.Empty, returnValue);
-            }
-            return output;
+            return StorageWSMAN.Invoke(this.Connection, STORAGE_ADMIN_SERVICE, machineAddress, methodName, setInput, duplicateAllowed);
         }
 
         private StorageManagabilityException ParseFailure(string methodName, Exception ex)
