@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security;
 using Intel.Manageability;
 using Intel.Manageability.ACL;
 using Intel.Manageability.Exceptions;
@@ -15,16 +14,6 @@ namespace HLAPI.Tests
         public ACLTests(DeviceFixture fixture)
         {
             this.fixture = fixture;
-        }
-
-        private static SecureString Secure(string text)
-        {
-            SecureString secure = new SecureString();
-            foreach (char c in text)
-            {
-                secure.AppendChar(c);
-            }
-            return secure;
         }
 
         /// <summary>A connection as the given account.</summary>
@@ -42,7 +31,7 @@ namespace HLAPI.Tests
             {
                 UserEntry<DigestEntry> digest = amt.Config.ACL.Digest;
                 DigestEntry user = new DigestEntry { UserName = "operator", Realms = new List<Realm> { Realm.Redirection, Realm.HardwareAsset }, Access = AccessPermission.NetworkAccess };
-                digest.CreateOrUpdateUser(user, Secure("Op3rator!"));
+                digest.CreateOrUpdateUser(user, DeviceFixture.Secure("Op3rator!"));
                 DigestEntry read = digest.GetUser("operator");
                 Assert.Equal(AccessPermission.NetworkAccess, read.Access);
                 Assert.Equal(user.Realms, read.Realms);
@@ -53,7 +42,7 @@ namespace HLAPI.Tests
 
                 user.Access = AccessPermission.AnyAccess;
                 user.Realms = new List<Realm> { Realm.RemoteControl };
-                digest.CreateOrUpdateUser(user, Secure("N3wSecret!"));
+                digest.CreateOrUpdateUser(user, DeviceFixture.Secure("N3wSecret!"));
                 read = Assert.Single(digest.GetAllUsers());
                 Assert.Equal(AccessPermission.AnyAccess, read.Access);
                 Assert.Equal(new List<Realm> { Realm.RemoteControl }, read.Realms);
@@ -94,13 +83,13 @@ namespace HLAPI.Tests
             using (IAMTInstance amt = fixture.Connect())
             {
                 Assert.Equal(DeviceFixture.User, amt.Config.ACL.GetAdmin());
-                amt.Config.ACL.UpdateAdmin("root", Secure("R00tSecret!"));
+                amt.Config.ACL.UpdateAdmin("root", DeviceFixture.Secure("R00tSecret!"));
             }
             Assert.ThrowsAny<ManageabilityException>(() => fixture.Connect());
             using (IAMTInstance amt = Connect("root", "R00tSecret!"))
             {
                 Assert.Equal("root", amt.Config.ACL.GetAdmin());
-                amt.Config.ACL.UpdateAdmin(DeviceFixture.User, Secure(DeviceFixture.Password));
+                amt.Config.ACL.UpdateAdmin(DeviceFixture.User, DeviceFixture.Secure(DeviceFixture.Password));
             }
             fixture.Connect().Dispose();
         }
@@ -112,11 +101,11 @@ namespace HLAPI.Tests
             {
                 DigestEntry admin = new DigestEntry { UserName = DeviceFixture.User, Realms = new List<Realm> { Realm.Redirection }, Access = AccessPermission.AnyAccess };
                 Assert.Equal(ACLFailures.InvalidUserName,
-                    Assert.Throws<ACLManageabilityException>(() => amt.Config.ACL.Digest.CreateOrUpdateUser(admin, Secure("Adm1nSecret!"))).Failure);
+                    Assert.Throws<ACLManageabilityException>(() => amt.Config.ACL.Digest.CreateOrUpdateUser(admin, DeviceFixture.Secure("Adm1nSecret!"))).Failure);
                 Assert.Equal(ACLFailures.UserNameDoesNotExists,
                     Assert.Throws<ACLManageabilityException>(() => amt.Config.ACL.Digest.DeleteUser("nobody")).Failure);
                 Assert.Equal(ACLFailures.InvalidUserName,
-                    Assert.Throws<ACLManageabilityException>(() => amt.Config.ACL.UpdateAdmin(new string('a', 33), Secure("x"))).Failure);
+                    Assert.Throws<ACLManageabilityException>(() => amt.Config.ACL.UpdateAdmin(new string('a', 33), DeviceFixture.Secure("x"))).Failure);
             }
         }
     }

@@ -26,14 +26,19 @@ namespace HLAPI.Tests
 
         public AmtDevice.Device Device { get; }
 
-        public ConnectionInfoEX Info(string password = Password)
+        public static SecureString Secure(string text)
         {
             SecureString secure = new SecureString();
-            foreach (char c in password)
+            foreach (char c in text)
             {
                 secure.AppendChar(c);
             }
-            ConnectionInfoEX info = new ConnectionInfoEX("127.0.0.1", User, secure, false, string.Empty,
+            return secure;
+        }
+
+        public ConnectionInfoEX Info(string password = Password)
+        {
+            ConnectionInfoEX info = new ConnectionInfoEX("127.0.0.1", User, Secure(password), false, string.Empty,
                 ConnectionInfoEX.AuthMethod.Digest, null, null, null, false);
             info.Forwarder = new ConnectionInfoEX.TcpForwarder { Host = "127.0.0.1", MainPort = Device.Port, RedirectPort = Device.RedirectionPort };
             return info;

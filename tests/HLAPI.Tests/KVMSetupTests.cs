@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security;
 using AmtDevice;
 using Intel.Manageability;
 using Intel.Manageability.Exceptions;
@@ -16,16 +15,6 @@ namespace HLAPI.Tests
         public KVMSetupTests(DeviceFixture fixture)
         {
             this.fixture = fixture;
-        }
-
-        private static SecureString Secure(string text)
-        {
-            SecureString secure = new SecureString();
-            foreach (char c in text)
-            {
-                secure.AppendChar(c);
-            }
-            return secure;
         }
 
         /// <summary>Reads or changes the device's state, as a person at the platform would.</summary>
@@ -47,7 +36,7 @@ namespace HLAPI.Tests
         {
             using (IAMTInstance amt = fixture.Connect())
             {
-                amt.KVMSetup.SetRFBPassword(Secure("Kvm<&Pa55"));
+                amt.KVMSetup.SetRFBPassword(DeviceFixture.Secure("Kvm<&Pa55"));
                 Assert.Equal("Kvm<&Pa55", OnDevice(m => m.Find("StandIn_RFBPassword", null)["Password"]));
             }
         }
@@ -57,7 +46,7 @@ namespace HLAPI.Tests
         {
             using (IAMTInstance amt = fixture.Connect())
             {
-                amt.KVMSetup.SetRFBPassword(Secure("Kvm1Pa5$"));
+                amt.KVMSetup.SetRFBPassword(DeviceFixture.Secure("Kvm1Pa5$"));
                 amt.KVMSetup.SetPortsState(KVMPortsState.EnableDefaultPortOnly);
                 KVMCapabilities capabilities = amt.KVMSetup.GetCapabilities();
                 Assert.True(capabilities.IsDefaultPortEnable);

@@ -1,4 +1,3 @@
-using System.Security;
 using AmtDevice;
 using HLAPI.Interface;
 using Intel.Manageability;
@@ -14,16 +13,6 @@ namespace HLAPI.Tests
         public SetupTests(DeviceFixture fixture)
         {
             this.fixture = fixture;
-        }
-
-        private static SecureString Secure(string text)
-        {
-            SecureString secure = new SecureString();
-            foreach (char c in text)
-            {
-                secure.AppendChar(c);
-            }
-            return secure;
         }
 
         private string State(string cls, string property)
@@ -54,14 +43,14 @@ namespace HLAPI.Tests
             {
                 using (IAMTInstance amt = fixture.Connect())
                 {
-                    ManageabilityHostBasedSetupException refused = Assert.Throws<ManageabilityHostBasedSetupException>(() => amt.Config.Setup(Secure("N3w-Pa$s")));
+                    ManageabilityHostBasedSetupException refused = Assert.Throws<ManageabilityHostBasedSetupException>(() => amt.Config.Setup(DeviceFixture.Secure("N3w-Pa$s")));
                     Assert.Equal(HBPFailures.HostBasedSetupNotSupported, refused.Failure);
 
                     amt.Config.Unprovision(UnprovisionMode.Full);
                     Assert.Equal("0", State("AMT_SetupAndConfigurationService", "ProvisioningState"));
                     Assert.Equal("0", State("IPS_HostBasedSetupService", "CurrentControlMode"));
 
-                    amt.Config.Setup(Secure("N3w-Pa$s"));
+                    amt.Config.Setup(DeviceFixture.Secure("N3w-Pa$s"));
                     Assert.Equal("1", State("IPS_HostBasedSetupService", "CurrentControlMode"));
                     Assert.Equal("4", State("AMT_SetupAndConfigurationService", "ProvisioningMode"));
                     // The instance now logs in with the new password, which the device checks against the digest it was sent.
@@ -94,7 +83,7 @@ namespace HLAPI.Tests
             {
                 using (IAMTInstance amt = fixture.Connect())
                 {
-                    ManageabilityHostBasedSetupException e = Assert.Throws<ManageabilityHostBasedSetupException>(() => amt.Config.Setup(Secure("N3w-Pa$s")));
+                    ManageabilityHostBasedSetupException e = Assert.Throws<ManageabilityHostBasedSetupException>(() => amt.Config.Setup(DeviceFixture.Secure("N3w-Pa$s")));
                     Assert.Equal(HBPFailures.HostBasedSetupNotSupported, e.Failure);
                 }
             }
