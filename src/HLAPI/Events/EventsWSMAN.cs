@@ -64,7 +64,7 @@ namespace HLAPI.Events
                 if (returnVal.GetProperty("ReturnValue").ToString().CompareTo("0") != 0)
                     throw new ManageabilityException("Failed to set the requested flag.");
             }
-            catch (WSManException ex)
+            catch (WsmanException ex)
             {
                 throw new ManageabilityException("Failed to set the requested flag.", ex);
             }
