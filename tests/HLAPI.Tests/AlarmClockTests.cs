@@ -62,6 +62,32 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void ASingleAlarmOverARecurringOneStopsItRecurring()
+        {
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                amt.AlarmClock.SetRecurringAlarm(start, new AlarmInterval(0, 12, 0));
+                amt.AlarmClock.SetSingleAlarm(start.AddHours(1));
+                Assert.Equal(TimeSpan.Zero, amt.AlarmClock.GetAllAlarmsSettings().DefaultAlarm.Value.Interval);
+            }
+        }
+
+        [Fact]
+        public void TheSettingsReportTheDefaultAlarmAmongOthers()
+        {
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                amt.AlarmClock.CreateOrUpdateAlarms(new AlarmClockList(new List<OptionalAlarm>
+                {
+                    new OptionalAlarm("backup", start.AddHours(2), TimeZoneInfo.Utc, new TimeSpan(1, 0, 0, 0)),
+                    new OptionalAlarm("patch", start.AddHours(3), TimeZoneInfo.Utc, DeleteOptions.NoDelete)
+                }));
+                amt.AlarmClock.SetSingleAlarm(start);
+                Assert.Equal(start, amt.AlarmClock.GetAlarmClockSettings().NextAlarmTime);
+            }
+        }
+
+        [Fact]
         public void WrongInputMissingAlarmsAndTheLimitAreRefused()
         {
             using (IAMTInstance amt = fixture.Connect())

@@ -100,13 +100,17 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 IManagedInstance datetime = connection.NewInstance("Datetime");
                 datetime.Text = CreateDateTimeString(alarm.StartTime);
                 alarmObj.SetProperty("StartTime", datetime);
-                // A zero Interval means a single alarm, so no Interval is set. Any Interval
-                // already stored on the instance is kept as it was.
+                // A zero Interval means a single alarm, so any Interval already stored on the
+                // instance is cleared.
                 if (alarm.Interval.TotalMilliseconds != 0.0)
                 {
                     IManagedInstance interval = connection.NewInstance("Interval");
                     interval.Text = CreateIntervalString(alarm.Interval);
                     alarmObj.SetProperty("Interval", interval);
+                }
+                else
+                {
+                    alarmObj.SetProperty("Interval", null);
                 }
                 alarmObj.SetProperty("DeleteOnCompletion", (alarm.DeleteOption == DeleteOptions.AutoDeleteOnCompletion) ? "true" : "false");
                 alarmRef.Put(alarmObj);
@@ -496,9 +500,9 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 }
                 else
                 {
-                    // Only the first enumerated alarm is reported. Its interval becomes 0/0/0, not
-                    // null, when it does not recur.
-                    var alarmList = GetAllAlarms();
+                    // Only the DefaultAlarm alarm, which the setters write, is reported. Its
+                    // interval becomes 0/0/0, not null, when it does not recur.
+                    var alarmList = GetAllAlarms().FindAll(a => a.AlarmName == DEFAULT_ALARM_NAME);
                     if (alarmList.Count > 0)
                     {
                         nextTime = alarmList[0].StartTime;
