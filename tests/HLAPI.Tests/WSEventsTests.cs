@@ -58,6 +58,19 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void TheSupportedFiltersAreTheDevicesFilters()
+        {
+            lock (fixture.Device.Model)
+            {
+                fixture.Device.Model.Instances.RemoveAll(i => i.Class == "CIM_IndicationFilter" && i["Name"] == "ME_Presence");
+            }
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                Assert.Equal(new[] { FilterName.All }, amt.Events.WSEvents.supportedFilters.ToArray());
+            }
+        }
+
+        [Fact]
         public void ADuplicateUnknownOrUnservedSubscriptionIsRefused()
         {
             using (IAMTInstance amt = fixture.Connect())

@@ -166,14 +166,29 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         }
 
         /// <summary>
-        /// Every FilterName can be subscribed to.
+        /// The FilterNames whose CIM_IndicationFilter the device has.
         /// </summary>
         public Collection<FilterName> GetSupportedFilters()
         {
             Collection<FilterName> filters = new Collection<FilterName>();
+            List<string> names = new List<string>();
+            try
+            {
+                foreach (IWsmanItem item in Connection.NewReference(FILTER_CLASS).Enumerate())
+                {
+                    names.Add(item.Object.GetProperty("Name").ToString());
+                }
+            }
+            catch (Exception ex)
+            {
+                throw new WSEventsManageabilityException("Failed to get the supported filters: " + ex.Message, "GetSupportedFilters", machineAddress, WSEventsFailures.GeneralError, string.Empty, ex);
+            }
             foreach (FilterName filter in Enum.GetValues(typeof(FilterName)))
             {
-                filters.Add(filter);
+                if (names.Contains(filter.ToString()))
+                {
+                    filters.Add(filter);
+                }
             }
             return filters;
         }
