@@ -87,6 +87,21 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void ACertificateManagedByHandStaysWhenItsServerIsRemoved()
+        {
+            X509Certificate2 certificate = ClientCertificate(true);
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                amt.Config.CertificateManagement.ManageCertificateManually = true;
+                amt.RemoteAccess.CreateTrigger(new AlertTrigger(5), new MPS(Address, 4433, certificate, Address), null);
+                amt.RemoteAccess.RemoveTrigger(TriggerType.Alert);
+                Assert.Empty(amt.RemoteAccess.GetAllMPSsDetails());
+            }
+            lock (fixture.Device.Model)
+                Assert.Contains(fixture.Device.Model.OfClass("AMT_PublicKeyCertificate"), c => c["X509Certificate"] == Convert.ToBase64String(certificate.RawData));
+        }
+
+        [Fact]
         public void ACertificateWithoutItsPrivateKeyIsRefusedAndNotLeftInTheStore()
         {
             X509Certificate2 certificate = ClientCertificate(false);

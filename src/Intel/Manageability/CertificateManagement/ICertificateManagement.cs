@@ -11,7 +11,7 @@ namespace Intel.Manageability.CertificateManagement
         /// When true, certificates that the library adds (for example for an MPS with mutual
         /// TLS) are left in the store when no longer used. False by default.
         /// </summary>
-        bool ManageCertificateManually { get; }
+        bool ManageCertificateManually { get; set; }
     }
 
     /// <summary>

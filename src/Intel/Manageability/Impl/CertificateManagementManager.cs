@@ -28,7 +28,7 @@ namespace Intel.Manageability.Impl
             certificateManagementInternal = new CertificateManagementWSMAN(AMTInstance);
         }
 
-        public bool ManageCertificateManually { get; private set; }
+        public bool ManageCertificateManually { get; set; }
 
         /// <summary>
         /// Returns the handle of the certificate in the store, adding it (and its private key, if
