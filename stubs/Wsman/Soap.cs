@@ -297,6 +297,7 @@ namespace Intel.Management.Wsman
             string code = ((subcode == null ? string.Empty : subcode.InnerText.Trim()) + " " + (detail == null ? string.Empty : detail.InnerText.Trim())).Trim();
             string message = reason == null ? string.Empty : reason.InnerText.Trim();
             connection.SetError(code, message);
+            message = detail == null ? message : (message + " " + detail.InnerText.Trim()).Trim();
             if (code.Split(' ')[0].EndsWith("DestinationUnreachable"))
             {
                 return new WsmanUnreachableException(message);

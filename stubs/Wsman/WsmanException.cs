@@ -3,7 +3,7 @@ using System;
 
 namespace Intel.Management.Wsman
 {
-    /// <summary>A failed WS-Management call; for a fault, Message is the fault's reason text.</summary>
+    /// <summary>A failed WS-Management call; for a fault, Message is the fault's reason text, then its detail text.</summary>
     public class WsmanException : Exception
     {
         public WsmanException(string message) : base(message)

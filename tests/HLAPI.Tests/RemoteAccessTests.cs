@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Intel.Manageability;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.RemoteAccess;
@@ -112,7 +113,18 @@ namespace HLAPI.Tests
                 periodic.MPServersAddress[0] = Address;
                 amt.RemoteAccess.CreateTrigger(periodic, null, null);
 
-                amt.RemoteAccess.RemoveTrigger(TriggerType.Alert);
+                TextWriter console = Console.Out;
+                StringWriter output = new StringWriter();
+                Console.SetOut(output);
+                try
+                {
+                    amt.RemoteAccess.RemoveTrigger(TriggerType.Alert);
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Contains("Cannot delete the requested MPS - there are triggers that use it", output.ToString());
                 Assert.IsType<PeriodicTrigger>(Assert.Single(amt.RemoteAccess.GetAllTriggersDetails()));
                 Assert.Single(amt.RemoteAccess.GetAllMPSsDetails());
             }
