@@ -87,15 +87,36 @@ namespace HLAPI.Tests
                 Assert.Equal(1000204886UL, disk.MaxMediaSize);
                 Assert.Equal(new[] { true, false, true }, new[] { disk.Capabilities.Writable, disk.Capabilities.Removable_Media, disk.Capabilities.SMART_Notification });
 
-                Assert.Empty(hw.FRUs);
-                Assert.Empty(hw.Batteries);
-                Assert.Empty(hw.BatteriesEx);
                 Assert.False(Assert.Single(hw.Sensors).DataValid);
                 Assert.False(Assert.Single(hw.Fans).DataValid);
                 Assert.False(Assert.Single(hw.PowerSupplies).DataValid);
                 Assert.False(hw.VproTable.TableValid);
                 Assert.False(hw.AmtInfo.DataValid);
                 hw.SetUpdateMediaDeviceTableState(true, false);
+            }
+        }
+
+        [Fact]
+        public void FieldReplaceableUnitsAndBatteriesComeFromTheDevice()
+        {
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                IHardwareAsset hw = amt.HardwareAsset;
+                // The location is the PCI routing ID: bus << 8 | device << 3 | function.
+                FieldReplaceableUnit[] frus = hw.FRUs;
+                Assert.Equal(new[] { "4369", "8738" }, frus.Select(f => f.DeviceID).ToArray());
+                Assert.Equal(new ushort[] { 16, 769 }, frus.Select(f => f.DeviceLocation).ToArray());
+                FieldReplaceableUnit usb = frus[1];
+                Assert.Equal(new ushort[] { 4660, 22136, 39612 }, new[] { usb.VendorID, usb.SubvendorID, usb.SubsystemID });
+                Assert.Equal(new byte[] { 1, 48, 3, 12 }, new[] { usb.RevisionID, usb.ProgIf, usb.Subclass, usb.ClassCode });
+
+                foreach (PortableBattery battery in new[] { Assert.Single(hw.Batteries), Assert.Single(hw.BatteriesEx) })
+                {
+                    Assert.Equal(new[] { "EX-56", "Rear bay", "Example Cells", "01/15/2025", "BAT-0042", "1.1" },
+                        new[] { battery.DeviceName, battery.Location, battery.Manufacturer, battery.ManufactureDate, battery.SerialNumber, battery.SBDSVersionNumber });
+                    Assert.Equal(new uint[] { 56000, 11400, 10, 2, 6 },
+                        new uint[] { battery.DesignCapacity, battery.DesignVoltage, battery.DesignCapacityMultiplier, battery.MaximumErrorInBatteryData, battery.DeviceChemistryX });
+                }
             }
         }
 

@@ -174,11 +174,33 @@ namespace Intel.Manageability.HardwareAssets
         }
 
         /// <summary>
-        /// The device reports no field replaceable units over this interface: always empty.
+        /// One entry per CIM_PCIDevice. DeviceID is the PCI device ID (PCIDeviceID) as decimal
+        /// text; DeviceLocation is the PCI routing ID (bus << 8 | device << 3 | function).
         /// </summary>
         public void GetFieldReplaceableUnits(ref FieldReplaceableUnit[] FieldReplaceableUnits)
         {
-            FieldReplaceableUnits = new FieldReplaceableUnit[0];
+            try
+            {
+                List<IManagedInstance> devices = EnumerateInstances("CIM_PCIDevice");
+                FieldReplaceableUnits = new FieldReplaceableUnit[devices.Count];
+                for (int i = 0; i < devices.Count; i++)
+                {
+                    FieldReplaceableUnits[i] = new FieldReplaceableUnit();
+                    FieldReplaceableUnits[i].VendorID = (ushort)Number(devices[i], "VendorID");
+                    FieldReplaceableUnits[i].DeviceID = Text(devices[i], "PCIDeviceID");
+                    FieldReplaceableUnits[i].RevisionID = (byte)Number(devices[i], "RevisionID");
+                    FieldReplaceableUnits[i].ProgIf = (byte)Number(devices[i], "ProgrammingInterface");
+                    FieldReplaceableUnits[i].Subclass = (byte)Number(devices[i], "SubClassCode");
+                    FieldReplaceableUnits[i].ClassCode = (byte)Number(devices[i], "ClassCode");
+                    FieldReplaceableUnits[i].SubvendorID = (ushort)Number(devices[i], "SubsystemVendorID");
+                    FieldReplaceableUnits[i].SubsystemID = (ushort)Number(devices[i], "SubsystemID");
+                    FieldReplaceableUnits[i].DeviceLocation = (ushort)(Number(devices[i], "BusNumber") << 8 | Number(devices[i], "DeviceNumber") << 3 | Number(devices[i], "FunctionNumber"));
+                }
+            }
+            catch (Exception e)
+            {
+                throw new HardwareAssetManagabilityException(e.Message, "GetFieldReplaceableUnits", machineAddress, HardwareAssetFailure.GeneralError, "", e);
+            }
         }
 
         /// <summary>
@@ -218,16 +240,47 @@ namespace Intel.Manageability.HardwareAssets
         }
 
         /// <summary>
-        /// The device reports no batteries over this interface: always empty.
+        /// One entry per CIM_PortableBattery (DesignCapacity in mWh, multiplier included; DesignVoltage
+        /// in mV; Chemistry the SMBIOS device chemistry code). The SBDS serial number, chemistry and
+        /// manufacture date and the OEM value are not reported here and stay unset.
         /// </summary>
         public void GetBatteries(ref PortableBattery[] Batteries)
         {
-            Batteries = new PortableBattery[0];
+            Batteries = ReadBatteries<PortableBattery>("GetBatteries");
         }
 
         public void GetBatteriesEx(ref PortableBatteryEx[] BatteriesEx)
         {
-            BatteriesEx = new PortableBatteryEx[0];
+            BatteriesEx = ReadBatteries<PortableBatteryEx>("GetBatteriesEx");
+        }
+
+        private T[] ReadBatteries<T>(string operation) where T : PortableBattery, new()
+        {
+            try
+            {
+                List<IManagedInstance> batteries = EnumerateInstances("CIM_PortableBattery");
+                T[] result = new T[batteries.Count];
+                for (int i = 0; i < batteries.Count; i++)
+                {
+                    result[i] = new T();
+                    result[i].DeviceName = Text(batteries[i], "Name");
+                    result[i].Location = Text(batteries[i], "Location");
+                    result[i].Manufacturer = Text(batteries[i], "Manufacturer");
+                    result[i].ManufactureDate = Text(batteries[i], "ManufactureDate");
+                    result[i].SerialNumber = Text(batteries[i], "SerialNumber");
+                    result[i].SBDSVersionNumber = Text(batteries[i], "SmartBatteryVersion");
+                    result[i].DesignCapacity = Number(batteries[i], "DesignCapacity");
+                    result[i].DesignVoltage = (ushort)BigNumber(batteries[i], "DesignVoltage");
+                    result[i].DesignCapacityMultiplier = (byte)Number(batteries[i], "CapacityMultiplier");
+                    result[i].MaximumErrorInBatteryData = (byte)Number(batteries[i], "MaxBatteryError");
+                    result[i].DeviceChemistryX = (byte)Number(batteries[i], "Chemistry");
+                }
+                return result;
+            }
+            catch (Exception e)
+            {
+                throw new HardwareAssetManagabilityException(e.Message, operation, machineAddress, HardwareAssetFailure.GeneralError, "", e);
+            }
         }
 
         /// <summary>
