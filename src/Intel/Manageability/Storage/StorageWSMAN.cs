@@ -50,7 +50,7 @@ namespace Intel.Manageability.Storage
         {
             IManagedInstance output = Invoke("RegisterApplication", input =>
             {
-                input.SetProperty("CallerUUID", uuid.ToString());
+                input.SetProperty("CallerUUID", BitConverter.ToString(uuid.ToByteArray()).Replace("-", ""));
                 input.SetProperty("VendorName", vendorName);
                 input.SetProperty("ApplicationName", applicationName);
                 input.SetProperty("EnterpriseName", enterpriseName);
