@@ -120,7 +120,7 @@ namespace HLAPI.Tests
                 using (IAMTInstance amt = fixture.Connect())
                 {
                     amt.AlarmClock.SetRecurringAlarm(start, new AlarmInterval(1, 2, 0));
-                    // Slip 5: the time was read back as local time.
+                    // The alarm time reads back as UTC, not as local time.
                     AlarmClockSettings settings = amt.AlarmClock.GetAlarmClockSettings();
                     Assert.Equal(DateTimeKind.Utc, settings.NextAlarmTime.Kind);
                     Assert.Equal(start, settings.NextAlarmTime);

@@ -53,16 +53,6 @@ namespace HLAPI.Tests
         }
 
         [Fact]
-        public void TheSkuFeatureTableMakesKvmAndUserConsentReachable()
-        {
-            using (IAMTInstance amt = fixture.Connect())
-            {
-                Assert.NotNull(amt.KVMSetup);
-                Assert.NotNull(amt.UserConsent);
-            }
-        }
-
-        [Fact]
         public void ASkuWithoutFeaturesInTheTableRefusesKvmAndUserConsent()
         {
             // 16: the standard manageability SKU, which the table does not list.

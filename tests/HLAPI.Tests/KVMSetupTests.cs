@@ -105,27 +105,18 @@ namespace HLAPI.Tests
         }
 
         [Fact]
-        public void SetDefaultMonitorPicksAnAvailableMonitor()
+        public void OnlyAnAvailableMonitorIsTakenUnlessNoneIsReported()
         {
             using (IAMTInstance amt = fixture.Connect())
             {
                 Assert.Equal(new List<VisibleScreen> { VisibleScreen.Monitor0, VisibleScreen.Monitor1 }, amt.KVMSetup.GetAvailableMonitors());
                 amt.KVMSetup.SetDefaultMonitor(VisibleScreen.Monitor1);
                 Assert.Equal(VisibleScreen.Monitor1, amt.KVMSetup.GetCapabilities().VisibleScreen);
-            }
-        }
-
-        [Fact]
-        public void OnlyAnAvailableMonitorIsTakenUnlessNoneIsReported()
-        {
-            using (IAMTInstance amt = fixture.Connect())
-            {
-                amt.KVMSetup.SetDefaultMonitor(VisibleScreen.Monitor0);
                 Assert.Equal(KVMFailures.ScreenNotAvailable,
                     Assert.Throws<KVMManageabilityException>(() => amt.KVMSetup.SetDefaultMonitor(VisibleScreen.Monitor2)).Failure);
                 Assert.Equal(KVMFailures.IllegalInput,
                     Assert.Throws<KVMManageabilityException>(() => amt.KVMSetup.SetDefaultMonitor(VisibleScreen.Unknown)).Failure);
-                Assert.Equal("0", Setting("DefaultScreen"));
+                Assert.Equal("1", Setting("DefaultScreen"));
 
                 // No monitor reported active: any monitor is taken.
                 OnDevice(m => { m.Find("IPS_ScreenSettingData", null).Set("IsActive", "false", "false", "false"); return 0; });

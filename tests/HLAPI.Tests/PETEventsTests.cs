@@ -40,7 +40,7 @@ namespace HLAPI.Tests
                 Assert.Equal(SenderIDType.CurrentAddress, byID.SenderIDType);
                 Assert.Equal("127.0.0.1", byID.Sender);
 
-                // A lower-case host name matches (slip 1); the filter made for it goes with it.
+                // The host name matches in lower case too; the filter made for it goes with it.
                 pet.UnSubscribe(new PETSubscription("console.example.test", (byte)20, "console-1"));
                 Assert.Equal(1u, pet.GetNumOfSubscriptions());
                 Assert.DoesNotContain(fixture.Device.Model.OfClass("AMT_PETFilterSetting"), f => f["PolicyID"] == "20");
@@ -94,8 +94,8 @@ namespace HLAPI.Tests
             {
                 IPETEvents pet = amt.Events.PETEvents;
                 pet.Subscribe(new PETSubscription("console.example.test", (byte)1, "console"));
-                // The filter of policy 1 logs events; given policy ID 17 (predefined, unused) it
-                // replaces that filter's values (slip 3: 17 was taken as user-defined).
+                // The filter of policy 1 logs events; given policy ID 17 (predefined, unused, not a
+                // user-defined ID) it replaces that predefined filter's values.
                 Filter logged = pet.EnumerateSubscriptions().Single().Filter;
                 Assert.True(logged.LogOnEvent);
                 logged.PolicyID = 17;
@@ -117,7 +117,7 @@ namespace HLAPI.Tests
                 {
                     broken["EventSeverity"] = "5";
                 }
-                // Slip 2: the message read the policy ID from the property object and failed.
+                // The error names the policy ID of the subscriber whose filter cannot be read.
                 PETEventsManageabilityException e = Assert.Throws<PETEventsManageabilityException>(() => pet.UnSubscribeAll());
                 Assert.Equal(PETEventsFailures.GeneralError, e.Failure);
                 Assert.Contains("policy ID 1", e.Message);
