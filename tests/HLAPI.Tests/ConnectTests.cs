@@ -25,13 +25,12 @@ namespace HLAPI.Tests
         }
 
         [Fact]
-        public void FeaturesAndSupportsFeaturesTellTheConnectionsFeatures()
+        public void FeaturesAndSupportsFeaturesTellTheFeaturesTheDeviceLists()
         {
             using (IAMTInstance amt = fixture.Connect())
             {
-                Assert.Equal(new[] { Feature.HardwareAsset, Feature.Redirection }, amt.Features);
-                Assert.True(amt.SupportsFeatures(Feature.Power | Feature.HardwareAsset | Feature.Storage));
-                Assert.False(amt.SupportsFeatures(Feature.Power | Feature.Redirection));
+                Assert.Equal(new[] { Feature.Power, Feature.HardwareAsset, Feature.Storage, Feature.Redirection }, amt.Features);
+                Assert.True(amt.SupportsFeatures(Feature.Power | Feature.Redirection));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -419,7 +420,7 @@ namespace Intel.Manageability.Impl
         {
             get
             {
-                return new Feature[] { Feature.HardwareAsset, Feature.Redirection };
+                return Enum.GetValues(typeof(Feature)).Cast<Feature>().Where(f => SupportedFeatures.Any(s => s.ToString() == f.ToString())).ToArray();
             }
         }
 
@@ -1160,9 +1161,8 @@ namespace Intel.Manageability.Impl
         /// <returns></returns>
         public bool SupportsFeatures(Feature featureSet)
         {
-            // A request passes only if every bit in it lies within this mask. For example,
-            // Power|Storage returns true, while anything with another bit set returns false.
-            const Feature _supported = Feature.Power | Feature.HardwareAsset | Feature.Storage;
+            // A request passes only if every bit in it lies within the features the device lists.
+            Feature _supported = Features.Aggregate(Feature.None, (all, f) => all | f);
             // first, check that we were asked for something that is currently not supported.
             return ((featureSet & ~(_supported)) == 0);
         }
