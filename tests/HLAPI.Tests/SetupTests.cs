@@ -71,6 +71,25 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void ASolSessionOpenedAfterSetupLogsInWithTheNewPassword()
+        {
+            try
+            {
+                using (IAMTInstance amt = fixture.Connect())
+                {
+                    amt.Config.Unprovision(UnprovisionMode.Full);
+                    amt.Config.Setup(DeviceFixture.Secure("N3w-Pa$s"));
+                    amt.RedirectionSOL.StartSOL();
+                    amt.RedirectionSOL.StopSOL();
+                }
+            }
+            finally
+            {
+                Reprovision();
+            }
+        }
+
+        [Fact]
         public void SetupOnADeviceWithoutHostBasedSetupIsNotSupported()
         {
             Instance service;

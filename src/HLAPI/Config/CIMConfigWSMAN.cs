@@ -111,9 +111,12 @@ namespace HLAPI.Config
                 throw new ManageabilityHostBasedSetupException(HBPFailures.HostBasedSetupNotSupported.ToString() + ": Ignoring the Setup: The client control mode is disabled", "Setup", machineAddress, HBPFailures.HostBasedSetupNotSupported, "");
 
             // Credentials are switched to the new admin password only after Setup returned 0, so
-            // later calls on this connection authenticate with it.
+            // later calls on this connection, and the redirection sessions that read the client's
+            // connection info, authenticate with it.
             Connection.Username = "admin";
             Connection.Password = newAdminPassword;
+            amt.WsManClient.Connection.UserName = "admin";
+            amt.WsManClient.Connection.Password = newAdminPassword.Copy();
         }
 
         /// <summary>
