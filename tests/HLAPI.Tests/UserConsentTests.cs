@@ -161,6 +161,20 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void DisplayConsentCodeWhileConsentIsGrantedFailsAtOnceAndKeepsIt()
+        {
+            using (IAMTInstance amt = Connect())
+            {
+                amt.UserConsent.DisplayConsentCode(status => { });
+                amt.UserConsent.SendCode(CodeOnScreen());
+                UserConsentManageabilityException e = Refused(() => amt.UserConsent.DisplayConsentCode(status => { }));
+                Assert.Equal(UserConsentFailure.InvalidState, e.Failure);
+                Assert.Contains("ReadyForSessionStart", e.InnerException.Message);
+                Assert.Equal(ConsentProcessState.ReadyForSessionStart, amt.UserConsent.GetState());
+            }
+        }
+
+        [Fact]
         public void SendCodeRefusesAWrongOrMalformedCodeAndOneSentTooEarly()
         {
             using (IAMTInstance amt = Connect())

@@ -342,7 +342,7 @@ namespace Intel.Manageability.UserConsent
         /// <summary>
         /// Maps a device status to an exception for the calling operation. sourceFunction must
         /// match one of the literal names used by the callers, or the wrong message branch is
-        /// chosen. Codes not listed here, and some 0x002 cases, fall through without throwing.
+        /// chosen. Codes not listed here fall through without throwing.
         /// </summary>
         private void ParseException(uint PT_STATUS, string sourceFunction)
         {
@@ -360,9 +360,10 @@ namespace Intel.Manageability.UserConsent
                             {
                                 throw new UserConsentManageabilityException(string.Format("Cannot display consent code when user consent is not required for any feature.", Array.Empty<object>()), sourceFunction, machineOrigin, UserConsentFailure.InvalidState, string.Empty, PT_STATUS);
                             }
-                            else if (Convert.ToUInt32(service.GetProperty("OptInState").ToString()) == 2)
+                            else
                             {
-                                throw new UserConsentManageabilityException(string.Format("Cannot display consent code while User Consent State is Displayed.", Array.Empty<object>()), sourceFunction, machineOrigin, UserConsentFailure.InvalidState, string.Empty, PT_STATUS);
+                                string state = GetEnumDescription(GetState());
+                                throw new UserConsentManageabilityException(string.Format("Cannot display consent code while User Consent State is {0}.", state), sourceFunction, machineOrigin, UserConsentFailure.InvalidState, string.Empty, PT_STATUS);
                             }
                         }
                         else if (sourceFunction.Equals("SendCode"))
@@ -375,7 +376,6 @@ namespace Intel.Manageability.UserConsent
                             string state = GetEnumDescription(GetState());
                             throw new UserConsentManageabilityException(string.Format("Cannot stop consent flow while User Consent State is {0}.", state), sourceFunction, machineOrigin, UserConsentFailure.InvalidState, string.Empty, PT_STATUS);
                         }
-                        break;
                     }
                 case 0x003: //Failure to start Consent
                     {
