@@ -56,6 +56,21 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void UsersPastTheDevicesFirstReplyAreListedAndDeleted()
+        {
+            using (IAMTInstance amt = fixture.Connect())
+            {
+                UserEntry<DigestEntry> digest = amt.Config.ACL.Digest;
+                for (int i = 1; i <= 52; i++)
+                    digest.CreateOrUpdateUser(new DigestEntry { UserName = "user" + i, Realms = new List<Realm> { Realm.Storage }, Access = AccessPermission.AnyAccess }, DeviceFixture.Secure("Us3r!"));
+                Assert.Equal(52, digest.GetAllUsers().Count);
+                for (int i = 52; i >= 1; i--)
+                    digest.DeleteUser("user" + i);
+                Assert.Empty(digest.GetAllUsers());
+            }
+        }
+
+        [Fact]
         public void AKerberosUserIsCreatedUpdatedListedAndDeleted()
         {
             string sid = Convert.ToBase64String(new byte[] { 1, 5, 0, 0, 0, 0, 0, 5, 21, 0, 0, 0, 42, 42, 42, 42 });

@@ -235,40 +235,43 @@ namespace Intel.Manageability.ACL
 
         public uint[] GetAllUsersHandles()
         {
-            uint[] handles;
+            var handles = new List<uint>();
 
             try
             {
                 var authService = Connection.NewReference("SELECT * FROM AMT_AuthorizationService WHERE Name='Intel(r) AMT Authorization Service'");
-                var enumerateUserAclEntriesInput = authService.CreateMethodInput("EnumerateUserAclEntries");
-                // Enumeration starts at index 1. A single call is made, so only the handles
-                // returned by this one reply are collected.
-                enumerateUserAclEntriesInput.SetProperty("StartIndex", "1");
-                var lastHandle = authService.InvokeMethod(enumerateUserAclEntriesInput);
-
-                var status = (PT_STATUS)uint.Parse(lastHandle.GetProperty("ReturnValue").ToString());
-                if (status != PT_STATUS.PT_STATUS_SUCCESS)
+                IWsmanItem handlesProp;
+                uint totalCount;
+                // Enumeration starts at index 1 and goes on from the next index, since a reply
+                // holds only some of the handles, until TotalCount handles are read.
+                do
                 {
-                    ((ACLManager) amt.Config.ACL).ParseException(status, "enumerate", "EnumerateUserAclEntries",
-                        "GetAllUsers");
-                }
+                    var enumerateUserAclEntriesInput = authService.CreateMethodInput("EnumerateUserAclEntries");
+                    enumerateUserAclEntriesInput.SetProperty("StartIndex", (handles.Count + 1).ToString());
+                    var lastHandle = authService.InvokeMethod(enumerateUserAclEntriesInput);
 
-                var handlesProp = lastHandle.GetProperty("Handles");
-                // The handles are copied in the order the reply lists them. A reply with no
-                // handles gives an empty array.
-                handles = new uint[handlesProp.Count];
+                    var status = (PT_STATUS)uint.Parse(lastHandle.GetProperty("ReturnValue").ToString());
+                    if (status != PT_STATUS.PT_STATUS_SUCCESS)
+                    {
+                        ((ACLManager) amt.Config.ACL).ParseException(status, "enumerate", "EnumerateUserAclEntries",
+                            "GetAllUsers");
+                    }
 
-                var j = 0;
-                foreach (var handle in handlesProp)
-                {
-                    handles[j++] = uint.Parse(handle.ToString());
-                }
+                    handlesProp = lastHandle.GetProperty("Handles");
+                    totalCount = uint.Parse(lastHandle.GetProperty("TotalCount").ToString());
+                    // The handles are copied in the order the replies list them. A reply with no
+                    // handles ends the enumeration.
+                    foreach (var handle in handlesProp)
+                    {
+                        handles.Add(uint.Parse(handle.ToString()));
+                    }
+                } while (handlesProp.Count > 0 && handles.Count < totalCount);
             }
             catch (Exception ex)
             {
                 throw new ACLManageabilityException(ex.Message, "GetAllUsers", machineAddress, ACLFailures.GeneralError, string.Empty, ex.InnerException);
             }
-            return handles;
+            return handles.ToArray();
         }
 
         public void UpdateUser(KerberosEntry user, byte[] digestPass)
