@@ -62,6 +62,8 @@ namespace HLAPI.Tests
                 {
                     Assert.Throws<ManageabilityFeatureNotSupportedException>(() => amt.KVMSetup);
                     Assert.Throws<ManageabilityFeatureNotSupportedException>(() => amt.UserConsent);
+                    Assert.Empty(amt.Features);
+                    Assert.False(amt.SupportsFeatures(Feature.Power));
                 }
             });
         }
