@@ -99,6 +99,26 @@ namespace HLAPI.Tests
         }
 
         [Fact]
+        public void DisposingRightAfterASolSessionLeavesTheProcessAlive()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("mono", string.Join(" ", "SolDispose.exe", fixture.Device.Port,
+                fixture.Device.RedirectionPort, DeviceFixture.User, DeviceFixture.Password))
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process run = Process.Start(start))
+            {
+                string output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
+                Assert.True(run.WaitForExit(30000));
+                Assert.True(run.ExitCode == 0, output);
+                Assert.Contains("alive", output);
+            }
+        }
+
+        [Fact]
         public void ASessionTurnsTheListenerOnAndStoppingRestoresIt()
         {
             SetListener("false");

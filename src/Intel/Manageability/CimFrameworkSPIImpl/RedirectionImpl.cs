@@ -1189,7 +1189,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     Marshal.FreeHGlobal(_GlobalReceiveBuffer);
                     _GlobalReceiveBuffer = IntPtr.Zero;
                 }
-                ((ManualResetEvent)doneEvent).Set();
+                ManualResetEvent done = (ManualResetEvent)doneEvent;
+                if (!done.SafeWaitHandle.IsClosed)
+                {
+                    done.Set();
+                }
             }
         }
 
