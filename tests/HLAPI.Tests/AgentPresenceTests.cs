@@ -90,6 +90,12 @@ namespace HLAPI.Tests
                 Assert.Single(remote.GetAllAgents());
 
                 remote.CreateOrUpdateAgent(NewAgent("Other2"));
+                // An update with more actions than the device's pool holds is refused and restores
+                // the old agent, its actions included.
+                List<AgentAction> many = Enumerable.Range(0, 25).Select(i => new AgentAction((AgentState)(i / 5), (AgentState)(i % 5), true, ActionSystemDefense.DeactivatePolicy))
+                    .Where(a => a.OldState != a.NewState).Take(11).ToList();
+                Assert.Throws<AgentPresenceManageabilityException>(() => remote.CreateOrUpdateAgent(new Agent("Other2", many, 30, 6)));
+                Assert.True(remote.GetAgent("Other2") == NewAgent("Other2"));
                 remote.CreateOrUpdateAgent(NewAgent("Other3"));
                 remote.CreateOrUpdateAgent(NewAgent("Other4"));
                 var limit = Assert.Throws<AgentPresenceManageabilityException>(() => remote.CreateOrUpdateAgent(NewAgent("Other5")));

@@ -185,6 +185,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                     try
                     {
                         CreateAgent(backupAgent);
+                        CreateActions(backupAgent);
                     }
                     catch(Exception)
                     {
