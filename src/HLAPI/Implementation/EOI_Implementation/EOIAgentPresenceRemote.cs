@@ -312,7 +312,19 @@ namespace HLAPI.Implementation.EOI_Implementation
                 throw new AgentPresenceManageabilityException(e.Message, "SetSystemDefensePolicy", e.MachineOrigin, e.Failure, e.Tip, e.PT_STATUS, e.InnerException);
             }
      
-            agentRemoteService.ConsoleWatchdogGetCbPolicy(out allPolicies);
+            try
+            {
+                uint tmpStatus = agentRemoteService.ConsoleWatchdogGetCbPolicy(out allPolicies);
+
+                if (tmpStatus != (uint)Constants.PT_STATUS.PT_STATUS_SUCCESS)
+                {
+                    throw new ManageabilityException("PT_STATUS = " + ((Constants.PT_STATUS)tmpStatus).ToString());
+                }
+            }
+            catch (Exception e)
+            {
+                throw new AgentPresenceManageabilityException("Failed to get the policy from " + clientHost + ".", "SetSystemDefensePolicy", machineOrigin, AgentPresenceFailure.GeneralError, String.Empty, e);
+            }
 
             // The device keeps at most one policy entry per interface. The whole array is written
             // back by ConsoleWatchdogSetCbPolicy, so the other interface's entry has to be kept in
