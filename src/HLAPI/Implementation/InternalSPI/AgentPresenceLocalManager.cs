@@ -116,7 +116,7 @@ namespace HLAPI.Implementation.InternalSPI
                             // that point, StartPresence does not start a second loop. A second
                             // failure with status 1 ends the loop with an exception; a second
                             // failure with status 2053 ends it silently.
-                            if (!hasBeenRetried && (ex.PT_STATUS.Value == 1 || ex.PT_STATUS.Value == 2053))
+                            if (!hasBeenRetried && (ex.PT_STATUS == 1 || ex.PT_STATUS == 2053))
                             {
                                 try
                                 {
@@ -144,7 +144,7 @@ namespace HLAPI.Implementation.InternalSPI
                                     }
                                 }
                             }
-                            else if (hasBeenRetried && (ex.PT_STATUS.Value == 1 || ex.PT_STATUS.Value == 2053))
+                            else if (hasBeenRetried && (ex.PT_STATUS == 1 || ex.PT_STATUS == 2053))
                             {
                                 if (ex.PT_STATUS.Value == 1)
                                 {
