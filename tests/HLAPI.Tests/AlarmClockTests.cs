@@ -106,6 +106,12 @@ namespace HLAPI.Tests
                     new AlarmClockList(new List<OptionalAlarm> { new OptionalAlarm("alarm5", start, TimeZoneInfo.Utc, DeleteOptions.NoDelete) })));
                 Assert.Equal(AlarmClockFailure.MaxLimitReached, full.Failure);
                 Assert.Equal(5, fixture.Device.Model.OfClass("IPS_AlarmClockOccurrence").Count());
+
+                // Once the one-shot alarm1 has run out, its slot is freed for the new alarm.
+                fixture.Device.Model.OfClass("IPS_AlarmClockOccurrence").Single(a => a["InstanceID"] == "alarm1")
+                    .Values("StartTime").Single().Embedded.Single().Value = "2020-01-01T00:00:00Z";
+                clock.CreateOrUpdateAlarms(new AlarmClockList(new List<OptionalAlarm> { new OptionalAlarm("alarm5", start, TimeZoneInfo.Utc, DeleteOptions.NoDelete) }));
+                Assert.Contains("alarm5", clock.GetAllAlarmsSettings().OptionalAlarms.Select(a => a.AlarmName));
             }
         }
 

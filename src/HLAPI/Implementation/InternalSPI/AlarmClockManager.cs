@@ -466,7 +466,7 @@ namespace HLAPI.Implementation.InternalSPI {
                                 }
 
                                 //Validate that after deletion we'd still have space for the new requested alarms.
-                                if (newFutureAlarmsCount > ((MAX_ALARMS - 1) - (AMTAlarms.Count - numOfDeletedAlarms))) {
+                                if (newFutureAlarmsCount > (MAX_ALARMS - (AMTAlarms.Count - numOfDeletedAlarms))) {
                                     throw new AlarmClockManageabilityException(String.Format("{0} alarm(s) already defined. Cannot define more than {1} additional new alarms.", AMTAlarms.Count - numOfDeletedAlarms, MAX_ALARMS + numOfDeletedAlarms - AMTAlarms.Count), "SetMultipleAlarms", machineOrigin, Intel.Manageability.Exceptions.AlarmClockFailure.MaxLimitReached, string.Empty);
                                 }
 
