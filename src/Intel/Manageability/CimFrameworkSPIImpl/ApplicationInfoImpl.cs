@@ -82,9 +82,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
         public static bool operator ==( ApplicationInfoImpl left, ApplicationInfoImpl right )
         {
-            // A null left side is never equal, even to null.
+            // A null left side is equal only to null.
             if ((object)left == null)
-                return false;
+                return (object)right == null;
 
             return left.Equals(right);
         }
@@ -92,7 +92,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         public static bool operator !=(ApplicationInfoImpl left, ApplicationInfoImpl right)
         {
             if ((object)left == null)
-                return true;
+                return (object)right != null;
 
             return !left.Equals(right);
         }
