@@ -233,12 +233,21 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             // MTU frame size check
             if (count <= _MTU)
             {
-                // In this single-call path the whole data array is sent, whatever count says.
-                PT_STATUS rslt = (PT_STATUS)_dataStorageService.WriteBlock(_sessionHandle, _blockHandle, offset, data, out bytesWritten);
+                // In this single-call path only the first count bytes of data are sent.
+                byte[] toSend = data;
+                if (data.Length > count)
+                {
+                    toSend = new byte[count];
+                    Array.Copy(data, toSend, count);
+                }
+                PT_STATUS rslt = (PT_STATUS)_dataStorageService.WriteBlock(_sessionHandle, _blockHandle, offset, toSend, out bytesWritten);
                 if (rslt != PT_STATUS.PT_STATUS_SUCCESS)
                 {
-                    // An exception from here or the loop skips the unlock below, leaving the block
-                    // locked.
+                    // A failed write releases a lock taken by this call before throwing.
+                    if (!prevLockState)
+                    {
+                        this.Unlock();
+                    }
                     throw new ManageabilityException("WriteBlock failed: " + StatusCodes.ToString(rslt));
                 }
 
@@ -251,8 +260,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 UInt32 writeCount;
                 byte[] toWrite;
 
-                // Source bytes advance by the chunk size while the device offset advances by
-                // bytesWritten; a short write would make the two drift apart.
+                // Source bytes and the device offset both advance by bytesWritten.
                 while (count > 0)
                 {
                     // Setup up number of bytes to write at this iteration
@@ -269,15 +277,19 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         // data must hold at least count bytes or this indexing throws.
                         toWrite[i] = data[i + writeOffset];
                     }
-                    writeOffset += writeCount;
 
                     // Perform the write
                     PT_STATUS rslt = (PT_STATUS)_dataStorageService.WriteBlock(_sessionHandle, _blockHandle, offset, toWrite, out bytesWritten);
                     if (rslt != PT_STATUS.PT_STATUS_SUCCESS)
                     {
+                        if (!prevLockState)
+                        {
+                            this.Unlock();
+                        }
                         throw new ManageabilityException("WriteBlock failed: " + StatusCodes.ToString(rslt));
                     }
 
+                    writeOffset += bytesWritten;
                     offset += bytesWritten;
                     count -= bytesWritten;
                     bytesWrittenTotal += bytesWritten;
@@ -338,12 +350,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         #endregion
 
         /// <summary>
-        /// Reference-based hash, while Equals compares block handles; equal blocks may hash
-        /// differently.
+        /// Hash based on the block handle, matching Equals.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return _blockHandle.GetHashCode();
         }
 
         public override bool Equals(object obj)
@@ -362,9 +373,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
         public static bool operator ==(AccessableBlockImpl left, AccessableBlockImpl right)
         {
-            // A null left side is never equal, even to null.
+            // A null left side is equal only to null.
             if ((object)left == null)
-                return false;
+                return (object)right == null;
 
             return left.Equals(right);
         }
@@ -372,7 +383,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         public static bool operator !=(AccessableBlockImpl left, AccessableBlockImpl right)
         {
             if ((object)left == null)
-                return true;
+                return (object)right != null;
 
             return !left.Equals(right);
         }
