@@ -39,13 +39,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 throw new ManageabilityException("AddMember: newMember parameter is null");
             }
 
-            // The check uses _memberCount + 1, so at most MAXMEMBERS - 1 members fit: with
-            // MAXMEMBERS = 8 the eighth add is rejected as full.
-            if (_memberCount + 1 < MAXMEMBERS)
+            // At most MAXMEMBERS members fit.
+            if (_memberCount < MAXMEMBERS)
             {
-                // The member is stored and counted before the handle checks and the device call,
-                // so a later throw here still leaves it in the local list.
-                _members[_memberCount++] = newMember;
 
                 // The device call takes an array of member ids; only one entry is sent per add.
                 uint[] members = new uint[1];
@@ -88,6 +84,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         }
                     }
                 }
+                // The member is stored and counted only after the handle checks and the device call.
+                _members[_memberCount++] = newMember;
             }
             else
             {
@@ -105,10 +103,6 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             }
             set
             {
-                // The new value is stored before the owner and session checks, so a rejected set
-                // still changes what the getter returns.
-                _permission = value;
-
                 if (!_amOwner)
                 {
                     throw new ManageabilityException("Cannot set permission value on permissions group: not owner");
@@ -122,6 +116,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     {
                         throw new ManageabilityException("SetPermissionsGroupPermissions failed: " + StatusCodes.ToString(rslt));
                     }
+                    _permission = value;
                 }
                 else
                 {
@@ -235,14 +230,17 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                         newMembers[j] = _members[i];
                     }
                 }
+                else
+                {
+                    newMembers[j] = _members[i];
+                }
 
                 i++;
                 j++;
             }
             _members = newMembers;
-            // The count is always decreased by exactly one, whether zero, one or several entries
-            // matched.
-            _memberCount--;
+            // The count is set to the number of entries kept.
+            _memberCount = j;
             //END HACK
 
             PT_STATUS rslt = (PT_STATUS)_dataStorageService.RemovePermissionsGroupMembers(_sessionHandle, _blockHandle, _permissionsHandle, members);
@@ -279,19 +277,18 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
         public static bool operator ==(BlockPermissionsImpl left, BlockPermissionsImpl right)
         {
-            // A null left side is never equal, even to a null right side, so (null == null) is
-            // false.
+            // A null left side is equal only to a null right side.
             if ((object)left == null)
-                return false;
+                return (object)right == null;
 
             return left.Equals(right);
         }
 
         public static bool operator !=(BlockPermissionsImpl left, BlockPermissionsImpl right)
         {
-            // Mirrors ==: a null left side always counts as unequal.
+            // Mirrors ==: a null left side is unequal to any non-null right side.
             if ((object)left == null)
-                return true;
+                return (object)right != null;
 
             return !left.Equals(right);
         }
