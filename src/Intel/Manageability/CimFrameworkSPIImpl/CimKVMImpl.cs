@@ -56,10 +56,10 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
         public bool GetInterfaceState()
         {
-            CIM_RedirectionService cAMT_RedirectionService = GetCimRedirectionServiceInstance();
+            CIM_KVMRedirectionSAP cKVMRedirectionSAP = GetKVMRedirectionSAPInstance();
 
             // Any state other than 3 counts as enabled, including unknown or transitional states.
-            return (cAMT_RedirectionService.EnabledState != ENABLED_STATE_DISABLED) ? true : false;
+            return (cKVMRedirectionSAP.EnabledState != ENABLED_STATE_DISABLED) ? true : false;
         }
 
         public KVMSessionState GetSessionState()
