@@ -18,7 +18,7 @@ namespace AmtDevice.Handlers
 
         /// <summary>
         /// 2 enables the interface: the SAP is enabled and idle (6; 2 stays while a viewer is
-        /// connected) and CIM_RedirectionService is enabled (2); 3 disables both.
+        /// connected); 3 disables it.
         /// </summary>
         private static void RequestStateChange(Context ctx)
         {
@@ -28,17 +28,14 @@ namespace AmtDevice.Handlers
                 ctx.Output["ReturnValue"] = "36"; // PT_STATUS_INVALID_PARAMETER
                 return;
             }
-            Instance service = ctx.Model.Find("CIM_RedirectionService", null);
             if (requested == "2")
             {
                 if (ctx.Target["EnabledState"] != "2")
                     ctx.Target["EnabledState"] = "6";
-                service["EnabledState"] = "2";
             }
             else
             {
                 ctx.Target["EnabledState"] = "3";
-                service["EnabledState"] = "3";
             }
             ctx.Target["RequestedState"] = requested;
             ctx.Output["ReturnValue"] = "0";

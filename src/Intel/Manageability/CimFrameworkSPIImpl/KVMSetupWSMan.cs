@@ -122,7 +122,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         {
             try
             {
-                uint state = uint.Parse(Connection.NewReference("SELECT * FROM CIM_RedirectionService").Get().GetProperty("EnabledState").ToString());
+                uint state = uint.Parse(Connection.NewReference(KVMRedirectionSAP_SQL).Get().GetProperty("EnabledState").ToString());
                 // Any EnabledState other than Disabled counts as enabled, including values this
                 // code does not name.
                 return state != (uint)EnabledState.Disabled;

@@ -63,7 +63,7 @@ namespace Intel.Manageability.KVM
     }
 
     /// <summary>
-    /// EnabledState values of CIM_KVMRedirectionSAP and CIM_RedirectionService (DMTF values).
+    /// EnabledState values of CIM_KVMRedirectionSAP (DMTF values).
     /// </summary>
     internal enum EnabledState : uint
     {
