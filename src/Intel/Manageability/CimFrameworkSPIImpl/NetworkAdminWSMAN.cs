@@ -805,10 +805,18 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// <param name="networkState">The new network state, either enable or disable</param>
         public void SetNetworkState(NetworkState networkState)
         {
-            // The Get is outside the try block, so a failure reading the instance escapes as the
-            // raw WS-Management exception, not wrapped.
+            // The Get has its own try block, so a failure reading the instance is wrapped as a
+            // GeneralError.
             IManagedReference r = Connection.NewReference("SELECT * FROM AMT_GeneralSettings where InstanceID='Intel(r) AMT: General Settings'");
-            IManagedInstance p = r.Get();
+            IManagedInstance p;
+            try
+            {
+                p = r.Get();
+            }
+            catch (Exception ex)
+            {
+                throw new NetworkAdminManageabilityException(String.Format("Failed to {0} the network state: {1}", networkState, ex.Message), "SetNetworkState", machineaddress, NetworkAdminFailures.GeneralError, string.Empty, ex);
+            }
             p.SetProperty("AMTNetworkEnabled", ((uint)networkState).ToString());
             try
             {
