@@ -323,10 +323,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     filter.Name = ipFilter.Name;
                 }
 
-                // A rate-limit filter has FilterProfileData, so only EventsPerSecond is set here
-                // and Profile is left unassigned.
+                // A rate-limit filter has FilterProfileData, so Profile is set to RateLimit and
+                // EventsPerSecond is read here.
                 if (ipFilter.FilterProfileDataExist)
                 {
+                    filter.Profile = FilterType.RateLimit;
                     filter.EventsPerSecond = ipFilter.FilterProfileData;
                 }
                 else
@@ -429,6 +430,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
                 if (ethernetFilter.FilterProfileDataExist)
                 {
+                    filter.Profile = FilterType.RateLimit;
                     filter.EventsPerSecond = ethernetFilter.FilterProfileData;
                 }
                 else
@@ -513,19 +515,24 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 AMTFilter.FilterDirection = (ushort)filter.Direction;
                 AMTFilter.ActionEventOnMatch = filter.CreateEvent;
                 AMTFilter.HdrIPVersion = (byte)ipFilter.IpVersion;
-                // Both address and mask are encoded. A null IPMask with a non-null address would
-                // fail in GetAddressBytes.
+                // The address is encoded, and the mask too when one is set.
                 if (ipFilter.IPAddress != null)
                 {
                     if (ipFilter.IPHeaderAddress == HeaderIPAddress.Source)
                     {
                         AMTFilter.HdrSrcAddress = FromIPAddressToIPString(ipFilter.IPAddress);
-                        AMTFilter.HdrSrcMask = FromIPAddressToIPString(ipFilter.IPMask);
+                        if (ipFilter.IPMask != null)
+                        {
+                            AMTFilter.HdrSrcMask = FromIPAddressToIPString(ipFilter.IPMask);
+                        }
                     }
                     else
                     {
                         AMTFilter.HdrDestAddress = FromIPAddressToIPString(ipFilter.IPAddress);
-                        AMTFilter.HdrDestMask = FromIPAddressToIPString(ipFilter.IPMask);
+                        if (ipFilter.IPMask != null)
+                        {
+                            AMTFilter.HdrDestMask = FromIPAddressToIPString(ipFilter.IPMask);
+                        }
                     }
                 }
 
