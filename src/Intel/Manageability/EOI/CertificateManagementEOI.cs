@@ -4,6 +4,7 @@ using System.Linq;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.InteropServices;
+using Common.Utils;
 
 using Intel.Manageability.CertificateManagement;
 using Intel.Manageability.ErrorCodes;
@@ -63,7 +64,7 @@ namespace Intel.Manageability.EOI
                 // The key arrives as Base64 text of DER bytes. Invalid Base64 throws
                 // FormatException, which the outer catch turns into a GeneralError with a
                 // connection hint.
-                keypair.Item.DERKey = Convert.FromBase64String(Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(privateKey)));
+                keypair.Item.DERKey = Convert.FromBase64String(privateKey.ConvertToString());
 
                 uint keypairHandle;
                 PT_STATUS status = (PT_STATUS)securityAdministrationService.CertStoreAddKey(keypair, out keypairHandle);
@@ -982,9 +983,8 @@ namespace Intel.Manageability.EOI
         /// </summary>
         private string GetHexaParameter(SecureString data)
         {
-            // The BSTR made by SecureStringToBSTR is unmanaged memory. Here it is read into a
-            // managed string and never freed.
-            byte[] parameter = Convert.FromBase64String(Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(data)));
+            // ConvertToString zeroes and frees the unmanaged copy it reads the text from.
+            byte[] parameter = Convert.FromBase64String(data.ConvertToString());
             if (parameter.Length > 0)
             {
                 string neg = "00";
@@ -1024,7 +1024,7 @@ namespace Intel.Manageability.EOI
             // Stays null when the hex text has odd length. AddCertificatesChain then sends length
             // 0 with a null value.
             byte[] bytes = null;
-            string secureString = Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(data));
+            string secureString = data.ConvertToString();
 
             // Each pair of hex characters becomes one byte. Example: "00000003" becomes 00 00 00
             // 03. A non-hex character makes Convert.ToByte throw FormatException.
@@ -1098,7 +1098,7 @@ namespace Intel.Manageability.EOI
                                     // with the stored blob's byte length before the content
                                     // comparison.
                                     if (privateKeyBlob.X509cert.Length == privateKey.Length &&
-                                        Utils.Utils.ByteArrayCompare(privateKeyBlob.X509cert, Utils.Utils.ConvertStringToByteArray(Marshal.PtrToStringBSTR(Marshal.SecureStringToBSTR(privateKey)))))
+                                        Utils.Utils.ByteArrayCompare(privateKeyBlob.X509cert, Utils.Utils.ConvertStringToByteArray(privateKey.ConvertToString())))
                                     {
                                         return true;
                                     }
