@@ -272,10 +272,10 @@ namespace Intel.Manageability.EOI
                     throw new EventLogManageabilityException("Failed to retrieve event log records. Failure status: " + StatusCodes.ToString((PT_STATUS)returnValue), "GetAllRecords", amt.WsManConnection.Address, EventLogFailures.GeneralError, string.Empty);
                 }
 
-                if (eventLogRecords != null)
+                if (result != null)
                 {
-                    // The loop walks result directly, so a null array from a successful call would
-                    // throw here.
+                    // The loop walks result directly, so a null array from a successful call is
+                    // skipped here.
                     foreach (EventManagerInterface.EventLogRecordType eventLogRecord in result)
                     {
                         eventLogRecords.Add(EventLogRecordTypeToString(eventLogRecord, ref byteArray));
