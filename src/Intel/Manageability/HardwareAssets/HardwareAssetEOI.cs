@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 using System.Text;
 using System.Web.Services.Protocols;
 using Intel.Manageability;
@@ -497,8 +498,8 @@ namespace Intel.Manageability.HardwareAssets
 
         /// <summary>
         /// Calls the service directly instead of through GetData, so a nonzero return code is not
-        /// checked here. Any exception whose message lacks "Not Found" is swallowed, and Batteries
-        /// keeps whatever value it had at that point.
+        /// checked here. Any exception is rethrown as a GeneralError, with a fixed message when the
+        /// original message contains "Not Found".
         /// </summary>
         public void GetBatteries(ref PortableBattery[] Batteries)
         {
@@ -580,11 +581,11 @@ namespace Intel.Manageability.HardwareAssets
                         month = (month == 0) ? 1 : month;
                         try
                         {
-                            // The parse only checks the date under the current culture; the stored
-                            // string is always day/month/year. A month above 12, or a day that
-                            // culture rejects, leaves the field empty. An OverflowException from
+                            // The parse checks the date as day/month/year under the invariant
+                            // culture; the stored string is always day/month/year. A month above 12,
+                            // or an invalid day, leaves the field empty. An OverflowException from
                             // this parse is not caught here.
-                            DateTime dt = DateTime.Parse(day.ToString() + "/" + month.ToString() + "/" + year.ToString());
+                            DateTime dt = DateTime.ParseExact(day.ToString() + "/" + month.ToString() + "/" + year.ToString(), "d/M/yyyy", CultureInfo.InvariantCulture);
                             Batteries[i].SBDSManufactureDate = day.ToString() + "/" + month.ToString() + "/" + year.ToString();
                         }
                         catch (System.FormatException )
@@ -598,6 +599,7 @@ namespace Intel.Manageability.HardwareAssets
             {
                 if (e.Message.Contains("Not Found"))
                     throw new HardwareAssetManagabilityException("The information about the batteries cannot be retrieved", "GetBatteries", machineAddress, HardwareAssetFailure.GeneralError, "");
+                throw new HardwareAssetManagabilityException(e.Message, "GetBatteries", machineAddress, HardwareAssetFailure.GeneralError, "");
             }
         }
         #endregion PortableBattery
