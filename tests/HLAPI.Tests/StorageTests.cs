@@ -41,6 +41,8 @@ namespace HLAPI.Tests
                 byte[] data = Bytes((int)amt.Storage.MTU + 904);
                 IBlock block = app.CreateBlock("notes", (uint)data.Length, false);
                 Assert.Equal((uint)data.Length, block.WriteToBlock(0, (uint)data.Length, data));
+                // Only count bytes of a longer array are written.
+                Assert.Equal(2u, block.WriteToBlock(0, 2, new byte[] { data[0], data[1], (byte)(data[2] + 1) }));
                 int read;
                 Assert.Equal(data, block.ReadFromBlock(0, (uint)data.Length, out read));
                 Assert.Equal(data.Length, read);

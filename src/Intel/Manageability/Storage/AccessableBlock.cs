@@ -225,8 +225,8 @@ namespace Intel.Manageability.Storage
 
       try
       {
-        // The block is locked for the whole write and unlocked only after every chunk succeeds; a
-        // failure inside the write throws without unlocking.
+        // The block is locked for the whole write and unlocked after every chunk succeeds; a
+        // storage failure inside the write releases the lock before throwing.
         Lock();
       }
       //non fatal exception means I wasn't able to lock this block. don't unlock it
@@ -243,12 +243,18 @@ namespace Intel.Manageability.Storage
       {
         try
         {
-          // The single-shot path sends the whole data array, not just count bytes, so the amount
-          // written follows data.Length.
-          storageInternal.WriteBlock(_sessionHandle, _blockHandle, offset, data, out bytesWritten);
+          // The single-shot path sends no more than count bytes of the data array.
+          byte[] dataToWrite = data;
+          if (data.Length > count)
+          {
+            dataToWrite = new byte[count];
+            Array.Copy(data, dataToWrite, count);
+          }
+          storageInternal.WriteBlock(_sessionHandle, _blockHandle, offset, dataToWrite, out bytesWritten);
         }
         catch (StorageManagabilityException exc)
         {
+          TryUnlock();
           throw new StorageManagabilityException(exc.Message, "WriteToBlock", exc.MachineOrigin, exc.Failure, exc.Tip, exc.PT_STATUS);
         }
         totalBytesWritten = bytesWritten;
@@ -272,7 +278,6 @@ namespace Intel.Manageability.Storage
           {
             dataToSend[i] = data[i + copyFrom];
           }
-          copyFrom += currentWrite;
 
           try
           {
@@ -280,11 +285,12 @@ namespace Intel.Manageability.Storage
           }
           catch (StorageManagabilityException exc)
           {
+            TryUnlock();
             throw new StorageManagabilityException(exc.Message, "WriteToBlock", exc.MachineOrigin, exc.Failure, exc.Tip, exc.PT_STATUS);
           }
 
-          // offset and count move by the bytes storage reports as written, while copyFrom has
-          // already moved by the full chunk size.
+          // copyFrom, offset and count all move by the bytes storage reports as written.
+          copyFrom += bytesWritten;
           offset += bytesWritten;
           count = count - bytesWritten;
           totalBytesWritten += bytesWritten;
@@ -333,13 +339,23 @@ namespace Intel.Manageability.Storage
       }
     }
 
+    private void TryUnlock()
+    {
+      try
+      {
+        Unlock();
+      }
+      catch (StorageManagabilityException)
+      {
+      }
+    }
+
     /// <summary>
-    /// Uses reference identity while Equals compares block handles, so two equal blocks can produce
-    /// different hash codes.
+    /// Hash based on the block handle, matching Equals.
     /// </summary>
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return _blockHandle.GetHashCode();
     }
 
     public override bool Equals(object obj)
@@ -358,10 +374,9 @@ namespace Intel.Manageability.Storage
 
     public static bool operator ==(AccessableBlock left, AccessableBlock right)
     {
-      // A null left operand compares unequal even to a null right operand, so null == null is
-      // false here.
+      // A null left operand compares equal only to a null right operand.
       if ((object)left == null)
-        return false;
+        return (object)right == null;
 
       return left.Equals(right);
     }
@@ -369,7 +384,7 @@ namespace Intel.Manageability.Storage
     public static bool operator !=(AccessableBlock left, AccessableBlock right)
     {
       if ((object)left == null)
-        return true;
+        return (object)right != null;
 
       return !left.Equals(right);
     }
