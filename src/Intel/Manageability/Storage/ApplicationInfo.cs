@@ -75,7 +75,7 @@ namespace Intel.Manageability.Storage
     public static bool operator ==(ApplicationInfo left, ApplicationInfo right)
     {
       if ((object)left == null)
-        return false;
+        return (object)right == null;
 
       return left.Equals(right);
     }
@@ -83,7 +83,7 @@ namespace Intel.Manageability.Storage
     public static bool operator !=(ApplicationInfo left, ApplicationInfo right)
     {
       if ((object)left == null)
-        return true;
+        return (object)right != null;
 
       return !left.Equals(right);
     }
