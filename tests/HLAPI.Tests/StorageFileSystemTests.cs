@@ -54,6 +54,7 @@ namespace HLAPI.Tests
                 StorageManagabilityException e = Assert.Throws<StorageManagabilityException>(
                     () => amt.StorageFileSystem.CreateOrUpdateFile(new StorageFile("huge.bin", new byte[200000])));
                 Assert.Equal(StorageFailure.NotEnoughStorage, e.Failure);
+                Assert.DoesNotContain("huge.bin", FileNames(amt));
             }
         }
     }

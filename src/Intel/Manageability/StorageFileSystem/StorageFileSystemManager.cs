@@ -70,7 +70,7 @@ namespace Intel.Manageability.StorageFileSystem
         {
             bool fileNameExists = false;
 
-            if (file != null && !string.IsNullOrEmpty(file.FileName))
+            if (file != null && file.Data != null && !string.IsNullOrEmpty(file.FileName))
             {
                 foreach (StorageFile f in this.fileStore)
                 {
@@ -103,11 +103,16 @@ namespace Intel.Manageability.StorageFileSystem
                 try
                 {
                     // The whole store is rewritten, not just the changed file. If the write fails,
-                    // the in-memory list keeps the change.
+                    // an update stays in the in-memory list, but a newly added file is removed.
                     this.WriteData();
                 }
                 catch (StorageManagabilityException storageExp)
                 {
+                    if (fileNameExists == false)
+                    {
+                        this.fileStore.RemoveAt(this.fileStore.Count - 1);
+                    }
+
                     // Status 0x0B from the write is reported to callers as NotEnoughStorage.
                     if (storageExp.PT_STATUS == 0x0B)
                     {
