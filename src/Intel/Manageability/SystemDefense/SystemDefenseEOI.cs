@@ -87,9 +87,9 @@ namespace Intel.Manageability.SystemDefense
         /// </summary>
         public void DeleteUnUsedFilters()
         {
-            List<CircuitBreakerFilterInfoType> allFilter = GetAllAMTFilters();
+            List<CircuitBreakerFilterInfoType> allFilter = new List<CircuitBreakerFilterInfoType>(GetAllAMTFilters());
             Collection<UInt32> usedFilters = GetUsedFilters();
-            // DeleteFilter removes entries from the same cached list this loop enumerates.
+            // The loop walks a copy because DeleteFilter removes entries from the cached list.
             foreach (CircuitBreakerFilterInfoType filter in allFilter)
             {
                 if (!usedFilters.Contains(filter.FilterCreationHandle))
@@ -218,7 +218,7 @@ namespace Intel.Manageability.SystemDefense
                 DeletePolicy(policy);
 
             //delete all filters
-            List<CircuitBreakerFilterInfoType> allFilters = GetAllAMTFilters();
+            List<CircuitBreakerFilterInfoType> allFilters = new List<CircuitBreakerFilterInfoType>(GetAllAMTFilters());
             foreach (CircuitBreakerFilterInfoType filter in allFilters)
                 DeleteFilter(filter.FilterCreationHandle);
 
