@@ -134,7 +134,7 @@ namespace Intel.Manageability.Utils
             if (!dot) return false;
 
             // Ensure that the domain doesn't start with a number
-            return System.Text.RegularExpressions.Regex.IsMatch(fqdn, @"(?=^.{1,254}$)(^(?:(?!\d+\.|-)[a-zA-Z0-9_#/\-]{1,63}(?<!-)\.?)+(?:[a-zA-Z]{2,})$)");
+            return System.Text.RegularExpressions.Regex.IsMatch(fqdn, @"(?=^.{1,254}$)(^(?:(?!\d+\.|-)[a-zA-Z0-9_#/\-]{1,63}(?<!-)\.)+(?:[a-zA-Z]{2,})$)");
         }
 
         /// <summary>
