@@ -178,6 +178,9 @@ namespace HLAPI.Tests
                 group.AddMember(new PermissionGroupMember(PermissionGroupMemberType.FilterMatchesApplication, null));
 
                 IApplicationInfo stranger = amt.Storage.CreateApplication(Enterprise, "Example Vendor", "Inventory Agent", Guid.Empty, 1, true);
+                // The device refuses an application it does not know; the group stays as it was.
+                IApplicationInfo unknown = amt.Storage.CreateApplication(Enterprise, "Example Vendor", "Unknown Agent", Guid.Empty, 999, true);
+                Assert.Throws<StorageManagabilityException>(() => group.AddMember(new PermissionGroupMember(PermissionGroupMemberType.Application, unknown)));
                 group.RemoveMember(new PermissionGroupMember(PermissionGroupMemberType.Application, stranger));
                 Assert.Equal(2, group.MemberCount);
 

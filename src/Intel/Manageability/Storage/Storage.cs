@@ -358,11 +358,9 @@ namespace Intel.Manageability.Storage
                 throw new StorageManagabilityException("AddMember: newMember parameter is null", "AddNewMember", String.Empty, StorageFailure.InvalidParameter, String.Empty);
             }
 
-            // The member is stored locally before any device call. If registration or the send
-            // fails afterwards, the local list already contains it.
+            // The member is stored locally only after registration and the send succeed.
             if (_memberCount + 1 < MAXMEMBERS) // already two allocated to complement
             {
-                _members[_memberCount++] = newMember;
                 UInt32[] applicationHandles = new UInt32[1];
 
                 if (newMember.MemberType == PermissionGroupMemberType.Application)
@@ -419,6 +417,7 @@ namespace Intel.Manageability.Storage
                         throw new StorageManagabilityException(e.Message, "AddNewMember", e.MachineOrigin, e.Failure, e.Tip, e.PT_STATUS);
                     }
                 }
+                _members[_memberCount++] = newMember;
             }
             else
             {
@@ -653,10 +652,9 @@ namespace Intel.Manageability.Storage
         /// <returns>True if both sides are equal</returns>
         public static Boolean operator ==(BlockPermissions left, BlockPermissions right)
         {
-            // A null left side is never equal to anything, including another null, so null == null
-            // gives false here.
+            // A null left side is equal only to a null right side.
             if ((object)left == null)
-                return false;
+                return (object)right == null;
             return left.Equals(right);
         }
 
@@ -669,7 +667,7 @@ namespace Intel.Manageability.Storage
         public static Boolean operator !=(BlockPermissions left, BlockPermissions right)
         {
             if ((object)left == null)
-                return true;
+                return (object)right != null;
             return !(left.Equals(right));
         }
 
