@@ -92,7 +92,7 @@ namespace HLAPI.Config
                 {
                     IManagedInstance setupParams = references.CreateMethodInput("Setup");
                     // Encryption type 2 tells the service the password field carries that digest.
-                    setupParams.SetProperty("NetAdminPassEncryptionType", ((int)2).ToString());
+                    setupParams.SetProperty("NetAdminPassEncryptionType", 2.ToString());
                     setupParams.SetProperty("NetworkAdminPassword", digestPassword);
                     IManagedInstance ret = references.InvokeMethod(setupParams);
                     // 4095 is the fallback used when no response instance comes back, so a missing
@@ -134,7 +134,7 @@ namespace HLAPI.Config
                 {
                     IManagedInstance unprovisionParams = references.CreateMethodInput("Unprovision");
                     // Full unprovisioning passes mode 0, meaning the current provisioning mode.
-                    unprovisionParams.SetProperty("ProvisioningMode", ((int)PROVISIONING_MODE_CURRENT).ToString());
+                    unprovisionParams.SetProperty("ProvisioningMode", PROVISIONING_MODE_CURRENT.ToString());
                     if (uint.Parse(references.InvokeMethod(unprovisionParams).GetProperty("ReturnValue").ToString()) != 0u)
                     {
                         throw new ManageabilityHostBasedSetupException(HBPFailures.UnprovisionFailed.ToString()+": Unprovisioning failed", "Unprovision", machineAddress, HBPFailures.UnprovisionFailed, "");

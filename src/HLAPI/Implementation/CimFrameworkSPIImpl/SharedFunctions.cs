@@ -34,7 +34,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             encName = encName.TrimEnd(new char[]{'='});
             // Padding with 'A' keeps the result at 22 characters; 'A' encodes zero bits, so it
             // matches the zero padding.
-            int newLen = Convert.ToInt32(22 - encName.Length);
+            int newLen = 22 - encName.Length;
             for (int i = 1; i <= newLen; i++)
             {
                 // add an 'A' character to the new string for each value 

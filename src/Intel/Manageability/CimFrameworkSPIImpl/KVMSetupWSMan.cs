@@ -148,7 +148,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 uint state = uint.Parse(Connection.NewReference(KVMRedirectionSAP_SQL).Get().GetProperty("EnabledState").ToString());
                 // Only the exact Enable value counts as an active session. Every other state is
                 // reported as Inactive.
-                return (KVMSessionState)(state == (uint)EnabledState.Enable ? KVMSessionState.Active : KVMSessionState.Inactive);
+                return state == (uint)EnabledState.Enable ? KVMSessionState.Active : KVMSessionState.Inactive;
             }
             catch (Exception e)
             {

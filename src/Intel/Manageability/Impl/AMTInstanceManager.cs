@@ -139,7 +139,7 @@ namespace Intel.Manageability.Impl
                                                                   info.Password?.Copy(),
                                                                   info.Secure,
                                                                   info.Certificate,
-                                                                  (int)info.Auth == (int)ConnectionInfoEX.AuthMethod.Digest ? ConnectionInfo.AuthMethod.Digest : ConnectionInfo.AuthMethod.Kerberos,
+                                                                  info.Auth == ConnectionInfoEX.AuthMethod.Digest ? ConnectionInfo.AuthMethod.Digest : ConnectionInfo.AuthMethod.Kerberos,
                                                                   info.Proxy == null ? null : proxy,
                                                                   redirectionProxy,
                                                                   info.AcceptSelfSignedCertificate);
@@ -1149,8 +1149,7 @@ namespace Intel.Manageability.Impl
 
         private string GetVersionWSMan()
         {
-            string version = _connection.NewReference("SELECT * FROM CIM_SoftwareIdentity WHERE InstanceID='AMT FW Core Version'").Get().GetProperty("VersionString").ToString();
-            return version;
+            return _connection.NewReference("SELECT * FROM CIM_SoftwareIdentity WHERE InstanceID='AMT FW Core Version'").Get().GetProperty("VersionString").ToString();
         }
 
         /// <summary>

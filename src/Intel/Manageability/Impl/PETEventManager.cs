@@ -225,8 +225,7 @@ namespace Intel.Manageability.Impl
            
             try
             {              
-                 Collection<PETSubscription> exsistingSubscriptions = _PETEventsInternal.EnumerateSubscriptions();
-                return exsistingSubscriptions;
+                return _PETEventsInternal.EnumerateSubscriptions();
             }
             catch (PETEventsManageabilityException ex)
             {
@@ -240,8 +239,7 @@ namespace Intel.Manageability.Impl
             
             try
             {
-                    uint numOfSub = _PETEventsInternal.GetNumOfSubscriptions();
-                    return numOfSub;
+                    return _PETEventsInternal.GetNumOfSubscriptions();
             } 
             catch (PETEventsManageabilityException ex)
             {

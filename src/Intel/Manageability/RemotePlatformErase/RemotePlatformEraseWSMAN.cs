@@ -66,7 +66,7 @@ namespace Intel.Manageability.RemotePlatformErase
             // calls it makes go over the same connection that this class uses directly.
             base.Client = amtInstance.WsManClient;
             _amt = amtInstance;
-            _bootCtrlMgr = new BootControlManager((AMTInstanceManager)amtInstance);
+            _bootCtrlMgr = new BootControlManager(amtInstance);
             _iwsmanClient = _amt.WsManConnection;
             // The connection address is kept only to tag every RPEmanageabilityException with the
             // machine that failed.
@@ -389,7 +389,7 @@ namespace Intel.Manageability.RemotePlatformErase
             List<AuditRecord> MEUnconfigureRecords = new List<AuditRecord>();
             // Unlike the other methods, this one has no try block, so audit log failures reach the
             // caller without being wrapped in RPEmanageabilityException.
-            AccessMonitorManager amMgr = new AccessMonitorManager((AMTInstanceManager)_amt);
+            AccessMonitorManager amMgr = new AccessMonitorManager(_amt);
             string amRecordReference;
             Guid amRecordIterator;
             // The iterator and reference outputs are discarded, so only what this single ReadLog
@@ -404,7 +404,7 @@ namespace Intel.Manageability.RemotePlatformErase
                         for (int i = 0; i < e.ExtendedData.Count; i++)
                         {
                             // Both the key and the value name must match exactly, including case.
-                            if (e.ExtendedData.ElementAt((int)i).Key == "BootOptionsDescription" && e.ExtendedData.ElementAt((int)i).Value.ValueName == "ME Unconfigure option set")
+                            if (e.ExtendedData.ElementAt(i).Key == "BootOptionsDescription" && e.ExtendedData.ElementAt(i).Value.ValueName == "ME Unconfigure option set")
                             {
                                 MEUnconfigureRecords.Add(e);
                             }

@@ -140,8 +140,7 @@ namespace Intel.Manageability.Storage
       {
         // Returns the internal array itself, so callers see later additions only if they read the
         // property again, since CreatePermissionGroup replaces the array.
-        IBlockPermissions[] theGroups = _permissionGroups;
-        return theGroups;
+        return _permissionGroups;
       }
     }
 
@@ -216,9 +215,9 @@ namespace Intel.Manageability.Storage
       {
         throw new StorageManagabilityException("Cannot write to block that has been removed", "WriteToBlock", string.Empty, StorageFailure.BlockNotExist, string.Empty);
       }
-      // The sum is computed in uint and cast back to uint, so an offset plus count above
-      // uint.MaxValue wraps around before the comparison with the block size.
-      if ((uint)(offset + count) > _size)
+      // The sum is computed in uint, so an offset plus count above uint.MaxValue wraps around
+      // before the comparison with the block size.
+      if (offset + count > _size)
       {
         throw new StorageManagabilityException("Requested write amount at requested offset exceeds block size: " + StatusCodes.ToString(PT_STATUS.PT_STATUS_INVALID_BYTE_COUNT), "WriteToBlock", string.Empty, StorageFailure.InvalidByteCount, string.Empty);
       }

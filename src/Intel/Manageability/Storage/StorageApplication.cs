@@ -294,8 +294,7 @@ namespace Intel.Manageability.Storage
           _vendorApps = temp;
         }
 
-        IVendorApplication[] returnedApps = _vendorApps;
-        return returnedApps;
+        return _vendorApps;
       }
     }
 

@@ -322,7 +322,7 @@ namespace Intel.Manageability.SystemDefense
                 }
 
                 // Any interface value other than Wired maps to the wireless hardware ID.
-                UInt32 hardwareID = (UInt32)(networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
+                UInt32 hardwareID = (networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
                 foreach (CircuitBreakerHardwarePolicyType policy in policies)
                 {
                     if (hardwareID == policy.HardwareID)
@@ -403,7 +403,7 @@ namespace Intel.Manageability.SystemDefense
         {
             UInt32 status, policyHandel, activationTime, lastResetTime;
             CircuitBreakerFilterStatisticsType[] filterStatistics;
-            UInt32 hardewareID = (UInt32)(networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
+            UInt32 hardewareID = (networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
             try
             {
                 //Execute SOAP request
@@ -437,7 +437,7 @@ namespace Intel.Manageability.SystemDefense
             {
                 UInt32 status, policyHandel, activationTime, lastResetTime;
                 CircuitBreakerFilterStatisticsType[] filterStatistics;
-                UInt32 hardewareID = (UInt32)(networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
+                UInt32 hardewareID = (networkInterface == NetworkInterface.Wired ? WIRED : WIRELESS);
                 //Execute SOAP request
                 status = systemDefenseService.CbPolicyGetActiveStatistics(hardewareID, true, out policyHandel, out activationTime, out lastResetTime, out filterStatistics);
                 if (status != (uint)PT_STATUS.PT_STATUS_SUCCESS)
