@@ -181,13 +181,13 @@ namespace HLAPI.Tests
                 ider.StartIDER(cd, floppy);
                 Assert.Equal(IDERState.ConnectionAlive, ider.CurrentSessionState);
                 IDERStatistics statistics = null;
-                Assert.True(Eventually(() => (statistics = ider.GetStatistics()).DataSent == 2048 + 1000 && Received() - before == 2048 + 1000));
-                Assert.Equal(File.ReadAllBytes(floppy).Take(2048), fixture.Device.Redirection.ReceivedData(0));
+                Assert.True(Eventually(() => (statistics = ider.GetStatistics()).DataSent == AmtDevice.RedirectionPort.ReadLength + 1000 && Received() - before == AmtDevice.RedirectionPort.ReadLength + 1000));
+                Assert.Equal(File.ReadAllBytes(floppy).Take(AmtDevice.RedirectionPort.ReadLength), fixture.Device.Redirection.ReceivedData(0));
                 Assert.Equal(File.ReadAllBytes(cd), fixture.Device.Redirection.ReceivedData(1));
                 // The state request and two image reads each way; a healthy session.
                 Assert.Equal(3u, statistics.PacketsSent);
                 Assert.Equal(3u, statistics.PacketsReceived);
-                Assert.Equal(2048u, statistics.LastCmdLength);
+                Assert.Equal((uint)AmtDevice.RedirectionPort.ReadLength, statistics.LastCmdLength);
                 Assert.False(statistics.ErrorState);
                 Assert.False(statistics.DataTransfer);
                 ider.StopIDER();
@@ -209,8 +209,8 @@ namespace HLAPI.Tests
                 ider.StartIDERCD(cd);
                 string floppy = ider.Floppy;
                 Assert.True(File.Exists(floppy));
-                Assert.True(Eventually(() => ider.GetStatistics().DataSent == 2048 + 1000 && Received() - before == 2048 + 1000));
-                Assert.Equal(new byte[2048], fixture.Device.Redirection.ReceivedData(0));
+                Assert.True(Eventually(() => ider.GetStatistics().DataSent == AmtDevice.RedirectionPort.ReadLength + 1000 && Received() - before == AmtDevice.RedirectionPort.ReadLength + 1000));
+                Assert.Equal(new byte[AmtDevice.RedirectionPort.ReadLength], fixture.Device.Redirection.ReceivedData(0));
                 ider.StopIDER();
                 Assert.False(File.Exists(floppy));
             }

@@ -437,7 +437,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                     // This throws NotSupported when the port does not exist. Only when the port
                     // exists is the missing binding reported as PolicyDoesNotExist.
                     GetEthernetPortInstance(interfaceID);
-                    string networkInterface = ((int)interfaceID == 0) ? "wired" : "wireless";
+                    string networkInterface = (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired) ? "wired" : "wireless";
                     throw new AgentPresenceManageabilityException("There is no Agent Presence policy for " + networkInterface + " in " + Client.Connection.Host, "RemoveSystemDefensePolicy", this.machineOrigin, AgentPresenceFailure.PolicyDoesNotExist, "");
                 }
             }
@@ -481,7 +481,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 // that case the unreachable fault meant "no policy" and not a transport failure.
                 if (String.IsNullOrEmpty(policy.Name))
                 {
-                    string networkInterface = ((int)interfaceID == 0) ? "wired" : "wireless";
+                    string networkInterface = (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired) ? "wired" : "wireless";
                     // The inner exception carries the "There is no Agent Presence policy" text
                     // that SetSystemDefensePolicy checks through InnerException.
                     throw new AgentPresenceManageabilityException("Remove policy failed.", "RemoveSystemDefensePolicy", this.machineOrigin, AgentPresenceFailure.PolicyDoesNotExist, "", new ManageabilityException("There is no Agent Presence policy for " + networkInterface + " in " + Client.Connection.Host));
@@ -548,7 +548,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 {
                     // The lan-less probe applies only to the wired interface (0), since the
                     // settings instance queried is the wired one.
-                    if ((int)interfaceId == 0)
+                    if (interfaceId == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                     {
                         IManagedReference enhancedRef = Connection.NewReference("SELECT * FROM AMT_EthernetPortSettings WHERE InstanceID='Intel(r) AMT Ethernet Port Settings 0'");
                         try
@@ -570,7 +570,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             }
             catch (Exception e)
             {
-                if ((int)interfaceId == 0)
+                if (interfaceId == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                 {
                     IManagedReference enhancedRef = Connection.NewReference("SELECT * FROM AMT_EthernetPortSettings WHERE InstanceID='Intel(r) AMT Ethernet Port Settings 0'");
                     try
@@ -1095,7 +1095,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             try
             {
                 // Any interface value other than 0 is treated as wireless.
-                if ((int)interfaceID == 0)
+                if (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                 {
                     lock(syncObject1)
                     {
@@ -1123,7 +1123,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
             catch (Exception e)
             {
                 // Set the cached instance to null.
-                if ((int)interfaceID == 0)
+                if (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                 {
                     lock (syncObject1)
                     {
@@ -1153,7 +1153,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                         ethernetPortWireless = null;
                     }
                 }
-                string networkInterface = ((int)interfaceID == 0) ? "wired" : "wireless";
+                string networkInterface = (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired) ? "wired" : "wireless";
                 throw new AgentPresenceManageabilityException("Get CIM_EthernetPort instance failed, Network interface " + networkInterface + " does not exist in " + Client.Connection.Host, "GetEthernetPortInstance", this.machineOrigin, AgentPresenceFailure.NotSupported, "", e);
             }
         }

@@ -568,7 +568,7 @@ namespace HLAPI.Implementation.EOI_Implementation
                 AgentPresenceFailure failure = AgentPresenceFailure.GeneralError;
                 // The code treats this status as reaching the device's agent limit and reports it
                 // as MaxLimitReached. Every other non-success status becomes GeneralError.
-                if (tmpStatus == 23)
+                if (tmpStatus == (uint)Constants.PT_STATUS.PT_STATUS_MAX_LIMIT_REACHED)
                 {
                     failure = AgentPresenceFailure.MaxLimitReached;
                 }

@@ -101,9 +101,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         {
             // Enterprise may be empty; vendor and application must not be. All three are limited
             // to 64 characters.
-            StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, 64);
-            StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, 64);
-            StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, 64);
+            StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+            StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+            StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
 
             this.Enterprise = enterprise;
             this.Vendor = vendor;

@@ -53,7 +53,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             internal set
             {
                 // Block names must be non-empty and at most 32 characters.
-                StorageHelper.CheckStringValue("block name", value, StorageHelper.CheckString.EmptyNotAllowed, 32);
+                StorageHelper.CheckStringValue("block name", value, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
 
                 if (!_amOwner)
                 {
@@ -393,7 +393,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// </summary>
         internal AccessableBlockImpl(AMT_ThirdPartyDataStorageService dataStorageService, String sessionHandle, uint blockHandle, String name, UInt64 size, bool hidden, uint writeEraseLimit, BlockPermissionsImpl[] permissionGroups, ApplicationInfoImpl owner, uint MTU, bool amOwner)
         {
-            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 32);
+            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
 
             _dataStorageService = dataStorageService;
             _sessionHandle = sessionHandle;
@@ -419,7 +419,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
         public void SetName(string newName)
         {
-            StorageHelper.CheckStringValue("newName", newName, StorageHelper.CheckString.EmptyNotAllowed, 32);
+            StorageHelper.CheckStringValue("newName", newName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
 
             this.Name = newName;
         }
@@ -434,7 +434,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// </summary>
         public IBlockPermissions CreatePermissionGroup(string name, PermissionEnum perm)
         {
-            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 16);
+            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
 
             if (_removed)
             {
@@ -510,7 +510,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         internal BlockImpl(AMT_ThirdPartyDataStorageService dataStorageService, String sessionHandle, uint blockHandle, String name, UInt64 size, bool hidden, uint writeEraseLimit, BlockPermissionsImpl[] permissionGroups, ApplicationInfoImpl owner, uint MTU, bool amOwner)
             : base(dataStorageService, sessionHandle, blockHandle, name, size, hidden, writeEraseLimit, permissionGroups, owner, MTU, amOwner)
         {
-            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 32);
+            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
         }
     }
 }

@@ -135,7 +135,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             {
                 // Group names must be non-empty and at most 16 characters, the same limit the
                 // constructor and CreatePermissionGroup apply.
-                StorageHelper.CheckStringValue("permission group name", value, StorageHelper.CheckString.EmptyNotAllowed, 16);
+                StorageHelper.CheckStringValue("permission group name", value, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
 
                 if (!_amOwner)
                 {
@@ -299,7 +299,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// </summary>
         internal BlockPermissionsImpl(String name, PermissionEnum perm, String sessionHandle, AMT_ThirdPartyDataStorageService dataStorageService, uint blockHandle, uint permissionsHandle, bool amOwner)
         {
-            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 16);
+            StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
 
             _dataStorageService = dataStorageService;
             _sessionHandle = sessionHandle;

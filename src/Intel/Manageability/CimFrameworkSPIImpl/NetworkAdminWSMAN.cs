@@ -234,7 +234,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             {
                 IManagedReference r;
                 IManagedInstance p = GetWiredIPS_IPv6PortSettings(out r);
-                p.SetProperty("IsCurrent", (enable) ? "1" : "2");
+                p.SetProperty("IsCurrent", (enable) ? IPV6ENABLED : IPV6DISABLED);
                 r.Put(p);
             }
             catch (Exception ex)
@@ -265,7 +265,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             {
                 IManagedReference r;
                 IManagedInstance p = GetWirelessIPS_IPv6PortSettings(out r);
-                p.SetProperty("IsCurrent", (enable) ? "1" : "2");
+                p.SetProperty("IsCurrent", (enable) ? IPV6ENABLED : IPV6DISABLED);
                 r.Put(p);
             }
             catch (Exception ex)

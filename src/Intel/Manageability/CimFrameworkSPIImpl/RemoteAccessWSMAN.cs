@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Intel.Management.Wsman;
+using Intel.Manageability.ErrorCodes;
 using Intel.Manageability.Exceptions;
 using Intel.Manageability.RemoteAccess;
 using Intel.Manageability.Impl;
@@ -529,7 +530,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             {
                 return inputParams.GetProperty("MpServer").Ref;
             }
-            else if (returnValue == 23)
+            else if (returnValue == (uint)PT_STATUS.PT_STATUS_MAX_LIMIT_REACHED)
             {
                 IManagedReference unUsedMpsRef = SearchUnusedMPS(mps);
                 if (unUsedMpsRef != null)
@@ -559,7 +560,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 // With mutual TLS, code 36 is split by whether the stored certificate has a
                 // private key: without one the caller is told to supply a client certificate, and
                 // with one it is a plain invalid-parameter failure.
-                if (returnValue == 36 && mps.AuthenticationMethod == AuthenticationMethod.TLSMutual)
+                if (returnValue == (uint)PT_STATUS.PT_STATUS_INVALID_PARAMETER && mps.AuthenticationMethod == AuthenticationMethod.TLSMutual)
                 {
                     if (amtInstanceManager.ConfigManager.CertificateManagementManager.HasPrivateKey(certificateInstanceID))
                     {
@@ -866,8 +867,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     triggerData._newInternalPrimaryMps,
                     triggerData._internalSecondaryReference,
                     triggerData._newInternalSecondaryMps);
-                // Code 2058 means a rule with exactly these settings already exists.
-                if (returnValue == 2058)
+                // A duplicate means a rule with exactly these settings already exists.
+                if (returnValue == (uint)PT_STATUS.PT_STATUS_DUPLICATE)
                     throw new RemoteAccessManageabiltyException("Duplicate triggers. Cannot request exactly the same trigger twice",
                     "CreateTrigger",
                     machineAddress, RemoteAccessFailures.DuplicateTrigger,
@@ -926,8 +927,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             if (returnValue != 0)
             {
                 RemoveNewMps(primaryManagementPresenceRemoteSAPRef, newPrimaryMps, secondaryManagementPresenceRemoteSAPRef, newSecondaryMps);
-                // Code 2058 means a rule with exactly these settings already exists.
-                if (returnValue == 2058)
+                // A duplicate means a rule with exactly these settings already exists.
+                if (returnValue == (uint)PT_STATUS.PT_STATUS_DUPLICATE)
                     throw new RemoteAccessManageabiltyException("Duplicate triggers. Cannot request exactly the same trigger twice",
                     "CreateTrigger",
                     machineAddress, RemoteAccessFailures.DuplicateTrigger,

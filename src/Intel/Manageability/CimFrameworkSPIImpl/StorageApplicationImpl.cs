@@ -36,7 +36,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         public IBlock CreateBlock(string blockName, uint size, bool hidden)
         {
             // Argument checking
-            StorageHelper.CheckStringValue("blockName", blockName, StorageHelper.CheckString.EmptyNotAllowed, 32);
+            StorageHelper.CheckStringValue("blockName", blockName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
 
             uint blockHandle;
             // The block name is limited to 32 characters by the check above; size is passed

@@ -110,9 +110,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         internal VendorApplicationImpl(AMT_ThirdPartyDataStorageService dataStorageService, String enterprise, String vendor, String application, Guid uuid, UInt32 handle, bool handleValid, String sessionHandle, UInt32 MTU)
             : base(enterprise, vendor, application, uuid, handle, handleValid)
         {
-            StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, 64);
-            StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, 64);
-            StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, 64);
+            StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+            StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+            StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
 
             this._dataStorageService = dataStorageService;
             this._MTU = MTU;

@@ -714,7 +714,7 @@ namespace Intel.Manageability.EOI
                   
                     // These two status values get their own messages. Any other nonzero status
                     // falls through and returns whatever X509cert holds.
-                    if (result == 36)
+                    if (result == (uint)PT_STATUS.PT_STATUS_INVALID_PARAMETER)
                         throw new CertificateManagementManageabilityException("Failed to get the required certificate for an invalid inserted handle", "GetPublicKeyBlob", machineAddress, CertificateManagementFailures.GeneralError, "Check the inserted handle.");
                     else if (result == 4096)
                         throw new CertificateManagementManageabilityException("Failed to get the required certificate. An internal error occurred in the Intel AMT device during this operation.", "GetPublicKeyBlob", machineAddress, CertificateManagementFailures.GeneralError, string.Empty);
@@ -752,7 +752,7 @@ namespace Intel.Manageability.EOI
                     uint result = securityAdministrationService.GetTrustedRootCertificate(Convert.ToUInt32(handle), out certificateItem);
                     // The same two status values as in GetCertificateBlob get special messages.
                     // Other statuses are not checked.
-                    if (result == 36)
+                    if (result == (uint)PT_STATUS.PT_STATUS_INVALID_PARAMETER)
                         throw new CertificateManagementManageabilityException("Failed to get the required trusted root certificate for an invalid inserted handle", "GetPublicKeyBlob", machineAddress, CertificateManagementFailures.GeneralError, "Check the inserted handle.");
                     else if (result == 4096)
                         throw new CertificateManagementManageabilityException("Failed to get the required trusted root certificate. An internal error occurred in the Intel AMT device during this operation.", "GetPublicKeyBlob", machineAddress, CertificateManagementFailures.GeneralError, string.Empty);

@@ -571,7 +571,7 @@ namespace Intel.Manageability.EOI
             filter.Profile = (FilterType)AMTFilter.Filter.FilterProfile;
             // Only raw profile value 2 has its profile data read back as events per second, which
             // mirrors the RateLimit check in FromUserFilterToAMTFilter.
-            if (AMTFilter.Filter.FilterProfile == 2)
+            if (AMTFilter.Filter.FilterProfile == (ushort)FilterType.RateLimit)
             {
                 filter.EventsPerSecond = AMTFilter.Filter.FilterProfileData;
             }

@@ -299,7 +299,7 @@ namespace Intel.Manageability.Impl
                     }
                     catch (Exception ex)
                     {
-                        if (i == 3)
+                        if (i == numberOfTries)
                         {
                             throw new ManageabilityException("Can not connect to the remote server", ex);
                         }

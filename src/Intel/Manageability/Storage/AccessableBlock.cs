@@ -57,7 +57,7 @@ namespace Intel.Manageability.Storage
         {
           // Names are limited to 32 characters and may not be empty; the check runs before the
           // owner and removed checks, so a bad name is reported first.
-          StorageHelper.CheckStringValue("block name", value, StorageHelper.CheckString.EmptyNotAllowed, 32u);
+          StorageHelper.CheckStringValue("block name", value, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
         }
         catch (StorageManagabilityException sme)
         {
@@ -393,7 +393,7 @@ namespace Intel.Manageability.Storage
     {
       try
       {
-        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 32u);
+        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
       }
       catch (StorageManagabilityException sme)
       {

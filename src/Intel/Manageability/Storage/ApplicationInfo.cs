@@ -94,9 +94,9 @@ namespace Intel.Manageability.Storage
       {
         // Enterprise may be empty here, while vendor and application may not; each is limited to
         // 64 characters.
-        StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, 64u);
-        StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, 64u);
-        StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, 64u);
+        StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+        StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+        StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
       }
       catch (StorageManagabilityException sme)
       {

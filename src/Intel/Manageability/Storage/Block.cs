@@ -17,7 +17,7 @@ namespace Intel.Manageability.Storage
     {
       try
       {
-        StorageHelper.CheckStringValue("newName", newName, StorageHelper.CheckString.EmptyNotAllowed, 32u);
+        StorageHelper.CheckStringValue("newName", newName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
       }
       catch (StorageManagabilityException sme)
       {
@@ -38,7 +38,7 @@ namespace Intel.Manageability.Storage
       try
       {
         // Permission group names are limited to 16 characters, unlike block names at 32.
-        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 16u);
+        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
       }
       catch (StorageManagabilityException sme)
       {
@@ -128,7 +128,7 @@ namespace Intel.Manageability.Storage
     {
       try
       {
-        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 32u);
+        StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
       }
       catch (StorageManagabilityException sme)
       {

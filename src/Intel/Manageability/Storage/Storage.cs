@@ -197,9 +197,9 @@ namespace Intel.Manageability.Storage
 
             try
             {
-                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyNotAllowed, 64);
-                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, 64);
-                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, 64);
+                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
             }
             catch (StorageManagabilityException e)
             {
@@ -248,13 +248,13 @@ namespace Intel.Manageability.Storage
 
             try
             {
-                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyNotAllowed, 64);
-                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, 64);
-                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, 64);
+                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
                 // The session handle is limited to 32 characters. The application handle and free
                 // byte count are queried from the existing session rather than by registering
                 // again.
-                StorageHelper.CheckStringValue("sessionHandle", sessionHandle, StorageHelper.CheckString.EmptyNotAllowed, 32);
+                StorageHelper.CheckStringValue("sessionHandle", sessionHandle, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_SESSION_HANDLE);
             }
             catch (StorageManagabilityException e)
             {
@@ -293,9 +293,9 @@ namespace Intel.Manageability.Storage
             {
                 // Unlike RegisterApplication, an empty enterprise name is accepted here; vendor
                 // and application names must still be non-empty. No device call is made.
-                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyAllowed, 64);
-                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, 64);
-                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, 64);
+                StorageHelper.CheckStringValue("enterpriseName", enterpriseName, StorageHelper.CheckString.EmptyAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+                StorageHelper.CheckStringValue("vendorName", vendorName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+                StorageHelper.CheckStringValue("appName", appName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
             }
             catch (StorageManagabilityException e)
             {
@@ -477,7 +477,7 @@ namespace Intel.Manageability.Storage
                     // Group names are limited to 16 characters and must be non-empty. This check
                     // runs before the ownership checks, and the value is stored only once a
                     // session exists.
-                    StorageHelper.CheckStringValue("permission group name", value, StorageHelper.CheckString.EmptyNotAllowed, 16);
+                    StorageHelper.CheckStringValue("permission group name", value, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
                 }
                 catch (StorageManagabilityException e)
                 {
@@ -685,7 +685,7 @@ namespace Intel.Manageability.Storage
             {
                 // The name is validated before any field is set. storageInternal must be non-null,
                 // because its MachineAddress is read when the check fails.
-                StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, 16);
+                StorageHelper.CheckStringValue("name", name, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_PERMISSION_NAME);
             }
             catch (StorageManagabilityException e)
             {

@@ -25,7 +25,7 @@ namespace Intel.Manageability.Storage
     {
       try
       {
-        StorageHelper.CheckStringValue("blockName", blockName, StorageHelper.CheckString.EmptyNotAllowed, 32u);
+        StorageHelper.CheckStringValue("blockName", blockName, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_BLOCK_NAME);
       }
       catch (StorageManagabilityException sme)
       {
@@ -309,9 +309,9 @@ namespace Intel.Manageability.Storage
       {
         // Unlike ApplicationInfo, an empty enterprise is rejected for the registered application
         // itself.
-        StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyNotAllowed, 64u);
-        StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, 64u);
-        StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, 64u);
+        StorageHelper.CheckStringValue("enterprise", enterprise, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_ENTERPRISE_NAME);
+        StorageHelper.CheckStringValue("vendor", vendor, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_VENDOR_NAME);
+        StorageHelper.CheckStringValue("application", application, StorageHelper.CheckString.EmptyNotAllowed, StorageHelper.MAX_APPLICATION_NAME);
       }
       catch (StorageManagabilityException sme)
       {

@@ -87,13 +87,13 @@ namespace Intel.Manageability.Storage
                 // 0xFFFFFFF0 and 0xFFFFFFF1 are filter entries, not application handles, so they
                 // must be tested before any handle lookup; passing them to MakeAppFromHandle would
                 // query the firmware for an application that is not registered.
-                if (apps[i] == 0xFFFFFFF0u)
+                if (apps[i] == BlockPermissions.ISVS_APPLICATION_NAME_FILTER)
                 {
                     pgm = new PermissionGroupMember(PermissionGroupMemberType.FilterMatchesApplication, null);
                     // Filter members carry no application info, so null is passed.
                     grp.AddNewMember(pgm, false);
                 }
-                else if (apps[i] == 0xFFFFFFF1u)
+                else if (apps[i] == BlockPermissions.ISVS_VENDOR_NAME_FILTER)
                 {
                     pgm = new PermissionGroupMember(PermissionGroupMemberType.FilterMatchesVendorAndEnterprise, null);
                     grp.AddNewMember(pgm, false);

@@ -1,3 +1,4 @@
+using Intel.Manageability.ErrorCodes;
 using Intel.Manageability.Impl;
 using Intel.Manageability.Storage;
 using Intel.Manageability.Storage.Admin;
@@ -113,8 +114,8 @@ namespace Intel.Manageability.StorageFileSystem
                         this.fileStore.RemoveAt(this.fileStore.Count - 1);
                     }
 
-                    // Status 0x0B from the write is reported to callers as NotEnoughStorage.
-                    if (storageExp.PT_STATUS == 0x0B)
+                    // PT_STATUS_NOT_ENOUGH_STORAGE from the write is reported to callers as NotEnoughStorage.
+                    if (storageExp.PT_STATUS == (uint)PT_STATUS.PT_STATUS_NOT_ENOUGH_STORAGE)
                     {
                         throw new StorageManagabilityException("Failed to create or update file to the storage.",
                                         "CreateOrUpdateFile", amt.MajorVersion.ToString() + "." + amt.MinorVersion.ToString(),
@@ -167,7 +168,7 @@ namespace Intel.Manageability.StorageFileSystem
                         }
                         catch (StorageManagabilityException storageExp)
                         {
-                            if (storageExp.PT_STATUS == 0x0B)
+                            if (storageExp.PT_STATUS == (uint)PT_STATUS.PT_STATUS_NOT_ENOUGH_STORAGE)
                             {
                                 throw new StorageManagabilityException("Failed to append the requested file to the storage.", 
                                                 "AppendFile", amt.MajorVersion.ToString() + "." + amt.MinorVersion.ToString(), 

@@ -617,7 +617,7 @@ namespace Intel.Manageability.SystemDefense
             filter.Profile = (FilterType)AMTFilter.Filter.FilterProfile;
             // 2 is the firmware value for the rate-limit profile. It matches the
             // FilterType.RateLimit check on the send side.
-            if (AMTFilter.Filter.FilterProfile == 2/*RateLimit*/)
+            if (AMTFilter.Filter.FilterProfile == (ushort)FilterType.RateLimit)
             {
                 filter.EventsPerSecond = AMTFilter.Filter.FilterProfileData;
             }
