@@ -29,12 +29,11 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         private Intel.Manageability.AgentPresence.AgentPresenceCapabilities capabilities;
         private IAMTInstance amt;
         /// <summary>
-        /// Each cached value has its own lock: syncObject1 guards the wired port, syncObject2 the
-        /// wireless port and syncObject3 the capabilities. Filling one cache never blocks another.
+        /// Each cached value has its own lock, so filling one cache never blocks another.
         /// </summary>
-        private object syncObject1 = new object();
-        private object syncObject2 = new object();
-        private object syncObject3 = new object();
+        private object wiredPortLock = new object();
+        private object wirelessPortLock = new object();
+        private object capabilitiesLock = new object();
         private int majorVersion;
         private int minorVersion;
 
@@ -284,7 +283,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
         {
             // Double reads from the device are prevented by the lock, so concurrent first callers
             // issue only one Get.
-            lock (syncObject3)
+            lock (capabilitiesLock)
             {
                 if (capabilities == null)
                 {
@@ -1097,7 +1096,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 // Any interface value other than 0 is treated as wireless.
                 if (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                 {
-                    lock(syncObject1)
+                    lock(wiredPortLock)
                     {
                         if (ethernetPortWired == null)
                         {
@@ -1109,7 +1108,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 }
                 else
                 {
-                    lock (syncObject2)
+                    lock (wirelessPortLock)
                     {
                         if (ethernetPortWireless == null)
                         {
@@ -1125,7 +1124,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 // Set the cached instance to null.
                 if (interfaceID == Intel.Manageability.AgentPresence.NetworkInterface.Wired)
                 {
-                    lock (syncObject1)
+                    lock (wiredPortLock)
                     {
                         ethernetPortWired = null;
                     }
@@ -1148,7 +1147,7 @@ namespace HLAPI.Implementation.CimFrameworkSPIImpl
                 }
                 else
                 {
-                    lock (syncObject2)
+                    lock (wirelessPortLock)
                     {
                         ethernetPortWireless = null;
                     }

@@ -248,17 +248,17 @@ namespace Intel.Manageability.ACL
                 {
                     var enumerateUserAclEntriesInput = authService.CreateMethodInput("EnumerateUserAclEntries");
                     enumerateUserAclEntriesInput.SetProperty("StartIndex", (handles.Count + 1).ToString());
-                    var lastHandle = authService.InvokeMethod(enumerateUserAclEntriesInput);
+                    var enumerateUserAclEntriesOutput = authService.InvokeMethod(enumerateUserAclEntriesInput);
 
-                    var status = (PT_STATUS)uint.Parse(lastHandle.GetProperty("ReturnValue").ToString());
+                    var status = (PT_STATUS)uint.Parse(enumerateUserAclEntriesOutput.GetProperty("ReturnValue").ToString());
                     if (status != PT_STATUS.PT_STATUS_SUCCESS)
                     {
                         ((ACLManager) amt.Config.ACL).ParseException(status, "enumerate", "EnumerateUserAclEntries",
                             "GetAllUsers");
                     }
 
-                    handlesProp = lastHandle.GetProperty("Handles");
-                    totalCount = uint.Parse(lastHandle.GetProperty("TotalCount").ToString());
+                    handlesProp = enumerateUserAclEntriesOutput.GetProperty("Handles");
+                    totalCount = uint.Parse(enumerateUserAclEntriesOutput.GetProperty("TotalCount").ToString());
                     // The handles are copied in the order the replies list them. A reply with no
                     // handles ends the enumeration.
                     foreach (var handle in handlesProp)

@@ -43,7 +43,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         const string SHARED_STATIC_IP_SUPPORT_VERSION = "7.0";
         const string NOT_SUPPORTED_EXCEPTION = "The action is not supported by the service.";
         /// <summary>
-        /// The shown code never reads this value. SetNetworkState looks for the status name inside
+        /// Nothing reads this value. SetNetworkState looks for the status name inside
         /// Connection.LastError.Code instead.
         /// </summary>
         const uint AMT_STATUS_UNSUPPORTED_CONFIGURATION = 0x81A;
@@ -406,7 +406,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
                 // Values the method does not recognise become Reserved. ManualInterfaceID is read
                 // only in Manual mode.
-                response.InterfaceIDType = ConvertStringToIDTypeToString(wiredSettings.GetProperty("InterfaceIDType").ToString());
+                response.InterfaceIDType = ConvertStringToInterfaceIDType(wiredSettings.GetProperty("InterfaceIDType").ToString());
                 if (response.InterfaceIDType == InterfaceIDType.Manual)
                 {
                     response.ManualInterfaceID = wiredSettings.GetProperty("ManualInterfaceID").ToString();
@@ -498,7 +498,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 IWsmanItem addressInfo = wirelessSettings.GetProperty("CurrentAddressInfo");
                 response.CurrentAddressInfo = ConvertAddressInfo(addressInfo);
 
-                response.InterfaceIDType = ConvertStringToIDTypeToString(wirelessSettings.GetProperty("InterfaceIDType").ToString());
+                response.InterfaceIDType = ConvertStringToInterfaceIDType(wirelessSettings.GetProperty("InterfaceIDType").ToString());
                 if (response.InterfaceIDType == InterfaceIDType.Manual)
                 {
                     response.ManualInterfaceID = wirelessSettings.GetProperty("ManualInterfaceID").ToString();
@@ -838,7 +838,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// Maps the CIM strings "0", "1" and "2" to InterfaceIDType. Any other value, including an
         /// empty string, becomes Reserved. This is the inverse of ConvertInterfaceIDTypeToString.
         /// </summary>
-        private static InterfaceIDType ConvertStringToIDTypeToString(string interfaceIDType)
+        private static InterfaceIDType ConvertStringToInterfaceIDType(string interfaceIDType)
         {
             switch (interfaceIDType)
             {

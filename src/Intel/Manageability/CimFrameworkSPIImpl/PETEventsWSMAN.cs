@@ -182,7 +182,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         /// </summary>
         public void UnSubscribeAll()
         {
-            bool noSubscriber = false;
+            bool subscriberDeleted = false;
             IWsmanEnumeration subscribers = null;
             try
             {
@@ -220,7 +220,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                             subscriberReference.Delete();
                             // Set as soon as any single delete succeeds. If every delete fails,
                             // the method still ends by reporting that there are no subscribers.
-                            noSubscriber = true;
+                            subscriberDeleted = true;
 
                             // The filter is removed only after its subscriber is gone, and only
                             // when the PET events manager agrees it can be deleted. This keeps
@@ -243,7 +243,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 }
             }
 
-            if (!noSubscriber)
+            if (!subscriberDeleted)
             {
                 throw new PETEventsManageabilityException("There are no subscribers to be deleted", "UnSubscribeAll", this.machineAddress, PETEventsFailures.GeneralError, string.Empty);
             }
@@ -660,13 +660,13 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             try
             {
                 // Enumeration of the filters that had been created
-                IManagedReference petFilterSettingsObject = this.Connection.NewReference("AMT_PETFilterSetting");
+                IManagedReference petFilterSettingsRef = this.Connection.NewReference("AMT_PETFilterSetting");
 
                 // Every filter setting on the platform is collected, not only those this class
                 // created, despite the summary's wording.
-                IWsmanEnumeration PETFilterSettingsObject = petFilterSettingsObject.Enumerate("http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter", null);
+                IWsmanEnumeration petFilterSettings = petFilterSettingsRef.Enumerate("http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter", null);
 
-                foreach (IWsmanItem itr in PETFilterSettingsObject)
+                foreach (IWsmanItem itr in petFilterSettings)
                 {
                     filterCollection.Add(itr.Object);
                 }

@@ -97,7 +97,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         // Alternate transport connections by connection id
         private static Hashtable AlternateTransportTable = new Hashtable();
         // Redirection instances by client id
-        private static Hashtable AlternateTransportTable2 = new Hashtable();
+        private static Hashtable AlternateTransportOwners = new Hashtable();
 
         private enum RedirectionServiceStates : ushort
         {
@@ -171,18 +171,18 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
 
                 if (newStateSol != iderSolState)
                 {
-                    IManagedInstance i1 = aref.CreateMethodInput("RequestStateChange");
+                    IManagedInstance stateChangeInput = aref.CreateMethodInput("RequestStateChange");
 
-                    i1.SetProperty("RequestedState", newStateSol.ToString());
+                    stateChangeInput.SetProperty("RequestedState", newStateSol.ToString());
 
-                    IManagedInstance i2 = aref.InvokeMethod(i1);
+                    IManagedInstance stateChangeOutput = aref.InvokeMethod(stateChangeInput);
 
-                    if (i2 == null)
+                    if (stateChangeOutput == null)
                     {
                         throw new WsmanException("Error encountered when sending WSMan command to AMT");
                     }
 
-                    IWsmanItem outValue = i2.GetProperty("ReturnValue");
+                    IWsmanItem outValue = stateChangeOutput.GetProperty("ReturnValue");
                     if (uint.Parse(outValue.ToString()) != 0)
                     {
                         throw new ManageabilityException("error code " + outValue.ToString());
@@ -816,7 +816,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 }
                 if (_libAlternateTransport)
                 {
-                    AlternateTransportTable2[_clientId] = this;
+                    AlternateTransportOwners[_clientId] = this;
                 }
             }
         }
@@ -1426,7 +1426,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         {
             try
             {
-                RedirectionImpl owner = (RedirectionImpl)AlternateTransportTable2[clientID];
+                RedirectionImpl owner = (RedirectionImpl)AlternateTransportOwners[clientID];
                 var connectionInfo = owner.Context.ConnectionInfoEX;
 
                 int port;

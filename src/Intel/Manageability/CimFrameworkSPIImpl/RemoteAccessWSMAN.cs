@@ -340,7 +340,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     {
                         // Limits the credential enumeration to contexts of this server.
                         remoteAccessCredentialContextRef.AddSelector("ElementProvidingContext", remoteAccessManagementServerInstance.ToReference("Name"));
-                        foreach (IWsmanItem obje in remoteAccessCredentialContextRef.Enumerate("http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter", null))
+                        foreach (IWsmanItem credentialContext in remoteAccessCredentialContextRef.Enumerate("http://schemas.dmtf.org/wbem/wsman/1/wsman/SelectorFilter", null))
                         {
                             // If the server has no credential context, the loop body never runs
                             // and a default MPS is returned even though the server exists.
@@ -350,17 +350,17 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                             // AddressFormat and AuthenticationMethod come before CommonName, whose
                             // setter reads AddressFormat.
                             outMPS.AddressFormat = Convert.ToUInt32(remoteAccessManagementServerInstance.GetProperty("InfoFormat").ToString());
-                            outMPS.AuthenticationMethod = obje.Object.GetProperty("ElementInContext").IsA("AMT_MPSUsernamePassword") ? AuthenticationMethod.UserName_Password : AuthenticationMethod.TLSMutual;
+                            outMPS.AuthenticationMethod = credentialContext.Object.GetProperty("ElementInContext").IsA("AMT_MPSUsernamePassword") ? AuthenticationMethod.UserName_Password : AuthenticationMethod.TLSMutual;
                             outMPS.CommonName = remoteAccessManagementServerInstance.GetProperty("CN").ToString();
                             // A username/password credential gives the username only; otherwise
                             // the element is read as a certificate and decoded from base64.
-                            if (obje.Object.GetProperty("ElementInContext").IsA("AMT_MPSUsernamePassword"))
+                            if (credentialContext.Object.GetProperty("ElementInContext").IsA("AMT_MPSUsernamePassword"))
                             {
-                                outMPS.Username = obje.Object.GetProperty("ElementInContext").Ref.Get().GetProperty("RemoteID").ToString();
+                                outMPS.Username = credentialContext.Object.GetProperty("ElementInContext").Ref.Get().GetProperty("RemoteID").ToString();
                             }
                             else
                             {
-                                System.Security.Cryptography.X509Certificates.X509Certificate2 x509Cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(obje.Object.GetProperty("ElementInContext").Ref.Get().GetProperty("X509Certificate").ToString()));
+                                System.Security.Cryptography.X509Certificates.X509Certificate2 x509Cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(credentialContext.Object.GetProperty("ElementInContext").Ref.Get().GetProperty("X509Certificate").ToString()));
                                 outMPS.InternalCertificate = x509Cert;
                             }
                         }

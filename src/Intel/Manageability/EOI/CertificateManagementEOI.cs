@@ -1024,15 +1024,15 @@ namespace Intel.Manageability.EOI
             // Stays null when the hex text has odd length. AddCertificatesChain then sends length
             // 0 with a null value.
             byte[] bytes = null;
-            string secureString = data.ConvertToString();
+            string hexText = data.ConvertToString();
 
             // Each pair of hex characters becomes one byte. Example: "00000003" becomes 00 00 00
             // 03. A non-hex character makes Convert.ToByte throw FormatException.
-            if (secureString.Length % 2 == 0)
+            if (hexText.Length % 2 == 0)
             {
-                bytes = new byte[secureString.Length / 2];
-                for (int i = 0; i < secureString.Length / 2; i++)
-                    bytes[i] = Convert.ToByte(secureString.Substring(i * 2, 2), 16);
+                bytes = new byte[hexText.Length / 2];
+                for (int i = 0; i < hexText.Length / 2; i++)
+                    bytes[i] = Convert.ToByte(hexText.Substring(i * 2, 2), 16);
             }
 
             return bytes;

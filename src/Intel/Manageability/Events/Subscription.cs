@@ -447,8 +447,8 @@ namespace Intel.Manageability.Events
         public SenderIDPlacing SenderIDPlacing { get; set; }
 
         /// <summary>
-        /// This helper accepts ASCII letters, digits and the characters - _ / #. Nothing in the
-        /// shown code calls it.
+        /// This helper accepts ASCII letters, digits and the characters - _ / #. Nothing calls
+        /// it.
         /// </summary>
         private static bool LegalHostnameChar(char c)
         {

@@ -102,7 +102,7 @@ namespace Intel.Manageability.Storage
                 {
                     IApplicationInfo aInfo = MakeAppFromHandle(storageInternal, apps[i], sessionHandle);
                     // MakeAppFromHandle either throws or returns a new object, so this check never
-                    // skips a member for the code shown; a failing lookup aborts the whole group.
+                    // skips a member; a failing lookup aborts the whole group.
                     if(aInfo != null)
                     {
                         pgm = new PermissionGroupMember(PermissionGroupMemberType.Application, aInfo);

@@ -325,10 +325,10 @@ namespace Intel.Manageability.StorageFileSystem
                 byte[] data = new byte[0];
                 if (blocks.Length == 1)
                 {
-                    int ptStatus = 0;
+                    int bytesRead = 0;
                     // The whole data block is read once. File contents are then sliced out of this
                     // buffer.
-                    data = blocks[0].ReadFromBlock(0, (uint)blocks[0].Size, out ptStatus);
+                    data = blocks[0].ReadFromBlock(0, (uint)blocks[0].Size, out bytesRead);
                 }
                 else 
                 {
@@ -340,9 +340,9 @@ namespace Intel.Manageability.StorageFileSystem
                 IBlock[] blocks2 = indexApp.GetBlocks();
                 if (blocks2.Length == 1)
                 {
-                    int ptStatus = 0;
+                    int bytesRead = 0;
                     int offsetData = 0;
-                    byte[] index = blocks2[0].ReadFromBlock(0, (uint)blocks2[0].Size, out ptStatus);
+                    byte[] index = blocks2[0].ReadFromBlock(0, (uint)blocks2[0].Size, out bytesRead);
                     for (int indexOffset = 0; indexOffset + 70 < index.Length; indexOffset = indexOffset + 70)
                     {
                         // Only slots marked 0x01 hold a file. Other slots are skipped.
