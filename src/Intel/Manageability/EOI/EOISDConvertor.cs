@@ -130,15 +130,15 @@ namespace Intel.Manageability.EOI
         public static UserFilter FromAMTFilterToUserFilter(CircuitBreakerInterface.CircuitBreakerFilterInfoType AMTFilter)
         {
             UserFilter generalFilter;
-            CircuitBreakerInterface.CircuitBreakerPacketIPType AMTIPFlag = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketIPType;
-            if (AMTIPFlag != null)
+            CircuitBreakerInterface.CircuitBreakerPacketIPType ipPacket = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketIPType;
+            if (ipPacket != null)
             {
                 // NextProtocolSpecified alone decides the subtype. Specified gives a
                 // ProtocolFilter carrying the protocol ID, and unspecified gives a plain IPFilter.
-                if (AMTIPFlag.NextProtocolSpecified == true)
+                if (ipPacket.NextProtocolSpecified == true)
                 {
                     generalFilter = new ProtocolFilter();
-                    (generalFilter as ProtocolFilter).ProtocolID = AMTIPFlag.NextProtocol;
+                    (generalFilter as ProtocolFilter).ProtocolID = ipPacket.NextProtocol;
                 }
                 else
                 {
@@ -147,20 +147,20 @@ namespace Intel.Manageability.EOI
                 // Basic members are filled in before the packet data. Both helpers write into the
                 // same instance through ref, and neither replaces it.
                 InitializeUserFilter_BasicMember(AMTFilter, ref generalFilter);
-                InitializeUserFilter_IPPacket(AMTIPFlag.IPPacket, ref generalFilter);
+                InitializeUserFilter_IPPacket(ipPacket.IPPacket, ref generalFilter);
                 return generalFilter;
             }
-            CircuitBreakerInterface.CircuitBreakerPacketTCPType AMTTCPFlag = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketTCPType;
-            if (AMTTCPFlag != null)
+            CircuitBreakerInterface.CircuitBreakerPacketTCPType tcpPacket = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketTCPType;
+            if (tcpPacket != null)
             {
                 generalFilter = new TCPFilter();
                 InitializeUserFilter_BasicMember(AMTFilter, ref generalFilter);
-                InitializeUserFilter_IPPacket(AMTTCPFlag.IPPacket, ref generalFilter);
-                InitializeUserFilter_TransportLayer(AMTTCPFlag.IPLayeredPort, ref generalFilter);
+                InitializeUserFilter_IPPacket(tcpPacket.IPPacket, ref generalFilter);
+                InitializeUserFilter_TransportLayer(tcpPacket.IPLayeredPort, ref generalFilter);
                 TCPFlag flagOn, flagOff;
                 // Flags are split into two sets. Flags the firmware leaves unspecified end up in
                 // neither set.
-                FromAMTTCPFlagToTCPFlag(AMTTCPFlag.TCPFlags, out flagOn, out flagOff);
+                FromAMTTCPFlagToTCPFlag(tcpPacket.TCPFlags, out flagOn, out flagOff);
                 TCPFilter tcFilter = generalFilter as TCPFilter;
                 if (tcFilter != null)
                 {
@@ -171,21 +171,21 @@ namespace Intel.Manageability.EOI
                 // just above.
                 return tcFilter;
             }
-            CircuitBreakerInterface.CircuitBreakerPacketUDPType AMTUDPFlag = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketUDPType;
-            if (AMTUDPFlag != null)
+            CircuitBreakerInterface.CircuitBreakerPacketUDPType udpPacket = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketUDPType;
+            if (udpPacket != null)
             {
                 generalFilter = new UDPFilter();
                 InitializeUserFilter_BasicMember(AMTFilter, ref generalFilter);
-                InitializeUserFilter_IPPacket(AMTUDPFlag.IPPacket, ref generalFilter);
-                InitializeUserFilter_TransportLayer(AMTUDPFlag.IPLayeredPort, ref generalFilter);
+                InitializeUserFilter_IPPacket(udpPacket.IPPacket, ref generalFilter);
+                InitializeUserFilter_TransportLayer(udpPacket.IPLayeredPort, ref generalFilter);
                 return generalFilter;
             }
-            CircuitBreakerInterface.CircuitBreakerPacketETHType AMTETHFlag = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketETHType;
-            if (AMTETHFlag != null)
+            CircuitBreakerInterface.CircuitBreakerPacketETHType ethernetPacket = AMTFilter.Filter.FilterPacket.Item as CircuitBreakerInterface.CircuitBreakerPacketETHType;
+            if (ethernetPacket != null)
             {
                 generalFilter = new EthernetFilter();
                 InitializeUserFilter_BasicMember(AMTFilter, ref generalFilter);
-                ((EthernetFilter)generalFilter).ProtocolID = AMTETHFlag.EthernetFrameType;
+                ((EthernetFilter)generalFilter).ProtocolID = ethernetPacket.EthernetFrameType;
                 return generalFilter;
             }
             // The message names the type of the info object that was passed in, not the type of
