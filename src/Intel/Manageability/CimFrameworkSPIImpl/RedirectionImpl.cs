@@ -423,6 +423,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         // Stop the current SOL session.
         public void StopSOL()
         {
+            // _Lock is taken before _GlobalLock, as Dispose and init take them, so a session
+            // dropping while Dispose runs cannot deadlock.
+            lock (_Lock)
             lock (_GlobalLock)
             {
                 if (_currentSOLSessionState != SOLState.ConnectionDropped)
@@ -616,6 +619,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         // Stop the current IDE-R session
         public void StopIDER()
         {
+            // The same lock order as StopSOL.
+            lock (_Lock)
             lock (_GlobalLock)
             {
                 if (_currentIDERSesstionState != IDERState.ConnectionDropped)
