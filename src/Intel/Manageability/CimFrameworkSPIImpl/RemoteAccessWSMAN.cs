@@ -984,8 +984,8 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                     newMPSRef = SearchUnusedMPS(newMPSDetails);
                     if (newMPSRef == null)
                     {
-                        // This path deletes and recreates triggers and the server, so a failure
-                        // part-way can leave triggers removed.
+                        // This path deletes and recreates triggers and the server, so if the new
+                        // server cannot be made, the triggers that used the old one stay removed.
                         return UpdateMPSWithMaxLimit(oldMPSRef, newMPSDetails);
                     }
                 }
@@ -1113,6 +1113,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
             // removed above; this frees the slot CreateMPS needs.
             RemoveMPS(oldMPSRef);
             newMPSRef = CreateMPS(newMPSDetails);
+            RemoteAccessManageabiltyException triggerFailure = null;
             foreach (TriggerData triggerData in storedTriggers)
             {
                 // TriggerData is a struct and the foreach variable is read-only, so a copy is
@@ -1134,9 +1135,23 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 {
                     tData._internalSecondaryReference = newMPSRef;
                 }
-                // Because the role flags are set, a failure here makes CreateTrigger's cleanup
-                // delete the new server just created.
-                CreateTrigger(tData._trigger, tData);
+                // The flags only marked the roles to re-point; cleared, a failure here does not
+                // make CreateTrigger's cleanup delete the new server the other triggers need.
+                tData._newExternalPrimaryMps = tData._newExternalSecondaryMps = tData._newInternalPrimaryMps = tData._newInternalSecondaryMps = false;
+                try
+                {
+                    CreateTrigger(tData._trigger, tData);
+                }
+                catch (RemoteAccessManageabiltyException e)
+                {
+                    // The other stored triggers are still recreated; the first failure is thrown
+                    // after them.
+                    triggerFailure = triggerFailure ?? e;
+                }
+            }
+            if (triggerFailure != null)
+            {
+                throw triggerFailure;
             }
             // Looks the server up again by address instead of returning newMPSRef, so the result
             // uses the same selector keys as GetMPSRef.
