@@ -84,6 +84,11 @@ namespace HLAPI.Tests
                     () => pet.Subscribe(new PETSubscription("console.example.test", new Filter(255, 15, 0, 255, 16, 255, 255, 255, 30, 111), "console")));
                 Assert.Equal(PETEventsFailures.SubscribersMaxLimitReached, e.Failure);
                 Assert.DoesNotContain(fixture.Device.Model.OfClass("AMT_PETFilterSetting"), f => f["PolicyID"] == "30");
+
+                // An unused predefined filter changed for the refused subscription gets its old values back.
+                Filter changed = new Filter(255, 15, 0, 255, 16, 255, 255, 255, 30, 111) { PolicyID = 17 };
+                Assert.Throws<PETEventsManageabilityException>(() => pet.Subscribe(new PETSubscription("console.example.test", changed, "console")));
+                Assert.Equal("35", fixture.Device.Model.OfClass("AMT_PETFilterSetting").Single(f => f["PolicyID"] == "17")["EventSensorType"]);
             }
         }
 

@@ -76,8 +76,8 @@ namespace Intel.Manageability.Impl
                     {
                         // Get the Filter of the inserted subscription
                         filter = GetFilterByID(subscription.Filter.PolicyID);
-                        // save a reference to the inserted filter
-                        oldFilter = subscription.Filter;
+                        // save the device's filter, to restore it in exception
+                        oldFilter = filter;
                         // if there is not a filter with the inserted policyID
                         if (null == filter)
                         {
@@ -147,9 +147,7 @@ namespace Intel.Manageability.Impl
                 // if a filter was changed before the subscription step we will restore it before we throw the Exception
                 else if (updatingFilter)
                 {
-                    // oldFilter is the caller's own filter object, the same one just written by
-                    // UpdateFilter, not the earlier device state; this restores only what that
-                    // object now holds.
+                    // oldFilter is the filter as the device held it before UpdateFilter.
                     UpdateFilter(oldFilter);
                 }
                 // if AMT FW doesnt support IPv6 we throw a specific exception
