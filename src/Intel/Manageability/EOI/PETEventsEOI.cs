@@ -99,9 +99,6 @@ namespace Intel.Manageability.EOI
                             throw new PETEventsManageabilityException("Failed to create a subscription for the filter. PT_STATUS = " + status.ToString(),
                                 "Subscribe", machineAddress, PETEventsFailures.SubscribersMaxLimitReached, String.Empty);
                     }
-                    // On success the new subscription handle is written into the filter's handle
-                    // field.
-                    subscription.Filter.handle = subscriptionHandle;
                 }
                 else
                 {
