@@ -55,16 +55,16 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 }
                 else
                 {
-                    // A vendor member is sent as ISVS_APPLICATION_NAME_FILTER and any other
-                    // non-application member as ISVS_VENDOR_NAME_FILTER; the same mapping is used
-                    // in RemoveMember, so both must change together.
+                    // A vendor member is sent as ISVS_VENDOR_NAME_FILTER and any other
+                    // non-application member as ISVS_APPLICATION_NAME_FILTER; the same mapping is
+                    // used in RemoveMember, so both must change together.
                     if (newMember.MemberType == PermissionGroupMemberType.Vendor)
                     {
-                        members[0] = ISVS_APPLICATION_NAME_FILTER;
+                        members[0] = ISVS_VENDOR_NAME_FILTER;
                     }
                     else
                     {
-                        members[0] = ISVS_VENDOR_NAME_FILTER;
+                        members[0] = ISVS_APPLICATION_NAME_FILTER;
                     }
                 }
 
@@ -202,11 +202,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
                 {
                     if (oldMember.MemberType == PermissionGroupMemberType.Vendor)
                     {
-                        members[0] = ISVS_APPLICATION_NAME_FILTER;
+                        members[0] = ISVS_VENDOR_NAME_FILTER;
                     }
                     else
                     {
-                        members[0] = ISVS_VENDOR_NAME_FILTER;
+                        members[0] = ISVS_APPLICATION_NAME_FILTER;
                     }
                 }
             }
