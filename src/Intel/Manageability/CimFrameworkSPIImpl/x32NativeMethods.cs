@@ -172,7 +172,7 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         static extern IMRResult IMR_SetOpt(UInt32 client_id, Int32 optname, Byte[] opvalue, Int32 optlen);
 
         [DllImport("imrsdk.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern IMRResult IMR_GetOpt(UInt32 clientId, Int32 optname, out byte[] opvalue, out int optlen);
+        static extern IMRResult IMR_GetOpt(UInt32 clientId, Int32 optname, [Out] byte[] opvalue, ref int optlen);
 
         [DllImport("imrsdk.dll", CallingConvention = CallingConvention.Cdecl)]
         static extern IMRResult IMR_SetClientCertificate([MarshalAs(UnmanagedType.LPStr)] string common_name);
@@ -324,7 +324,12 @@ out UInt32 clientId)
             => IMR_SetOpt(clientid, optname, opvalue, optlen);
 
         public IMRResult GetOpt(UInt32 clientId, int optname, out byte[] opvalue, out int optlen)
-            => IMR_GetOpt(clientId, optname, out opvalue, out optlen);
+        {
+            // The buffer and its size go in as x64NativeMethods.GetOpt sends them.
+            opvalue = new byte[4];
+            optlen = opvalue.Length;
+            return IMR_GetOpt(clientId, optname, opvalue, ref optlen);
+        }
         #endregion
 
     }

@@ -85,12 +85,11 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         [DllImport("imrsdk_x64.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern IMRResult IMR_SetOpt(uint client_id, int optname, byte[] opvalue, int optlen);
         /// <summary>
-        /// The native side writes the option value through an out byte[] parameter, so the
-        /// marshaler has to build the managed array from whatever it returns; opvalue and optlen
-        /// come back together and should be read as a pair.
+        /// The native side writes the option value into the caller's buffer; optlen goes in as
+        /// the buffer's size and comes back as the value's length.
         /// </summary>
         [DllImport("imrsdk_x64.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern IMRResult IMR_GetOpt(uint clientId, int optname, out byte[] opvalue, out int optlen);
+        private static extern IMRResult IMR_GetOpt(uint clientId, int optname, [Out] byte[] opvalue, ref int optlen);
 
         [DllImport("imrsdk_x64.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern IMRResult IMR_SetClientCertificate([MarshalAs(UnmanagedType.LPStr)] String common_name);
@@ -231,7 +230,10 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         }
         public IMRResult GetOpt(uint clientId, int optname, out byte[] opvalue, out int optlen)
         {
-            return IMR_GetOpt(clientId, optname, out opvalue, out optlen);
+            // An option value is 4 bytes, as RedirectionImpl.SetOpt sends it.
+            opvalue = new byte[4];
+            optlen = opvalue.Length;
+            return IMR_GetOpt(clientId, optname, opvalue, ref optlen);
         }
 
     }
