@@ -84,7 +84,7 @@ namespace HLAPI.Wireless
     public struct UserCapabilities
     {
         /// <summary>
-        /// Shared multiplier for combining the hashes of the two lists.
+        /// Shared multiplier for combining the counts of the two lists.
         /// </summary>
         private const int PRIME_NUMBER = 397;
 
@@ -159,9 +159,9 @@ namespace HLAPI.Wireless
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            // This hashes list references, so two equal values with different list instances can
-            // hash differently, and a null list throws here.
-            return SupportedAuthenticationMethods.GetHashCode() * PRIME_NUMBER ^ SupportedEncryptionMethods.GetHashCode();
+            // Equal values have lists of equal counts (Equals ignores order), so the counts are
+            // hashed; a null list counts as 0.
+            return (SupportedAuthenticationMethods?.Count ?? 0) * PRIME_NUMBER ^ (SupportedEncryptionMethods?.Count ?? 0);
         }
         /// <inheritdoc/>
         public override bool Equals(object obj)
@@ -192,7 +192,7 @@ namespace HLAPI.Wireless
     public struct AdminCapabilities
     {
         /// <summary>
-        /// Shared multiplier for combining the hashes of the two lists.
+        /// Shared multiplier for combining the counts of the two lists.
         /// </summary>
         private const int PRIME_NUMBER = 397;
 
@@ -264,8 +264,8 @@ namespace HLAPI.Wireless
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            // Hashes the list references, not their contents, and throws if either list is null.
-            return SupportedAuthenticationMethods.GetHashCode() * PRIME_NUMBER ^ SupportedEncryptionMethods.GetHashCode();
+            // The list counts are hashed, as in UserCapabilities.
+            return (SupportedAuthenticationMethods?.Count ?? 0) * PRIME_NUMBER ^ (SupportedEncryptionMethods?.Count ?? 0);
         }
         /// <inheritdoc/>
         public override bool Equals(object obj)
@@ -297,7 +297,7 @@ namespace HLAPI.Wireless
     public struct Admin1XCapabilities
     {
         /// <summary>
-        /// Shared multiplier for chaining the four list hashes.
+        /// Shared multiplier for chaining the four list counts.
         /// </summary>
         private const int PRIME_NUMBER = 397;
 
@@ -419,9 +419,8 @@ namespace HLAPI.Wireless
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            // Chains the four list reference hashes through 397; a null list throws
-            // NullReferenceException.
-            return ((SupportedAuthenticationMethods.GetHashCode() * PRIME_NUMBER ^ SupportedAuthenticationProtocols.GetHashCode()) * PRIME_NUMBER ^ SupportedEncryptionMethods.GetHashCode()) * PRIME_NUMBER ^ SupportedPortTypes.GetHashCode();
+            // Chains the four list counts through 397, as in UserCapabilities.
+            return (((SupportedAuthenticationMethods?.Count ?? 0) * PRIME_NUMBER ^ (SupportedAuthenticationProtocols?.Count ?? 0)) * PRIME_NUMBER ^ (SupportedEncryptionMethods?.Count ?? 0)) * PRIME_NUMBER ^ (SupportedPortTypes?.Count ?? 0);
         }
         /// <inheritdoc/>
         public override bool Equals(object obj)
