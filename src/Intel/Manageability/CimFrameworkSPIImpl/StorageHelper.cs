@@ -17,6 +17,9 @@ namespace Intel.Manageability.CimFrameworkSPIImpl
         public const uint MAX_APPLICATION_NAME = 64;
         public const uint MAX_PERMISSION_NAME = 16;
         public const uint MAX_BLOCK_NAME = 32;
+        // The limit RegisterApplication and the application info apply to the enterprise,
+        // vendor and application names, the same as MAX_ENTERPRISE_NAME.
+        public const uint MTU_MAX_CHARS_MINUS_NULL = 64;
 
         /// <summary>
         /// Reserved member handles that stand for match rules rather than registered applications.
