@@ -97,7 +97,7 @@ namespace Intel.Manageability.EOI
                                 "Subscribe", machineAddress, PETEventsFailures.SubscribersMaxLimitReached, String.Empty);
                         else
                             throw new PETEventsManageabilityException("Failed to create a subscription for the filter. PT_STATUS = " + status.ToString(),
-                                "Subscribe", machineAddress, PETEventsFailures.SubscribersMaxLimitReached, String.Empty);
+                                "Subscribe", machineAddress, PETEventsFailures.GeneralError, String.Empty);
                     }
                 }
                 else
